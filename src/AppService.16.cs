@@ -222,6 +222,7 @@ internal partial class AppService : IDisposable {
  /// ab12 " gives "c1|AB12".
  /// </summary>
  static string ExcelKey(string camera, string plate) { return camera+"|"+plate.Trim().ToUpperInvariant(); }
+ static bool ExcelSame(ExcelVehicle stored, ExcelVehicle planned) { return Json().Serialize(stored)==Json().Serialize(planned); }
  Dictionary<string,ExcelVehicle> ImportedVehicles() { return ProtectedLocalFile.Exists(ExcelStateFile) ? Json().Deserialize<Dictionary<string,ExcelVehicle>>(ProtectedLocalFile.Read(ExcelStateFile)) : new Dictionary<string,ExcelVehicle>(); }
  void ApplyImportedMetadata(Cam c, List<ResultRow> rows) {
   var state=ImportedVehicles();

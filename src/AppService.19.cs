@@ -20,6 +20,9 @@ internal partial class AppService : IDisposable
 {
     private sealed partial class bi
     {
+        public AppService aqo;
+        public Cam camera;
+        public string locator;
         public byte[] DownloadStoredImage()
         {
             // The SDK is initialised on first use and checked again, because initialisation can

@@ -29,23 +29,23 @@ internal partial class AppService : IDisposable {
      if(fresh.Length>50000) throw new Exception("More than 50,000 archive records. Narrow the date range."); foreach(var row in fresh) selected.records.Add(row); }
     // A search that was replaced or removed while cameras were being read is rejected rather than
     // given tokens.
-    lock(bsf.archiveSearchGate) { if(!bsf.archiveSearches.TryGetValue(selected.id,out var current)||!ReferenceEquals(current,selected)) throw new Exception("The archive search expired. Search again.");
-     var expired=bsf.archiveTokens.Where(p=>p.Value.Item2<=DateTime.UtcNow).Select(p=>p.Key).ToArray(); foreach(var x in expired) bsf.archiveTokens.Remove(x);
+    lock(service.archiveSearchGate) { if(!service.archiveSearches.TryGetValue(selected.id,out var current)||!ReferenceEquals(current,selected)) throw new Exception("The archive search expired. Search again.");
+     var expired=service.archiveTokens.Where(p=>p.Value.Item2<=DateTime.UtcNow).Select(p=>p.Key).ToArray(); foreach(var x in expired) service.archiveTokens.Remove(x);
      // Only the returned page gets tokens. Once 10,000 are held, each new token evicts an existing
      // one. Offset 25 covers records 25 to 49.
-     foreach(var row in selected.records.Skip(offset).Take(25)){ if(bsf.archiveTokens.Count>=10000&&!bsf.archiveTokens.ContainsKey(row.token)) bsf.archiveTokens.Remove(bsf.archiveTokens.First().Key); bsf.archiveTokens[row.token]=Tuple.Create(row,selected.expires); } }
-    Dictionary<string,string> roles; lock(bsf.parkingGate) roles=new Dictionary<string,string>(bsf.ParkingData().settings.roles);
+     foreach(var row in selected.records.Skip(offset).Take(25)){ if(service.archiveTokens.Count>=10000&&!service.archiveTokens.ContainsKey(row.token)) service.archiveTokens.Remove(service.archiveTokens.First().Key); service.archiveTokens[row.token]=Tuple.Create(row,selected.expires); } }
+    Dictionary<string,string> roles; lock(service.parkingGate) roles=new Dictionary<string,string>(service.ParkingData().settings.roles);
     var errors=selected.cameras.Where(c=>c.error!="").Select(c=>new{cameraId=c.camera.id,camera=c.camera.name,error=c.error}).ToArray();
     // total stays null and hasMore stays true while any camera is unfinished. complete also needs
     // every camera's coverage to be complete.
-    lock(bsf.blockedGate){ var data=bsf.BlockedData(); return new{searchId=selected.id, records=selected.records.Skip(offset).Take(25).Select(row=>{var plate=data.plates.Find(x=>x.key==ParkingPlate(row.plate)); roles.TryGetValue(row.cameraId,out var role); return new{plate=row.plate,lastEntry=row.lastEntry,camera=row.camera,cameraId=row.cameraId,direction=role??"off",archiveToken=row.token,blocked=plate!=null&&plate.active&&plate.list=="Blocklist",allowed=plate!=null&&plate.active&&plate.list=="Allowlist",block=plate==null?null:bsf.BlockedReply(plate)};}).ToArray(), total=selected.cameras.All(c=>c.done)?(int?)selected.records.Count:null, offset, hasMore=offset+25<selected.records.Count||selected.cameras.Any(c=>!c.done), errors, complete=errors.Length==0&&selected.cameras.All(c=>c.done&&c.coverageComplete),
+    lock(service.blockedGate){ var data=service.BlockedData(); return new{searchId=selected.id, records=selected.records.Skip(offset).Take(25).Select(row=>{var plate=data.plates.Find(x=>x.key==ParkingPlate(row.plate)); roles.TryGetValue(row.cameraId,out var role); return new{plate=row.plate,lastEntry=row.lastEntry,camera=row.camera,cameraId=row.cameraId,direction=role??"off",archiveToken=row.token,blocked=plate!=null&&plate.active&&plate.list=="Blocklist",allowed=plate!=null&&plate.active&&plate.list=="Allowlist",block=plate==null?null:service.BlockedReply(plate)};}).ToArray(), total=selected.cameras.All(c=>c.done)?(int?)selected.records.Count:null, offset, hasMore=offset+25<selected.records.Count||selected.cameras.Any(c=>!c.done), errors, complete=errors.Length==0&&selected.cameras.All(c=>c.done&&c.coverageComplete),
       warnings=selected.cameras.Where(c=>c.warning!="").Select(c=>new{camera=c.camera.name,warning=c.warning}).ToArray(), sources=selected.cameras.Select(c=>new{cameraId=c.camera.id,camera=c.camera.name,read=c.offset,error=c.error,storage=c.storage,warning=c.warning,coverageComplete=c.coverageComplete}).ToArray()}; } } }
   /// <summary>
   /// A failure is recorded on the cursor, which is marked done and yields no rows, so the other
   /// cameras still report.
   /// </summary>
   public Task<List<ArchiveCandidate>> ReadCamera(ArchiveCursor cursor){return Task.Run(()=>{
-   try{ var local=bsf.ReadBusinessStoredArchive(cursor.camera,"snapshots",start,end,"",string.Equals(S(b,"refresh"),"true",StringComparison.OrdinalIgnoreCase));
+   try{ var local=service.ReadBusinessStoredArchive(cursor.camera,"snapshots",start,end,"",string.Equals(S(result,"refresh"),"true",StringComparison.OrdinalIgnoreCase));
     // One unparseable or out-of-range timestamp discards that camera's rows, since the camera did
     // not apply the range. Placeholder plates are never listed.
     var rows=new List<ArchiveCandidate>(); foreach(var r in local.rows.OrderByDescending(r=>Value(r,"CapturedAt"))){ var p=Value(r,"PlateNumber"); var t=Value(r,"CapturedAt"); DateTime ct; if(!DateTime.TryParse(t,out ct)||ct<start||ct>end) throw new Exception("Camera ignored the archive search. Results discarded."); if(ParkingPlate(p).Contains(key)&&!new[]{"UNKNOWN","NOPLATE","N/A",""}.Contains(ParkingPlate(p))) rows.Add(new ArchiveCandidate{plate=p,lastEntry=ParkingTime(ct),camera=cursor.camera.name,cameraId=cursor.camera.id,identity=BlockedIdentity(cursor.camera),token=Guid.NewGuid().ToString("N")}); }

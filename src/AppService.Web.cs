@@ -150,7 +150,7 @@ internal partial class AppService : IDisposable {
             // stops an index from being read twice.
             foreach (var candidate in Directory.GetFiles(root, "index_*.json*", SearchOption.AllDirectories)) {
                 var relative = candidate.Substring(dataDir.Length + 1).Replace('\\', '/');
-                if (relative.EndsWith(".braranix", StringComparison.Ordinal)) relative = relative.Substring(0, relative.Length - 4);
+                if (relative.EndsWith(".braranix", StringComparison.Ordinal)) relative = relative.Substring(0, relative.Length - 9);
                 else if (!relative.EndsWith(".json", StringComparison.Ordinal)) continue;
                 if (!files.Contains(relative)) {
                     var text = readText == null ? ProtectedLocalFile.Read(Path.Combine(dataDir, relative.Replace('/', Path.DirectorySeparatorChar))) : readText(relative);

@@ -74,6 +74,22 @@ object SetAutomaticBackup(Dictionary<string,object> b)
  if(enabled) SaveApplicationSnapshot();
  var state=ReadBackupState(); state.automatic=enabled; state.lastError=""; WriteBackupState(state); return BackupStatus();
 }
+/// <summary>
+/// Runs after each History change. A failure is kept in the backup state and never thrown, so it
+/// cannot undo or mask the change itself.
+/// </summary>
+void BackupAfterHistory(HistoryEntry change)
+{
+ try
+ {
+  ClearImportedVehicle(change);
+  if(!ReadBackupState().automatic) return;
+  UpdateLocalCameraMirror(change);
+  parkingBackupPending=false;
+  SaveApplicationSnapshot();
+ }
+ catch(Exception ex){ try{var state=ReadBackupState();state.lastError="Automatic backup failed: "+ex.Message;WriteBackupState(state);}catch{} }
+}
 void UpdateLocalCameraMirror(HistoryEntry change)
 {
  // Skips while a mirror write is in progress, and skips backup and receive actions.

@@ -63,11 +63,11 @@ partial class AppService:IDisposable {
     /// <summary>
     /// Photo names that are not 64 uppercase hex characters are left out of the backup list.
     /// </summary>
-    List<string>LocalBackupFiles(){var result=AppBackupFiles.Where(n=>ProtectedLocalFile.Exists(Path.Combine(dataDir,n))).ToList();if(Directory.Exists(HistoryFolder))result.AddRange(Directory.GetFiles(HistoryFolder,"*.jsonl").Select(f=>"history/"+Path.GetFileName(f)));if(Directory.Exists(Path.Combine(dataDir,"parking-photos")))result.AddRange(Directory.GetFiles(Path.Combine(dataDir,"parking-photos")).Select(f=>Path.GetFileName(f).EndsWith(".braranix")?Path.GetFileName(f).Substring(0,Path.GetFileName(f).Length-4):Path.GetFileName(f)).Where(f=>Regex.IsMatch(f,@"^[A-F0-9]{64}$")).Distinct().Select(f=>"parking-photos/"+f+".image"));
+    List<string>LocalBackupFiles(){var result=AppBackupFiles.Where(n=>ProtectedLocalFile.Exists(Path.Combine(dataDir,n))).ToList();if(Directory.Exists(HistoryFolder))result.AddRange(Directory.GetFiles(HistoryFolder,"*.jsonl").Select(f=>"history/"+Path.GetFileName(f)));if(Directory.Exists(Path.Combine(dataDir,"parking-photos")))result.AddRange(Directory.GetFiles(Path.Combine(dataDir,"parking-photos")).Select(f=>Path.GetFileName(f).EndsWith(".braranix")?Path.GetFileName(f).Substring(0,Path.GetFileName(f).Length-9):Path.GetFileName(f)).Where(f=>Regex.IsMatch(f,@"^[A-F0-9]{64}$")).Distinct().Select(f=>"parking-photos/"+f+".image"));
 string archive=Path.Combine(dataDir,"traffic-archive");
 // The archive folder and its subfolders must not be reparse points, so the backup never reads
 // through junctions or links.
-if(Directory.Exists(archive)){if((File.GetAttributes(archive)&FileAttributes.ReparsePoint)!=0||Directory.GetDirectories(archive).Any(folder=>(File.GetAttributes(folder)&FileAttributes.ReparsePoint)!=0))throw new IOException("Archive backup cannot include redirected data folders.");result.AddRange(CommittedArchiveBackupFiles());}return result.Distinct(StringComparer.Ordinal).ToList();}
+if(Directory.Exists(archive)){if((File.GetAttributes(archive)&FileAttributes.ReparsePoint)!=0||Directory.GetDirectories(archive).Any(folder=>(File.GetAttributes(folder)&FileAttributes.ReparsePoint)!=0))throw new IOException("Archive backup cannot include redirected data folders.");result.AddRange(CommittedArchiveBackupFiles(null));}return result.Distinct(StringComparer.Ordinal).ToList();}
     /// <summary>
     /// Removing ".image" maps the backup name to the stored file path. History is returned as
     /// decoded lines joined by "\n".

@@ -238,7 +238,7 @@ internal static class ProtectedLocalFile {
     public static string DecodeLine(string text) {
         // Lines without the prefix are rejected rather than read as plain text.
         if(!text.StartsWith("BRARANIX6:")) throw new Exception("Unprotected or modified history record.");
-        return Encoding.UTF8.GetString(Open(Convert.FromBase64String(text.Substring(5))));
+        return Encoding.UTF8.GetString(Open(Convert.FromBase64String(text.Substring(10))));
     }
     public static void PrepareHistory(string root) {
         string marker=Path.Combine(root,"history-protection-v1");

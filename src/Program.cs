@@ -65,7 +65,7 @@ internal partial class AppService : IDisposable {
   if(doc.kind=="archive-index") {
    if(parts[2]!="index_"+doc.bucket+".json"||doc.windows.Count>4096||doc.rows.Count!=0) throw new System.IO.IOException("Invalid saved archive index.");
    foreach(var window in doc.windows) {
-    var start=ArchiveLocalTime(window.start),end=ArchiveLocalTime(window.end);DateTime utc;
+    DateTime start=ArchiveLocalTime(window.start),end=ArchiveLocalTime(window.end);DateTime utc;
     // Shard names may carry either the full bucket or only its first 16 characters.
     if(end<start||!DateTime.TryParse(window.checkedUtc,out utc)||window.shards==null||window.shards.Count>256||window.shards.Distinct(StringComparer.Ordinal).Count()!=window.shards.Count||window.shards.Any(shard=>!Regex.IsMatch(shard??"","^rows_(?:"+doc.bucket+"|"+doc.bucket.Substring(0,16)+")_[a-zA-Z0-9_-]{1,50}\\.json$"))) throw new System.IO.IOException("Invalid saved archive coverage.");
    }
@@ -92,7 +92,7 @@ internal partial class AppService : IDisposable {
   string identity=ArchiveLocalIdentity(c,source);
   // Each index can be listed both as .json and .json.braranix. The .braranix suffix is stripped and names
   // are de-duplicated, so each index is read once under its .json name.
-  string[] files=Directory.GetFiles(folder,"index_*.json*").Select(path=>Path.GetFileName(path)).Where(file=>file.EndsWith(".json",StringComparison.Ordinal)||file.EndsWith(".json.braranix",StringComparison.Ordinal)).Select(file=>file.EndsWith(".braranix",StringComparison.Ordinal)?file.Substring(0,file.Length-4):file).Distinct(StringComparer.Ordinal).ToArray();
+  string[] files=Directory.GetFiles(folder,"index_*.json*").Select(path=>Path.GetFileName(path)).Where(file=>file.EndsWith(".json",StringComparison.Ordinal)||file.EndsWith(".json.braranix",StringComparison.Ordinal)).Select(file=>file.EndsWith(".braranix",StringComparison.Ordinal)?file.Substring(0,file.Length-9):file).Distinct(StringComparer.Ordinal).ToArray();
   foreach(var file in files) {
    var doc=ReadArchiveLocalDocument(c.id,file);
    // An index with an empty plate covers every plate query.

@@ -307,7 +307,7 @@ internal partial class AppService : IDisposable {
      job.complete = true; job.finishedUtc = DateTime.UtcNow;
      return;
     }
-    string[] monthDocument = WithoutCameraGate(() => SnapshotHasAnyData(job.camera, monthStart, monthEnd, job.plate));
+    string[] monthDocument = WithoutCameraGate(() => StoredArchiveCalendar(job.camera, monthStart, monthEnd, job.plate));
     // The job is checked again after the camera call, before any day is written.
     if (!ArchiveAvailabilityCanContinue(job)) return;
     {

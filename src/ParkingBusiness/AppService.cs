@@ -9,8 +9,6 @@ using System.Reflection;
 using System.Text;
 using System.Threading;
 
-namespace ParkingBusiness
-{
     partial class AppService : IDisposable
     {
         /// <summary>
@@ -448,4 +446,3 @@ namespace ParkingBusiness
             stream.Write(head, 0, head.Length); stream.Write(bytes, 0, bytes.Length);
         }
     }
-}

@@ -1,0 +1,63 @@
+// Members that later issues write. Each throws until its issue lands and deletes it here.
+using System;
+using System.Collections.Generic;
+using System.Net.Sockets;
+using System.Threading.Tasks;
+using System.Xml;
+
+internal partial class AppService
+{
+    // Issue 3
+    void ServeLocalAccount(string path, Dictionary<string, object> input, string sessionCookie, bool hostRequest, NetworkStream s) { throw new NotImplementedException("Issue 3: ServeLocalAccount"); }
+    object ReplaceLocalAccount(string path, Dictionary<string, object> input, bool hostRequest) { throw new NotImplementedException("Issue 3: ReplaceLocalAccount"); }
+    // Issue 6
+    object TestCameraConnection(Dictionary<string, object> input) { throw new NotImplementedException("Issue 6: TestCameraConnection"); }
+    DateTime? ReadDahuaHttpClock(Cam c) { throw new NotImplementedException("Issue 6: ReadDahuaHttpClock"); }
+    DateTime? ReadDahuaSdkClock(Cam c) { throw new NotImplementedException("Issue 6: ReadDahuaSdkClock"); }
+    // Issue 7
+    string HikRequest(Cam c, string method, string path, string body, bool json) { throw new NotImplementedException("Issue 7: HikRequest"); }
+    static void HikConfirm(string response) { throw new NotImplementedException("Issue 7: HikConfirm"); }
+    static XmlDocument HikXml(string text) { throw new NotImplementedException("Issue 7: HikXml"); }
+    static string HikValue(XmlNode node, string localName) { throw new NotImplementedException("Issue 7: HikValue"); }
+    static string HikDate(string isapiTime) { throw new NotImplementedException("Issue 7: HikDate"); }
+    static string HikArchiveSearch(int channel, DateTime start, DateTime end, string plate, int position, string searchId) { throw new NotImplementedException("Issue 7: HikArchiveSearch"); }
+    DateTime HikNow(Cam c) { throw new NotImplementedException("Issue 7: HikNow"); }
+    List<ResultRow> HikRead(Cam c, string plate) { throw new NotImplementedException("Issue 7: HikRead"); }
+    Dictionary<string, object> HikCurrent(Cam c, string list, string id, string plate) { throw new NotImplementedException("Issue 7: HikCurrent"); }
+    static bool HikMatches(Dictionary<string, object> expected, Dictionary<string, object> actual, bool blocklist) { throw new NotImplementedException("Issue 7: HikMatches"); }
+    void HikWrite(Cam c, Dictionary<string, object> record, string list, string mode) { throw new NotImplementedException("Issue 7: HikWrite"); }
+    object HikAdd(Cam c, string plate, string name, string list, DateTime start, DateTime end) { throw new NotImplementedException("Issue 7: HikAdd"); }
+    object HikChange(Cam c, Dictionary<string, object> b, string actor, bool remove) { throw new NotImplementedException("Issue 7: HikChange"); }
+    object HikArchive(Cam c, Dictionary<string, object> b) { throw new NotImplementedException("Issue 7: HikArchive"); }
+    byte[] HikSnapshot(Cam c) { throw new NotImplementedException("Issue 7: HikSnapshot"); }
+    static bool TransferMatches(Dictionary<string, object> expected, Dictionary<string, object> actual, string list) { throw new NotImplementedException("Issue 7: TransferMatches"); }
+    static object TransferValue(object v) { throw new NotImplementedException("Issue 7: TransferValue"); }
+    // Issue 8
+    bool disposed { get { throw new NotImplementedException("Issue 8: StartParkingWorker"); } }
+    Task RunParkingCycle() { throw new NotImplementedException("Issue 8: RunParkingCycle"); }
+    void LogServiceFailure(string what, Exception ex, bool background) { throw new NotImplementedException("Issue 8: LogServiceFailure"); }
+    void ParkingScan() { throw new NotImplementedException("Issue 8: ParkingScan"); }
+    void ParkingCapture(Cam camera, Dictionary<string, object> row, ParkingEvent e) { throw new NotImplementedException("Issue 8: ParkingCapture"); }
+    void StartParkingImages() { Task.Run(() => { throw new NotImplementedException("Issue 8: StartParkingImages"); }); }
+    void StartBlockedPlateWorker() { Task.Run(() => { throw new NotImplementedException("Issue 8: StartBlockedPlateWorker"); }); }
+    object SearchCameraPlatesPage(Dictionary<string, object> b, string key, string cameraId, DateTime start, DateTime end, int offset, ArchiveSearchSession selected) { throw new NotImplementedException("Issue 8: SearchCameraPlatesPage"); }
+    // Issue 9
+    object BackupAction(string path, Dictionary<string, object> input, string actor) { throw new NotImplementedException("Issue 9: BackupAction"); }
+    CameraBackupTypes.Plate PendingRecord(Cam c, string list, string recordId, string plate) { throw new NotImplementedException("Issue 9: PendingRecord"); }
+    object PendingRecordInfo(Cam c, CameraBackupTypes.Plate p) { throw new NotImplementedException("Issue 9: PendingRecordInfo"); }
+    object ChangePendingRecord(Cam c, CameraBackupTypes.Plate p, Dictionary<string, object> b, string actor, bool remove) { throw new NotImplementedException("Issue 9: ChangePendingRecord"); }
+    object MoveRegistration(Cam c, Dictionary<string, object> b, string actor, Dictionary<string, object> updated, bool block) { throw new NotImplementedException("Issue 9: MoveRegistration"); }
+    object BlockRegistration(Cam c, Dictionary<string, object> b, string actor) { throw new NotImplementedException("Issue 9: BlockRegistration"); }
+    // Issue 10
+    static Dictionary<string, object> MapCloud(object value) { throw new NotImplementedException("Issue 10: MapCloud"); }
+    string CloudJournalFile { get { throw new NotImplementedException("Issue 10: CloudJournalFile"); } }
+    CloudOptions ReadCloudOptions() { throw new NotImplementedException("Issue 10: ReadCloudOptions"); }
+    void SaveCloudState() { throw new NotImplementedException("Issue 10: SaveCloudState"); }
+    Dictionary<string, object> CloudPost(Dictionary<string, object> body, bool signed) { throw new NotImplementedException("Issue 10: CloudPost"); }
+    void RequireCloudEnrollment(string license) { throw new NotImplementedException("Issue 10: RequireCloudEnrollment"); }
+    Dictionary<string, HistoryEntry> CloudHistory() { throw new NotImplementedException("Issue 10: CloudHistory"); }
+    List<object> CloudRows() { throw new NotImplementedException("Issue 10: CloudRows"); }
+    object CloudRow(Cam camera, ResultRow row) { throw new NotImplementedException("Issue 10: CloudRow"); }
+    void StartCloudWorker() { Task.Run(() => { throw new NotImplementedException("Issue 10: StartCloudWorker"); }); }
+    object CloudAction(string path, Dictionary<string, object> input, string license) { throw new NotImplementedException("Issue 10: CloudAction"); }
+}
