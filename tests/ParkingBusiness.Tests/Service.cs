@@ -22,10 +22,10 @@ sealed class Service : IDisposable
     public readonly int Port;
     public readonly string Key;
 
-    public Service(bool demo = false, string data = null)
+    public Service(bool demo = false, string data = null, string web = null)
     {
         Data = data ?? Temp();
-        Web = Path.Combine(Path.GetDirectoryName(App.Location), "Web");
+        Web = web ?? Path.Combine(Path.GetDirectoryName(App.Location), "Web");
         if (!Directory.Exists(Web)) { Web = Temp(); File.WriteAllText(Path.Combine(Web, "index.html"), "<!doctype html>"); }
         Port = FreePort();
         Instance = Activator.CreateInstance(App.GetType("AppService"), BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, new object[] { Web, Data, Port, true, demo }, null);
