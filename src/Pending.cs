@@ -48,16 +48,4 @@ internal partial class AppService
     object ChangePendingRecord(Cam c, CameraBackupTypes.Plate p, Dictionary<string, object> b, string actor, bool remove) { throw new NotImplementedException("Issue 9: ChangePendingRecord"); }
     object MoveRegistration(Cam c, Dictionary<string, object> b, string actor, Dictionary<string, object> updated, bool block) { throw new NotImplementedException("Issue 9: MoveRegistration"); }
     object BlockRegistration(Cam c, Dictionary<string, object> b, string actor) { throw new NotImplementedException("Issue 9: BlockRegistration"); }
-    // Issue 10
-    static Dictionary<string, object> MapCloud(object value) { throw new NotImplementedException("Issue 10: MapCloud"); }
-    string CloudJournalFile { get { throw new NotImplementedException("Issue 10: CloudJournalFile"); } }
-    CloudOptions ReadCloudOptions() { throw new NotImplementedException("Issue 10: ReadCloudOptions"); }
-    void SaveCloudState() { throw new NotImplementedException("Issue 10: SaveCloudState"); }
-    Dictionary<string, object> CloudPost(Dictionary<string, object> body, bool signed) { throw new NotImplementedException("Issue 10: CloudPost"); }
-    void RequireCloudEnrollment(string license) { throw new NotImplementedException("Issue 10: RequireCloudEnrollment"); }
-    Dictionary<string, HistoryEntry> CloudHistory() { throw new NotImplementedException("Issue 10: CloudHistory"); }
-    List<object> CloudRows() { throw new NotImplementedException("Issue 10: CloudRows"); }
-    object CloudRow(Cam camera, ResultRow row) { throw new NotImplementedException("Issue 10: CloudRow"); }
-    void StartCloudWorker() { Task.Run(() => { throw new NotImplementedException("Issue 10: StartCloudWorker"); }); }
-    object CloudAction(string path, Dictionary<string, object> input, string license) { throw new NotImplementedException("Issue 10: CloudAction"); }
 }
