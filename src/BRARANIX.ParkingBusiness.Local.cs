@@ -31,9 +31,11 @@ internal sealed class Host : Form
 
     internal static void RunDesktop(int port, bool demo)
     {
-        string instance;
+        string instance, user;
+        // Mono does not implement the SID (User), so the account name stands in for it there.
         using (WindowsIdentity current = WindowsIdentity.GetCurrent())
-            instance = "BRARANIX.ParkingBusiness.Desktop." + current.User.Value + "." + port;
+            try { user = current.User.Value; } catch (NotImplementedException) { user = current.Name; }
+        instance = "BRARANIX.ParkingBusiness.Desktop." + user + "." + port;
         // The mutex name joins the user's SID and the port, so each user gets one window per port,
         // and the Local\ prefix limits it to the current session.
         using (Mutex owner = new Mutex(false, @"Local\" + instance))
