@@ -184,6 +184,33 @@ partial class AppService : IDisposable {
         return new { id = c.id, cameras = Config() };
     }
     /// <summary>
+    /// Tests the camera as the Settings form has it, checked as Save checks it; a blank password
+    /// keeps the saved camera's. Only the clock and RPC login calls run, also while camera I/O is
+    /// paused.
+    /// </summary>
+    private object TestCameraConnection(Dictionary<string, object> input) {
+        var saved = cameras.Find(x => x.id == S(input, "id")); IPAddress parsed;
+        var c = new Cam { id = S(input, "id"), name = S(input, "name").Trim(), ip = S(input, "ip").Trim(), username = S(input, "username").Trim(), httpPort = I(input, "httpPort", 80), sdkPort = I(input, "sdkPort", 37777),
+            vendor = S(input, "vendor") == "" ? (saved != null ? saved.vendor : "dahua") : S(input, "vendor"), reader = S(input, "reader") == "sdk" ? "sdk" : "auto" };
+        if (c.name.Length < 1 || c.name.Length > 80 || !IPAddress.TryParse(c.ip, out parsed) || parsed.AddressFamily != System.Net.Sockets.AddressFamily.InterNetwork || c.username.Length < 1) throw new Exception("Enter a camera name, valid IPv4 address and username.");
+        if (c.httpPort < 1 || c.httpPort > 65535 || c.sdkPort < 1 || c.sdkPort > 65535) throw new Exception("Invalid port or channel.");
+        if (c.vendor != "dahua" && c.vendor != "hikvision") throw new Exception("Choose Dahua or Hikvision.");
+        c.secret = S(input, "password") != "" ? Protect(S(input, "password")) : saved != null ? saved.secret : "";
+        if (demo) return new { ok = true, cameraTime = ParkingTime(DateTime.Now), method = "Demo", warnings = new string[0] };
+        return WithoutCameraGate<object>(() => {
+            using (CameraTransport.ConnectionReadScope()) {
+                if (IsHik(c)) return new { ok = true, cameraTime = ParkingTime(HikNow(c)), method = "Hikvision ISAPI", warnings = new string[0] };
+                // Dahua is reached through its HTTP clock and an RPC login; either one is enough and
+                // the other's failure becomes a warning.
+                var reached = new List<string>(); var warnings = new List<string>(); var time = "";
+                try { time = ParkingTime(CameraNow(c)); reached.Add("HTTP clock"); } catch (Exception ex) { warnings.Add("HTTP: " + ex.Message); }
+                try { using (var rpc = new CameraRpc(c, Password(c))) rpc.Call("global.getCurrentTime", null); reached.Add("RPC login"); } catch (Exception ex) { warnings.Add("RPC: " + ex.Message); }
+                if (reached.Count == 0) throw new Exception("The camera could not be reached. " + string.Join(" ", warnings));
+                return new { ok = true, cameraTime = time, method = string.Join(" / ", reached), warnings = warnings };
+            }
+        });
+    }
+    /// <summary>
     /// Both query keys and values are escaped. Dotted names like condition.PlateNumber pass through
     /// unchanged.
     /// </summary>

@@ -211,6 +211,21 @@ internal partial class AppService : IDisposable {
   if (!match.Success || !DateTime.TryParseExact(match.Groups[1].Value,"yyyy-MM-dd HH:mm:ss",CultureInfo.InvariantCulture,DateTimeStyles.None,out parsed)) throw new Exception("Cannot read the camera clock. Automatic validity was not applied and no record was added.");
   return parsed;
  }
+ DateTime? ReadDahuaHttpClock(Cam c) { return CameraNow(c); }
+ /// <summary>
+ /// Reads the device time through NetSDK, logged in as SnapshotSdkRead logs in.
+ /// </summary>
+ DateTime? ReadDahuaSdkClock(Cam c) {
+  lock (gate) {
+  if (!sdkReady && CameraTransport.ArchiveReadActive) EnsureReadOnlyDahuaSdk(); if (!sdkReady) throw new Exception("NetSDK unavailable.");
+  var device = new NET_DEVICEINFO_Ex(); var login = NETClient.LoginWithHighLevelSecurity(c.ip,(ushort)c.sdkPort,c.username,Password(c),EM_LOGIN_SPAC_CAP_TYPE.TCP,IntPtr.Zero,ref device);
+  if (login == IntPtr.Zero) throw new Exception(NETClient.GetLastError());
+  try {
+   var t = new NET_TIME(); if (!NETClient.QueryDeviceTime(login, ref t, 5000)) throw new Exception(NETClient.GetLastError());
+   return new DateTime((int)t.dwYear,(int)t.dwMonth,(int)t.dwDay,(int)t.dwHour,(int)t.dwMinute,(int)t.dwSecond);
+  } finally { NETClient.Logout(login); }
+  }
+ }
  DateTime RuleEnd(RegistrationDefaults rule) {
   var expiry=DateTime.ParseExact(rule.expiryDate,"yyyy-MM-dd",CultureInfo.InvariantCulture);
   // Covers the whole expiry day: expiry day D ends at D 23:59:59. An unparsable date throws here.

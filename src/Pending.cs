@@ -10,10 +10,6 @@ internal partial class AppService
     // Issue 3
     void ServeLocalAccount(string path, Dictionary<string, object> input, string sessionCookie, bool hostRequest, NetworkStream s) { throw new NotImplementedException("Issue 3: ServeLocalAccount"); }
     object ReplaceLocalAccount(string path, Dictionary<string, object> input, bool hostRequest) { throw new NotImplementedException("Issue 3: ReplaceLocalAccount"); }
-    // Issue 6
-    object TestCameraConnection(Dictionary<string, object> input) { throw new NotImplementedException("Issue 6: TestCameraConnection"); }
-    DateTime? ReadDahuaHttpClock(Cam c) { throw new NotImplementedException("Issue 6: ReadDahuaHttpClock"); }
-    DateTime? ReadDahuaSdkClock(Cam c) { throw new NotImplementedException("Issue 6: ReadDahuaSdkClock"); }
     // Issue 7
     string HikRequest(Cam c, string method, string path, string body, bool json) { throw new NotImplementedException("Issue 7: HikRequest"); }
     static void HikConfirm(string response) { throw new NotImplementedException("Issue 7: HikConfirm"); }
