@@ -449,6 +449,11 @@ partial class AppService : IDisposable {
     });
   }
 
+  // jv carries the search's arguments; its bsy reads the unfinished cameras and builds the page.
+  object SearchCameraPlatesPage(Dictionary<string, object> b, string key, string cameraId, DateTime start, DateTime end, int offset, ArchiveSearchSession selected) {
+    return new jv { key = key, cameraId = cameraId, start = start, end = end, offset = offset, selected = selected, service = this, result = b }.bsy();
+  }
+
   static bool CanRecordParkingPayment(UserSession user) {
     return Accounts.CanRegister(user) && Accounts.Can(user, "accounting");
   }

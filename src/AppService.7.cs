@@ -355,5 +355,61 @@ internal partial class AppService : IDisposable
         return updates;
     }
 
+    // An archive row carries no image of its own. A live image buffered for the same capture is
+    // attached; otherwise the debt-photo worker fetches the recorded image when a debt needs it.
+    void ParkingCapture(Cam camera, Dictionary<string, object> row, ParkingEvent e) { e.photoNote = "No recorded image"; ParkingAttachImage(e); }
+
+    void ParkingScan() {
+        // The archive sync runs only with a licence, while not stopping and while camera
+        // connections are not paused.
+        if (!HasActiveBusinessLicense() || stopped || cameraConnectionsPaused) return;
+        ParkingSync();
+    }
+
+    // Reads each entry and exit camera's archive since its checkpoint and applies the new reads
+    // as ParkingRememberReading applies a live one. One pass runs at a time. A camera that fails
+    // keeps its checkpoint, and its error is shown in status.
+    void ParkingSync() {
+        if (System.Threading.Interlocked.CompareExchange(ref parkingScanning, 1, 0) != 0) return;
+        try {
+            ParkingStore d; int generation; List<Cam> selected;
+            lock (parkingGate) { d = ParkingData(); generation = parkingGeneration; }
+            if (!d.settings.enabled) return;
+            lock (gate) selected = cameras.Where(c => d.settings.roles.ContainsKey(c.id) && d.settings.roles[c.id] != "off").Select(c => Json().Deserialize<Cam>(Json().Serialize(c))).ToList();
+            Dictionary<string, string> checkpoints = new Dictionary<string, string>(d.checkpoints);
+            List<ParkingEvent> found = new List<ParkingEvent>(); List<string> errors = new List<string>();
+            foreach (Cam camera in selected) {
+                try {
+                    // The end stays behind the camera clock, so the newest part of the archive is
+                    // never left as a gap that would stop the checkpoint.
+                    DateTime until = (ReadBusinessArchiveClock(camera, "snapshots") ?? DateTime.Now).AddSeconds(-5);
+                    found.AddRange(ParkingCameraEvents(d, camera, d.settings.roles[camera.id], until, k => d.ReadIndex().events.ContainsKey(k)));
+                    checkpoints[camera.id] = ParkingTime(until);
+                } catch (Exception e) { errors.Add(camera.name + ": " + e.Message); }
+            }
+            lock (parkingGate) {
+                // A settings change, restore, reset, payment or licence release during the read
+                // discards this pass; the next pass reads again from the stored checkpoints.
+                if (parkingGeneration != generation) return;
+                ParkingStore current = ParkingData();
+                ParkingStore draft = found.Count == 0 ? current.CopyWithCheckpoints(checkpoints) : current.CopyForTraffic();
+                draft.checkpoints = checkpoints;
+                found = found.OrderBy(e => e.time, StringComparer.Ordinal).ThenBy(e => e.direction == "exit" ? 0 : 1).ToList();
+                bool lateEvent = found.Count > 0 && draft.events.Any(x => string.CompareOrdinal(x.time, found[0].time) > 0);
+                foreach (ParkingEvent e in found) ParkingApply(draft, e);
+                if (lateEvent) ParkingReconcile(draft);
+                ProtectedLocalFile.Write(ParkingPath, Json().Serialize(draft));
+                parking = draft;
+                foreach (ParkingEvent e in found) { ParkingObserveBlocked(e, false); ObserveParkingDebtPhoto(draft, e); }
+                if (found.Count > 0) parkingBackupPending = true;
+                if (errors.Count == 0) parkingLastSync = ParkingTime(DateTime.Now);
+                parkingError = string.Join(" ", errors);
+            }
+            // Traffic recorded under parkingGate leaves its backup pending. It is taken here,
+            // outside that lock, when automatic backup is on.
+            if (parkingBackupPending && ReadBackupState().automatic) { parkingBackupPending = false; try { SaveApplicationSnapshot(); } catch { parkingBackupPending = true; throw; } }
+        } finally { System.Threading.Interlocked.Exchange(ref parkingScanning, 0); }
+    }
+
     object ParkingReadArchive(Cam camera, Dictionary<string, object> query) { return Archive(camera, query); }
 }

@@ -32,15 +32,6 @@ internal partial class AppService
     byte[] HikSnapshot(Cam c) { throw new NotImplementedException("Issue 7: HikSnapshot"); }
     static bool TransferMatches(Dictionary<string, object> expected, Dictionary<string, object> actual, string list) { throw new NotImplementedException("Issue 7: TransferMatches"); }
     static object TransferValue(object v) { throw new NotImplementedException("Issue 7: TransferValue"); }
-    // Issue 8
-    bool disposed { get { throw new NotImplementedException("Issue 8: StartParkingWorker"); } }
-    Task RunParkingCycle() { throw new NotImplementedException("Issue 8: RunParkingCycle"); }
-    void LogServiceFailure(string what, Exception ex, bool background) { throw new NotImplementedException("Issue 8: LogServiceFailure"); }
-    void ParkingScan() { throw new NotImplementedException("Issue 8: ParkingScan"); }
-    void ParkingCapture(Cam camera, Dictionary<string, object> row, ParkingEvent e) { throw new NotImplementedException("Issue 8: ParkingCapture"); }
-    void StartParkingImages() { Task.Run(() => { throw new NotImplementedException("Issue 8: StartParkingImages"); }); }
-    void StartBlockedPlateWorker() { Task.Run(() => { throw new NotImplementedException("Issue 8: StartBlockedPlateWorker"); }); }
-    object SearchCameraPlatesPage(Dictionary<string, object> b, string key, string cameraId, DateTime start, DateTime end, int offset, ArchiveSearchSession selected) { throw new NotImplementedException("Issue 8: SearchCameraPlatesPage"); }
     // Issue 9
     object BackupAction(string path, Dictionary<string, object> input, string actor) { throw new NotImplementedException("Issue 9: BackupAction"); }
     CameraBackupTypes.Plate PendingRecord(Cam c, string list, string recordId, string plate) { throw new NotImplementedException("Issue 9: PendingRecord"); }

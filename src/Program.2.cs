@@ -206,7 +206,9 @@ partial class AppService : IDisposable
     // rate gives 2000.
     return (decimal)Math.Ceiling(chargeable / 60.0) * tariff.amount;
   }
-  void StartParkingWorker() { Task.Run(async () => { while (!disposed) { try { await RunParkingCycle(); } catch (Exception ex) { LogServiceFailure("Hourly parking", ex, true); } await Task.Delay(3000); } }); }
+  void StartParkingWorker() { Task.Run(() => ParkingScanLoop()); }
+  void StartParkingImages() { Task.Run(() => ParkingImageSupervisorLoop()); }
+  void StartBlockedPlateWorker() { Task.Run(() => BlockedPlateLoop()); }
   object ParkingAudit(ParkingSettings settings) { return new Dictionary<string, object>{ { "Free minutes", settings.tariff.freeMinutes }, { "Billing method", settings.tariff.mode == "hourly" ? "Per started hour" : "Fixed per visit" }, { "Rate (IQD)", settings.tariff.amount }, { "Automatic reading", settings.enabled ? "On" : "Off" }, { "Camera directions", string.Join("; ", settings.roles.OrderBy(p => p.Key).Select(p => (cameras.Find(c => c.id == p.Key) == null ? p.Key : cameras.Find(c => c.id == p.Key).name) + ": " + p.Value)) } }; }
   object SaveParkingSettings(Dictionary<string, object> body, UserSession user)
   {
