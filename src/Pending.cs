@@ -7,9 +7,6 @@ using System.Xml;
 
 internal partial class AppService
 {
-    // Issue 3
-    void ServeLocalAccount(string path, Dictionary<string, object> input, string sessionCookie, bool hostRequest, NetworkStream s) { throw new NotImplementedException("Issue 3: ServeLocalAccount"); }
-    object ReplaceLocalAccount(string path, Dictionary<string, object> input, bool hostRequest) { throw new NotImplementedException("Issue 3: ReplaceLocalAccount"); }
     // Issue 6
     object TestCameraConnection(Dictionary<string, object> input) { throw new NotImplementedException("Issue 6: TestCameraConnection"); }
     DateTime? ReadDahuaHttpClock(Cam c) { throw new NotImplementedException("Issue 6: ReadDahuaHttpClock"); }

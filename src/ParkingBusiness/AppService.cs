@@ -445,4 +445,51 @@ using System.Threading;
             byte[] head = Encoding.ASCII.GetBytes(header);
             stream.Write(head, 0, head.Length); stream.Write(bytes, 0, bytes.Length);
         }
+        /// <summary>
+        /// Status, sign-in and sign-out reply as /api/setup does, with user null when signed out.
+        /// </summary>
+        void ServeLocalAccount(string path, Dictionary<string, object> input, string sessionCookie, bool hostRequest, NetworkStream s)
+        {
+            UserSession user = accounts.Current(sessionCookie, hostRequest);
+            string cookies = "";
+            if (path == "/api/user/login")
+            {
+                // Remembered logins are kept on this computer only, so "remember" is honoured only
+                // for a request from it.
+                bool remember = hostRequest && (input.ContainsKey("remember") && Equals(input["remember"], true) || S(input, "remember") == "true");
+                string token = accounts.Login(S(input, "username"), S(input, "password"), out user, remember, sessionCookie);
+                cookies = "Set-Cookie: braranix_session=" + token + "; Path=/; HttpOnly; SameSite=Strict; Max-Age=" + (remember ? Accounts.RememberedLoginSeconds : 43200) + "\r\n";
+            }
+            if (path == "/api/user/logout")
+            {
+                // A phone signs out by disabling its device, and both cookies are cleared.
+                if (user != null && user.mobile) { accounts.LogoutMobile(sessionCookie); cookies = "Set-Cookie: braranix_mobile=; Path=/; HttpOnly; SameSite=Strict; Max-Age=0\r\n"; }
+                accounts.Logout(sessionCookie, hostRequest); user = null;
+                cookies += "Set-Cookie: braranix_session=; Path=/; HttpOnly; SameSite=Strict; Max-Age=0\r\n";
+            }
+            // As in /api/recovery/settings, the recovery flags are reported to Admin only.
+            bool admin = user != null && user.role == "admin";
+            Reply(s, 200, "application/json", Json().Serialize(new { user = user == null ? null : new { username = user.username, role = user.role, permissions = Accounts.EffectivePermissions(user.role, user.permissions) }, recoveryPending = admin && accounts.AdminRecoveryPending(), recoveryDeferred = admin && accounts.AdminRecoveryDeferred() }), cookies);
+        }
+        /// <summary>
+        /// Start fresh: a code goes to the Admin's recovery email, then a new profile holding only a
+        /// new Admin is staged. The constructor swaps it in at the next start.
+        /// </summary>
+        object ReplaceLocalAccount(string path, Dictionary<string, object> input, bool hostRequest)
+        {
+            // The constructor applies a staged profile only outside demo mode, and only the
+            // profile's own accounts file moves with it.
+            if (demo || !accounts.UsesProfileAccountFile(dataDir)) throw new Exception("A new account cannot be created for this profile.");
+            string email = EmailRecovery.Email(S(input, "email")), binding = accounts.AdminRecoveryBinding();
+            // As for a password reset, the reply is the same whether or not a code was sent.
+            if (path == "/api/start-fresh/send") return new { challengeId = Recovery.Send(email, NewAccountPurpose, binding, accounts.ContainsRecoveryEmail(email), DateTime.UtcNow, hostRequest), message = "If the account and email match, a verification code has been sent." };
+            // The password is checked before the code is consumed, so a rejected password leaves
+            // the challenge usable.
+            string password = S(input, "password");
+            if (password.Length < 8 || password.Length > 128 || password != S(input, "confirmation")) throw new Exception("Passwords must match and contain 8 to 128 characters.");
+            string verified = Recovery.Consume(S(input, "challengeId"), email, NewAccountPurpose, binding, S(input, "code"), DateTime.UtcNow);
+            SystemAudited("Start fresh", "admin", () => { AccountProfileReplacement.Stage(dataDir, dir => ProtectedLocalFile.Write(Path.Combine(dir, ProfileAccountFile), Json().Serialize(new[] { new UserEntry { username = "admin", role = "admin", password = password, recoveryEmail = verified, enabled = true } }))); return null; });
+            accountReplacementPending = true;
+            return new { ok = true, message = "Close and reopen the app to finish creating your new account." };
+        }
     }
