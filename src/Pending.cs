@@ -7,9 +7,6 @@ using System.Xml;
 
 internal partial class AppService
 {
-    // Issue 3
-    void ServeLocalAccount(string path, Dictionary<string, object> input, string sessionCookie, bool hostRequest, NetworkStream s) { throw new NotImplementedException("Issue 3: ServeLocalAccount"); }
-    object ReplaceLocalAccount(string path, Dictionary<string, object> input, bool hostRequest) { throw new NotImplementedException("Issue 3: ReplaceLocalAccount"); }
     // Issue 7
     string HikRequest(Cam c, string method, string path, string body, bool json) { throw new NotImplementedException("Issue 7: HikRequest"); }
     static void HikConfirm(string response) { throw new NotImplementedException("Issue 7: HikConfirm"); }
