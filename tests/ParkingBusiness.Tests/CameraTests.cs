@@ -9,14 +9,14 @@ using Xunit;
 /// <summary>Camera jobs against the camera stand-in, through the handlers Serve calls after the licence check.</summary>
 public class CameraTests
 {
-    static object SaveDahua(Service app, Camera camera)
+    internal static object SaveDahua(Service app, Camera camera)
     {
         var saved = app.Call("Save", Service.Input("name", "Gate", "ip", "127.0.0.1", "username", "admin", "password", "secret", "httpPort", camera.Port, "vendor", "dahua", "reader", "auto", "phoneField", "auto"));
         return Service.Invoke(app.Instance, "Find", saved["id"]);
     }
 
     // Serve holds the camera gate around handlers that release it while they reach the camera.
-    static object Gated(Service app, string name, params object[] args)
+    internal static object Gated(Service app, string name, params object[] args)
     {
         lock (app.Instance.GetType().GetField("gate", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(app.Instance)) return Service.Invoke(app.Instance, name, args);
     }

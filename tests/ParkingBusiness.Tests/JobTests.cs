@@ -220,4 +220,29 @@ public class JobTests
             Assert.Matches("^HTTP/1.1 (403|503)", login);
         }
     }
+
+    [Fact]
+    public void CameraListsAreStoredCheckedAndSyncedAtSignIn()
+    {
+        using (var camera = Cameras.Camera.Start("dahua", Service.FreePort(), "admin", "secret"))
+        using (var app = new Service())
+        {
+            var cookie = app.Setup();
+            var admin = Service.Invoke(Accounts(app), "Current", cookie, true);
+            var cam = CameraTests.SaveDahua(app, camera);
+            var id = Service.Map(cam)["id"];
+            Service.Invoke(app.Instance, "GetCamera", cam, "recordUpdater.cgi", new Dictionary<string, string> { ["action"] = "insert", ["name"] = "TrafficRedList", ["PlateNumber"] = "ALW1", ["MasterOfCar"] = "Owner", ["BeginTime"] = "2020-01-01 00:00:00", ["CancelTime"] = "2099-01-01 00:00:00" });
+            Assert.Equal(true, app.Call("LoginSyncAction", "/api/sync/status", cookie, admin, Service.Input())["required"]);
+            var synced = Service.Map(CameraTests.Gated(app, "LoginSyncAction", "/api/sync/camera", cookie, admin, Service.Input("id", id)));
+            Assert.Equal(false, synced["required"]);
+            var stored = Rows(app.Call("ReadStoredCamera", cam)["records"]).Single();
+            Assert.Equal("ALW1", stored["plate"]);
+            var record = app.Call("RecordInfo", cam, Service.Input("list", "Allowlist", "recordId", stored["id"], "plate", "ALW1"));
+            Assert.Equal("Owner", ((Dictionary<string, object>)record["record"])["name"]);
+            Assert.Contains("already exists", Refused(() => CameraTests.Gated(app, "CheckRegistration", Service.Input("id", id, "plate", "ALW1"), false)).Message);
+            app.Call("SaveValidityDefaults", Service.Input("enabled", "true", "expiryDate", DateTime.Today.AddYears(1).ToString("yyyy-MM-dd")));
+            Assert.Equal(true, Service.Map(Service.Invoke(app.Instance, "ReadValidityDefaults"))["enabled"]);
+            Assert.Contains("today or a future", Refused(() => app.Call("SaveValidityDefaults", Service.Input("enabled", "true", "expiryDate", "2001-01-01"))).Message);
+        }
+    }
 }
