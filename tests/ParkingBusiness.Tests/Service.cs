@@ -25,7 +25,7 @@ sealed class Service : IDisposable
     public Service(bool demo = false, string data = null)
     {
         Data = data ?? Temp();
-        Web = Path.Combine(Path.GetDirectoryName(App.Location), "Web");
+        Web = Path.Combine(Path.GetDirectoryName(new Uri(App.CodeBase).LocalPath), "Web");
         if (!Directory.Exists(Web)) { Web = Temp(); File.WriteAllText(Path.Combine(Web, "index.html"), "<!doctype html>"); }
         Port = FreePort();
         Instance = Activator.CreateInstance(App.GetType("AppService"), BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, new object[] { Web, Data, Port, true, demo }, null);
