@@ -122,14 +122,14 @@ function table(columns, load, size) {
   const body = el('tbody'), count = el('span'), out = el('span', { className: 'bad' });
   let offset = 0;
   const go = at => t.load(at).catch(e => { out.textContent = ' ' + e.message; });
-  const prev = el('button', { type: 'button', onclick: () => go(Math.max(0, offset - size)) }, 'Previous');
-  const next = el('button', { type: 'button', onclick: () => go(offset + size) }, 'Next');
+  const prev = el('button', { type: 'button', disabled: true, onclick: () => go(Math.max(0, offset - size)) }, 'Previous');
+  const next = el('button', { type: 'button', disabled: true, onclick: () => go(offset + size) }, 'Next');
   const t = el('div', { className: 'table' }, el('table', {}, el('thead', {}, el('tr', {}, columns.map(c => el('th', {}, c[0])))), body),
     el('p', { className: 'pager', hidden: !size }, prev, count, next, out));
   t.load = async (at = 0) => {
     const r = await load(at), rows = r.records || [];
     offset = r.offset || 0; out.textContent = ''; t.offset = offset;
-    body.replaceChildren(...rows.map((row, i) => el('tr', {}, columns.map(c => el('td', {}, cell(typeof c[1] === 'function' ? c[1](row, offset + i) : row[c[1]]))))));
+    body.replaceChildren(...rows.map((row, i) => el('tr', {}, columns.map(c => { const v = typeof c[1] === 'function' ? c[1](row, offset + i) : row[c[1]]; return el('td', {}, typeof c[1] === 'function' && v === false ? '' : cell(v)); }))));
     if (!rows.length) body.append(el('tr', {}, el('td', { colSpan: columns.length }, 'No records.')));
     count.textContent = rows.length ? ' ' + (offset + 1) + '–' + (offset + rows.length) + (r.total == null ? '' : ' of ' + r.total) + ' ' : ' ';
     prev.disabled = offset <= 0; next.disabled = !(r.hasMore || (r.total != null && offset + rows.length < r.total));
@@ -253,7 +253,7 @@ async function enter(account) {
   if (can('register')) api('/api/sync/status', {}, { quiet: true }).then(s => { if (s.required) note('Sync Data is required: open Registration lists and choose Sync Data.'); }).catch(() => {});
 }
 function open(s) {
-  current = s;
+  current = s; note('');
   for (const b of $('#nav').children) b.classList.toggle('on', b === s.button);
   if (!s.node) { s.node = el('section', {}, el('h2', {}, s.title)); $('#main').append(s.node); s.refresh = s.build(s.node); }
   for (const n of $('#main').children) n.hidden = n !== s.node;
@@ -286,11 +286,11 @@ section('Dashboard', () => true, sec => {
   }
   function show() {
     const s = status.settings || {};
-    stats.replaceChildren(...[['Inside', status.inside], ['Entries today', status.todayEntries], ['Exits today', status.todayExits], ['Fees today (IQD)', status.todayTotal],
+    stats.replaceChildren(...[[['Inside', status.inside], ['Entries today', status.todayEntries], ['Exits today', status.todayExits], ['Fees today (IQD)', status.todayTotal],
       ['Automatic reading', s.enabled ? 'On' : 'Off'], ['Last sync', status.lastSync || '—']].map(([k, v]) => el('p', {}, el('b', {}, cell(v)), k)),
       status.scanning && el('p', {}, 'Synchronizing…'), status.cameraPaused && el('p', { className: 'bad' }, 'Camera connections are paused.'),
       status.error && el('p', { className: 'bad' }, status.error),
-      Object.entries(status.imageStreams || {}).map(([id, text]) => el('p', {}, camName(id) + ': ' + text)));
+      Object.entries(status.imageStreams || {}).map(([id, text]) => el('p', {}, camName(id) + ': ' + text))].flat().filter(Boolean));
     return latest.load();
   }
   async function refresh() { status = await api('/api/parking/status'); await show(); if (can('register')) await alerts.load(); }
