@@ -262,6 +262,19 @@ internal partial class AppService : IDisposable {
    record.name=v.name; record.phone=v.phone; record.location=v.location; record.raw["ApplicationImportPending"]=true;
   }
  }
+ CameraBackupTypes.Plate PendingRecord(Cam c, string list, string recordId, string plate) {
+  // The pending rows are built as MergeImportedVehicles builds them. An imported id must be its own
+  // pending row; a camera id matches the pending data imported for its plate.
+  var doc=new CameraBackupTypes.Document{sourceId=c.id};
+  MergeImportedVehicles(doc);
+  return doc.records.FirstOrDefault(p=>p.list==list && (recordId.StartsWith("excel-",StringComparison.Ordinal) ? p.id==recordId : ExcelKey(c.id,p.plate)==ExcelKey(c.id,plate)));
+ }
+ object PendingRecordInfo(Cam c, CameraBackupTypes.Plate p) {
+  var row=Normalize(Strings(p.raw),p.list); row.name=p.name; row.phone=p.phone; row.registrationLocation=p.location; row.status="Pending camera sync";
+  return new {record=row,version=RecordVersion(p.raw),parkingSpace="",parkingEditable=false,phoneEditable=true,nameLimit=IsHik(c)?48:15};
+ }
+ // Only an edit from this computer reaches imported data, and Parking Business offers no edit.
+ object ChangePendingRecord(Cam c, CameraBackupTypes.Plate p, Dictionary<string,object> b, string actor, bool remove) { throw new Exception("This imported record is waiting to be sent to the camera. Send it from Backup first."); }
  void ClearImportedVehicle(HistoryEntry change) {
   // Only completed plate-changing actions clear an import. With no import file there is nothing to
   // clear.

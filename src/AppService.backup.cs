@@ -56,6 +56,20 @@ void ValidateBackupForSend(CameraBackupTypes.Document doc)
  foreach(var r in doc.records)
   if(string.IsNullOrWhiteSpace(r.plate) || Encoding.UTF8.GetByteCount(r.plate)>31 || r.plate.Any(char.IsControl) || r.name.Any(char.IsControl) || r.phone.Any(char.IsControl) || r.name.Length>128 || r.phone.Length>64 || r.location.Length>160 || !DateTime.TryParse(r.start,out _) || !DateTime.TryParse(r.end,out _) || DateTime.Parse(r.end)<=DateTime.Parse(r.start))throw new Exception("The local copy is preserved, but this source contains records with unsupported fields or validity dates. Review those records before Send data. No camera records were changed.");
 }
+object BackupAction(string path,Dictionary<string,object> b,string actor)
+{
+ if(path.StartsWith("/api/backup/excel/"))return ExcelAction(path,b,actor);
+ if(path=="/api/backup/status")return BackupStatus();
+ if(path=="/api/backup/automatic")return SetAutomaticBackup(b);
+ if(path=="/api/backup/export")return ExportApplication(b);
+ if(path=="/api/backup/import")return ImportApplication(b);
+ if(path=="/api/backup/reset")return ResetApplicationData(b);
+ if(path=="/api/backup/receive")return ReceiveBackup(b);
+ if(path=="/api/backup/history")return CameraBackupHistory(S(b,"id"));
+ if(path=="/api/backup/plan-send")return PlanBackupSend(b,actor);
+ if(path=="/api/backup/send")return SendBackupPlan(b,actor);
+ throw new Exception("Unknown action.");
+}
 object BackupStatus()
 {
  var st=ReadBackupState();
@@ -155,6 +169,37 @@ object PlanBackupSend(Dictionary<string,object> b,string actor)
  // The camera digest is captured now and the plan expires after 5 minutes.
  backupPlans[plan]=new BackupPlan{actor=actor,targetId=cam.id,destinationVersion=BackupDigest(current),source=Json().Deserialize<CameraBackupTypes.Document>(Json().Serialize(document)),update=update,expires=DateTime.UtcNow.AddMinutes(5)};
  return new{token=plan,sourceName=document.cameraName,sourceIp=document.cameraIp,targetName=cam.name,targetIp=cam.ip,add,update=update2,skip,conflicts=invalid,nativeFields=document.nativeFields};
+}
+object SendBackupPlan(Dictionary<string,object> b,string actor)
+{
+ BackupPlan plan;
+ if(!backupPlans.TryGetValue(S(b,"token"),out plan) || plan.actor!=actor || plan.expires<DateTime.UtcNow)throw new Exception("Review a current send plan first.");
+ backupPlans.Remove(S(b,"token"));
+ var cam=Find(plan.targetId); var current=CaptureCameraBackup(cam);
+ if(BackupDigest(current)!=plan.destinationVersion)throw new Exception("Camera data changed after the send plan was made. No camera records were changed. Review a new send plan.");
+ // The rows are sorted as PlanBackupSend counted them: only a new plate, or a same-list match
+ // with updateExisting, is written.
+ var duplicatesInBackup=new HashSet<string>(plan.source.records.GroupBy(r=>r.plate,StringComparer.OrdinalIgnoreCase).Where(g=>g.Count()>1).Select(g=>g.Key),StringComparer.OrdinalIgnoreCase);
+ var index=current.records.ToLookup(r=>r.plate,StringComparer.OrdinalIgnoreCase);
+ int added=0,updated=0,skipped=0; var updaters=new Dictionary<string,object>();
+ using(var rpc=demo?null:new CameraRpc(cam,Password(cam)))
+  foreach(var row in plan.source.records){ var match=index[row.plate].FirstOrDefault(r=>r.list==row.list);
+   if(duplicatesInBackup.Contains(row.plate) || index[row.plate].Any(r=>r.list!=row.list) || (match!=null && !plan.update)){skipped++;continue;}
+   var record=BackupWritableRecord(row,plan.source.nativeFields); Dictionary<string,object> back;
+   var e=HistoryStart(actor,match==null?"Backup add plate":"Backup update plate",cam,row.plate,row.list,match==null?null:match.raw,record);
+   try
+   {
+    if(demo){ var rows=samples[cam.id]; rows.RemoveAll(r=>r.list==row.list && string.Equals(r.plate,row.plate,StringComparison.OrdinalIgnoreCase)); var demoRow=Normalize(Strings(record),row.list); demoRow.id=match==null?Guid.NewGuid().ToString("N").Substring(0,8):match.id; rows.Add(demoRow); back=record; }
+    else{ if(!updaters.ContainsKey(row.list))updaters[row.list]=rpc.Instance("RecordUpdater",ListName(row.list));
+     if(match==null)rpc.Call("RecordUpdater.insert",new{record},updaters[row.list]); else rpc.Call("RecordUpdater.update",new{recno=Convert.ToInt32(match.id),record},updaters[row.list]);
+     back=BackupLookup(rpc,row.list,match==null?"":match.id,row.plate); }
+   }catch(Exception ex){ HistoryEnd(e,"Unconfirmed / verify camera",null,ex.Message); throw new Exception("The send stopped at plate "+row.plate+". Receive data before retrying. "+ex.Message); }
+   // Every written field must read back with the same value.
+   if(back==null || BackupRawVersion(record)!=BackupRawVersion(record.Keys.ToDictionary(k=>k,k=>back.ContainsKey(k)?back[k]:null))){ HistoryEnd(e,"Unconfirmed",back,"Camera returned different fields after the write. Inspect before retrying."); throw new Exception("Camera read-back differs for plate "+row.plate+". Receive data and review before sending again."); }
+   HistoryEnd(e,"Completed",back); if(match==null)added++; else updated++;
+  }
+ SaveCameraBackup(CaptureCameraBackup(cam));
+ return new{added,updated,skipped,status=BackupStatus()};
 }
 Dictionary<string,object> BackupWritableRecord(CameraBackupTypes.Plate source,bool native)
 {

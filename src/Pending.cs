@@ -41,13 +41,6 @@ internal partial class AppService
     void StartParkingImages() { Task.Run(() => { throw new NotImplementedException("Issue 8: StartParkingImages"); }); }
     void StartBlockedPlateWorker() { Task.Run(() => { throw new NotImplementedException("Issue 8: StartBlockedPlateWorker"); }); }
     object SearchCameraPlatesPage(Dictionary<string, object> b, string key, string cameraId, DateTime start, DateTime end, int offset, ArchiveSearchSession selected) { throw new NotImplementedException("Issue 8: SearchCameraPlatesPage"); }
-    // Issue 9
-    object BackupAction(string path, Dictionary<string, object> input, string actor) { throw new NotImplementedException("Issue 9: BackupAction"); }
-    CameraBackupTypes.Plate PendingRecord(Cam c, string list, string recordId, string plate) { throw new NotImplementedException("Issue 9: PendingRecord"); }
-    object PendingRecordInfo(Cam c, CameraBackupTypes.Plate p) { throw new NotImplementedException("Issue 9: PendingRecordInfo"); }
-    object ChangePendingRecord(Cam c, CameraBackupTypes.Plate p, Dictionary<string, object> b, string actor, bool remove) { throw new NotImplementedException("Issue 9: ChangePendingRecord"); }
-    object MoveRegistration(Cam c, Dictionary<string, object> b, string actor, Dictionary<string, object> updated, bool block) { throw new NotImplementedException("Issue 9: MoveRegistration"); }
-    object BlockRegistration(Cam c, Dictionary<string, object> b, string actor) { throw new NotImplementedException("Issue 9: BlockRegistration"); }
     // Issue 10
     static Dictionary<string, object> MapCloud(object value) { throw new NotImplementedException("Issue 10: MapCloud"); }
     string CloudJournalFile { get { throw new NotImplementedException("Issue 10: CloudJournalFile"); } }

@@ -82,6 +82,9 @@ partial class AppService : IDisposable
       return new { verified = ok, message = ok ? (remove ? "Record deleted and verified." : "Record updated and verified.") : "Write accepted; verification differs. Refresh and inspect.", warnings = ok ? new string[0] : new[] { "Read-back differs; inspect camera before another write." } };
     } catch (Exception ex) { HistoryEnd(e, "Unconfirmed / verify camera", null, ex.Message); throw new Exception("The operation was not verified. Refresh the camera before retrying. " + ex.Message); }
   }
+  // Only a cloud command other than add, edit or delete gets here, and Parking Business moves no
+  // registration between lists.
+  object MoveRegistration(Cam c, Dictionary<string, object> b, string actor, Dictionary<string, object> updated, bool block) { throw new Exception("This action is unavailable in Parking Business."); }
   bool CgiDuplicate(Cam c, string list, string plate, string id) {
     if (demo) return samples[c.id].Any(r => r.list == list && r.id != id && string.Equals(r.plate, plate, StringComparison.OrdinalIgnoreCase));
     return CgiRead(c, list, plate).Any(r => r.id != id && string.Equals(r.plate, plate, StringComparison.OrdinalIgnoreCase));

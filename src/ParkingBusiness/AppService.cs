@@ -389,7 +389,6 @@ using System.Threading;
                                     if (path == "/api/registration-check") return CheckRegistration(input, false);
                                     if (path == "/api/validity-defaults") return SaveValidityDefaults(input);
                                     if (path == "/api/history") return ReadHistory(input);
-                                    if (path == "/api/block") return BlockRegistration(Find(S(input, "id")), input, current.username);
                                     if (path == "/api/record") return RecordInfo(Find(S(input, "id")), input);
                                     if (path == "/api/edit" || path == "/api/delete") return ChangeRecord(Find(S(input, "id")), input, current.username, path == "/api/delete", false);
                                     if (path == "/api/users/list") return new { users = accounts.ListUsers() };

@@ -1,0 +1,73 @@
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Linq;
+using Xunit;
+
+/// <summary>Job 25 (backup) and the imported-record details of job 28, behind the licence check.</summary>
+public class BackupTests
+{
+    static Dictionary<string, object> Backup(Service app, string route, params object[] pairs)
+    {
+        return app.Call("BackupAction", "/api/backup/" + route, Service.Input(pairs), "admin");
+    }
+
+    static string LocationName(Service app) { return (string)Service.Map(Service.Invoke(app.Instance, "ReadLocationParameters"))["name"]; }
+
+    [Fact]
+    public void ExportThenImportRestoresTheDataAndAWrongPasswordIsRefused()
+    {
+        using (var app = new Service())
+        {
+            app.Call("SaveLocationParameters", Service.Input("name", "North Park"));
+            var payload = Backup(app, "export", "password", "Backup-pass-1")["payload"];
+            app.Call("SaveLocationParameters", Service.Input("name", "Changed"));
+            var wrong = Assert.Throws<Exception>(() => Backup(app, "import", "confirmed", "IMPORT", "payload", payload, "password", "Other-pass-1"));
+            Assert.Contains("Wrong backup password", wrong.Message);
+            Assert.Equal("Changed", LocationName(app));
+            Backup(app, "import", "confirmed", "IMPORT", "payload", payload, "password", "Backup-pass-1");
+            Assert.Equal("North Park", LocationName(app));
+        }
+    }
+
+    [Fact]
+    public void AutomaticBackupShowsInStatusAndResetClearsDataAndTurnsItOff()
+    {
+        using (var app = new Service())
+        {
+            app.Call("SaveLocationParameters", Service.Input("name", "North Park"));
+            Assert.Equal(true, Backup(app, "automatic", "automatic", "true")["automatic"]);
+            Assert.Equal(true, Backup(app, "status")["automatic"]);
+            Assert.Throws<Exception>(() => Backup(app, "reset", "confirmed", "yes", "hasBackup", "yes"));
+            Assert.Equal("North Park", LocationName(app));
+            Assert.Equal(true, Backup(app, "reset", "confirmed", "RESET", "hasBackup", "yes")["ok"]);
+            Assert.Equal("", LocationName(app));
+            Assert.Equal(false, Backup(app, "status")["automatic"]);
+        }
+    }
+
+    [Fact]
+    public void ExcelExportPreviewsAndImportsAsPendingRecordsWithTheirDetails()
+    {
+        using (var app = new Service(demo: true))
+        {
+            Backup(app, "receive", "id", "demo-entry");
+            Assert.Equal(2, Backup(app, "excel/export", "cameraId", "demo-entry")["records"]);
+            var row = new[] { "NEW123", "Sara Ali", "0711111111", "", "", "Level 2", "Allowlist", "2026-01-01 08:00:00", "2030-01-01 08:00:00" };
+            var workbook = Convert.ToBase64String((byte[])Service.Invoke(Service.App.GetType("VehicleSpreadsheet"), "Write", new List<string[]> { row }));
+            var preview = Backup(app, "excel/preview", "base64", workbook, "cameraId", "demo-entry");
+            Assert.Equal(1, preview["records"]);
+            Backup(app, "excel/import", "token", preview["token"], "confirmed", "IMPORT");
+            var entry = Service.Invoke(app.Instance, "Find", "demo-entry");
+            var stored = (ArrayList)app.Call("ReadStoredCamera", entry)["records"];
+            var imported = stored.Cast<Dictionary<string, object>>().Single(r => (string)r["plate"] == "NEW123");
+            var info = app.Call("RecordInfo", entry, Service.Input("list", "Allowlist", "recordId", imported["id"], "plate", "NEW123"));
+            var record = (Dictionary<string, object>)info["record"];
+            Assert.Equal("Pending camera sync", record["status"]);
+            Assert.Equal("Sara Ali", record["name"]);
+            Assert.Equal(false, info["parkingEditable"]);
+            var other = Assert.Throws<Exception>(() => app.Call("RecordInfo", entry, Service.Input("list", "Blocklist", "recordId", imported["id"], "plate", "NEW123")));
+            Assert.Contains("has been sent or changed", other.Message);
+        }
+    }
+}
