@@ -177,7 +177,7 @@ object SendBackupPlan(Dictionary<string,object> b,string actor)
  backupPlans.Remove(S(b,"token"));
  var cam=Find(plan.targetId); var current=CaptureCameraBackup(cam);
  if(BackupDigest(current)!=plan.destinationVersion)throw new Exception("Camera data changed after the send plan was made. No camera records were changed. Review a new send plan.");
- // The rows are sorted as PlanBackupSend counted them: only a new plate, or a same-list match
+ // Each row is classed as PlanBackupSend counted it: only a new plate, or a same-list match
  // with updateExisting, is written.
  var duplicatesInBackup=new HashSet<string>(plan.source.records.GroupBy(r=>r.plate,StringComparer.OrdinalIgnoreCase).Where(g=>g.Count()>1).Select(g=>g.Key),StringComparer.OrdinalIgnoreCase);
  var index=current.records.ToLookup(r=>r.plate,StringComparer.OrdinalIgnoreCase);
