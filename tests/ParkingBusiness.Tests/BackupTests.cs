@@ -2,6 +2,7 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
+using Cameras;
 using Xunit;
 
 /// <summary>Job 25 (backup) and the imported-record details of job 28, behind the licence check.</summary>
@@ -68,6 +69,40 @@ public class BackupTests
             Assert.Equal(false, info["parkingEditable"]);
             var other = Assert.Throws<Exception>(() => app.Call("RecordInfo", entry, Service.Input("list", "Blocklist", "recordId", imported["id"], "plate", "NEW123")));
             Assert.Contains("has been sent or changed", other.Message);
+        }
+    }
+
+    static string SaveDahua(Service app, Camera camera, string name)
+    {
+        return (string)app.Call("Save", Service.Input("name", name, "ip", "127.0.0.1", "username", "admin", "password", "secret", "httpPort", camera.Port, "vendor", "dahua", "reader", "auto", "phoneField", "auto"))["id"];
+    }
+
+    static void Insert(Service app, string id, string plate)
+    {
+        Service.Invoke(app.Instance, "GetCamera", Service.Invoke(app.Instance, "Find", id), "recordUpdater.cgi", new Dictionary<string, string> { ["action"] = "insert", ["name"] = "TrafficRedList", ["PlateNumber"] = plate, ["MasterOfCar"] = "Owner", ["BeginTime"] = "2020-01-01 00:00:00", ["CancelTime"] = "2099-01-01 00:00:00" });
+    }
+
+    [Fact]
+    public void ACameraBackupIsReceivedAndSentToACameraThroughAPlanThatTheCameraMustNotHaveOutdated()
+    {
+        using (var first = Camera.Start("dahua", Service.FreePort(), "admin", "secret"))
+        using (var second = Camera.Start("dahua", Service.FreePort(), "admin", "secret"))
+        using (var app = new Service())
+        {
+            string source = SaveDahua(app, first, "Gate"), target = SaveDahua(app, second, "Exit");
+            Insert(app, source, "ALW1");
+            Assert.Equal(1, ((ArrayList)((Dictionary<string, object>)Backup(app, "receive", "id", source)["document"])["records"]).Count);
+            var plan = Backup(app, "plan-send", "id", target, "sourceId", source);
+            Assert.Equal(1, plan["add"]);
+            Insert(app, target, "OTHER1");
+            Assert.Contains("Camera data changed", Assert.Throws<Exception>(() => Backup(app, "send", "token", plan["token"])).Message);
+            plan = Backup(app, "plan-send", "id", target, "sourceId", source);
+            Assert.Equal(1, Backup(app, "send", "token", plan["token"])["added"]);
+            Assert.Contains(second.Records("Allowlist"), r => (string)r["PlateNumber"] == "ALW1" && (string)r["MasterOfCar"] == "Owner");
+            var history = Service.Serializer.Serialize(Service.Invoke(app.Instance, "BackupAction", "/api/backup/history", Service.Input("id", target), "admin"));
+            Assert.Contains(Service.Serializer.Deserialize<List<Dictionary<string, object>>>(history), e => (string)e["action"] == "Backup add plate" && (string)e["status"] == "Completed");
+            var saved = ((ArrayList)Backup(app, "status")["saved"]).Cast<Dictionary<string, object>>().Single(e => (string)e["id"] == target);
+            Assert.Equal(2, saved["count"]);
         }
     }
 }
