@@ -1,0 +1,108 @@
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Linq;
+using Cameras;
+using Xunit;
+
+/// <summary>Job 25 (backup) and the imported-record details of job 28, behind the licence check.</summary>
+public class BackupTests
+{
+    static Dictionary<string, object> Backup(Service app, string route, params object[] pairs)
+    {
+        return app.Call("BackupAction", "/api/backup/" + route, Service.Input(pairs), "admin");
+    }
+
+    static string LocationName(Service app) { return (string)Service.Map(Service.Invoke(app.Instance, "ReadLocationParameters"))["name"]; }
+
+    [Fact]
+    public void ExportThenImportRestoresTheDataAndAWrongPasswordIsRefused()
+    {
+        using (var app = new Service())
+        {
+            app.Call("SaveLocationParameters", Service.Input("name", "North Park"));
+            var payload = Backup(app, "export", "password", "Backup-pass-1")["payload"];
+            app.Call("SaveLocationParameters", Service.Input("name", "Changed"));
+            var wrong = Assert.Throws<Exception>(() => Backup(app, "import", "confirmed", "IMPORT", "payload", payload, "password", "Other-pass-1"));
+            Assert.Contains("Wrong backup password", wrong.Message);
+            Assert.Equal("Changed", LocationName(app));
+            Backup(app, "import", "confirmed", "IMPORT", "payload", payload, "password", "Backup-pass-1");
+            Assert.Equal("North Park", LocationName(app));
+        }
+    }
+
+    [Fact]
+    public void AutomaticBackupShowsInStatusAndResetClearsDataAndTurnsItOff()
+    {
+        using (var app = new Service())
+        {
+            app.Call("SaveLocationParameters", Service.Input("name", "North Park"));
+            Assert.Equal(true, Backup(app, "automatic", "automatic", "true")["automatic"]);
+            Assert.Equal(true, Backup(app, "status")["automatic"]);
+            Assert.Throws<Exception>(() => Backup(app, "reset", "confirmed", "yes", "hasBackup", "yes"));
+            Assert.Equal("North Park", LocationName(app));
+            Assert.Equal(true, Backup(app, "reset", "confirmed", "RESET", "hasBackup", "yes")["ok"]);
+            Assert.Equal("", LocationName(app));
+            Assert.Equal(false, Backup(app, "status")["automatic"]);
+        }
+    }
+
+    [Fact]
+    public void ExcelExportPreviewsAndImportsAsPendingRecordsWithTheirDetails()
+    {
+        using (var app = new Service(demo: true))
+        {
+            Backup(app, "receive", "id", "demo-entry");
+            Assert.Equal(2, Backup(app, "excel/export", "cameraId", "demo-entry")["records"]);
+            var row = new[] { "NEW123", "Sara Ali", "0711111111", "", "", "Level 2", "Allowlist", "2026-01-01 08:00:00", "2030-01-01 08:00:00" };
+            var workbook = Convert.ToBase64String((byte[])Service.Invoke(Service.App.GetType("VehicleSpreadsheet"), "Write", new List<string[]> { row }));
+            var preview = Backup(app, "excel/preview", "base64", workbook, "cameraId", "demo-entry");
+            Assert.Equal(1, preview["records"]);
+            Backup(app, "excel/import", "token", preview["token"], "confirmed", "IMPORT");
+            var entry = Service.Invoke(app.Instance, "Find", "demo-entry");
+            var stored = (ArrayList)app.Call("ReadStoredCamera", entry)["records"];
+            var imported = stored.Cast<Dictionary<string, object>>().Single(r => (string)r["plate"] == "NEW123");
+            var info = app.Call("RecordInfo", entry, Service.Input("list", "Allowlist", "recordId", imported["id"], "plate", "NEW123"));
+            var record = (Dictionary<string, object>)info["record"];
+            Assert.Equal("Pending camera sync", record["status"]);
+            Assert.Equal("Sara Ali", record["name"]);
+            Assert.Equal(false, info["parkingEditable"]);
+            var other = Assert.Throws<Exception>(() => app.Call("RecordInfo", entry, Service.Input("list", "Blocklist", "recordId", imported["id"], "plate", "NEW123")));
+            Assert.Contains("has been sent or changed", other.Message);
+        }
+    }
+
+    static string SaveDahua(Service app, Camera camera, string name)
+    {
+        return (string)app.Call("Save", Service.Input("name", name, "ip", "127.0.0.1", "username", "admin", "password", "secret", "httpPort", camera.Port, "vendor", "dahua", "reader", "auto", "phoneField", "auto"))["id"];
+    }
+
+    static void Insert(Service app, string id, string plate)
+    {
+        Service.Invoke(app.Instance, "GetCamera", Service.Invoke(app.Instance, "Find", id), "recordUpdater.cgi", new Dictionary<string, string> { ["action"] = "insert", ["name"] = "TrafficRedList", ["PlateNumber"] = plate, ["MasterOfCar"] = "Owner", ["BeginTime"] = "2020-01-01 00:00:00", ["CancelTime"] = "2099-01-01 00:00:00" });
+    }
+
+    [Fact]
+    public void ACameraBackupIsReceivedAndSentToACameraThroughAPlanThatTheCameraMustNotHaveOutdated()
+    {
+        using (var first = Camera.Start("dahua", Service.FreePort(), "admin", "secret"))
+        using (var second = Camera.Start("dahua", Service.FreePort(), "admin", "secret"))
+        using (var app = new Service())
+        {
+            string source = SaveDahua(app, first, "Gate"), target = SaveDahua(app, second, "Exit");
+            Insert(app, source, "ALW1");
+            Assert.Equal(1, ((ArrayList)((Dictionary<string, object>)Backup(app, "receive", "id", source)["document"])["records"]).Count);
+            var plan = Backup(app, "plan-send", "id", target, "sourceId", source);
+            Assert.Equal(1, plan["add"]);
+            Insert(app, target, "OTHER1");
+            Assert.Contains("Camera data changed", Assert.Throws<Exception>(() => Backup(app, "send", "token", plan["token"])).Message);
+            plan = Backup(app, "plan-send", "id", target, "sourceId", source);
+            Assert.Equal(1, Backup(app, "send", "token", plan["token"])["added"]);
+            Assert.Contains(second.Records("Allowlist"), r => (string)r["PlateNumber"] == "ALW1" && (string)r["MasterOfCar"] == "Owner");
+            var history = Service.Serializer.Serialize(Service.Invoke(app.Instance, "BackupAction", "/api/backup/history", Service.Input("id", target), "admin"));
+            Assert.Contains(Service.Serializer.Deserialize<List<Dictionary<string, object>>>(history), e => (string)e["action"] == "Backup add plate" && (string)e["status"] == "Completed");
+            var saved = ((ArrayList)Backup(app, "status")["saved"]).Cast<Dictionary<string, object>>().Single(e => (string)e["id"] == target);
+            Assert.Equal(2, saved["count"]);
+        }
+    }
+}
