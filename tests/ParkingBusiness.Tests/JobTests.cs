@@ -14,16 +14,13 @@ using Xunit;
 /// <summary>The jobs that no other issue tests, behind the licence check where their route is.</summary>
 public class JobTests
 {
-    static object Accounts(Service app) { return app.Instance.GetType().GetField("accounts", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(app.Instance); }
-    static object Admin(Service app) { return Service.Invoke(Accounts(app), "Current", app.Setup(), true); }
     static object SignIn(Service app, string user, string password)
     {
         var args = new object[] { user, password, null, false, null };
-        var cookie = (string)Service.Invoke(Accounts(app), "Login", args);
-        return Service.Invoke(Accounts(app), "Current", "braranix_session=" + cookie, true);
+        var cookie = (string)Service.Invoke(app.Accounts, "Login", args);
+        return Service.Invoke(app.Accounts, "Current", "braranix_session=" + cookie, true);
     }
     static Exception Refused(Action action) { return Assert.ThrowsAny<Exception>(action); }
-    static IEnumerable<Dictionary<string, object>> Rows(object list) { return ((IEnumerable)list).Cast<Dictionary<string, object>>(); }
 
     [Fact]
     public void LicenceActivationRefusesAndGuardsTheRoutesBehindIt()
@@ -68,7 +65,7 @@ public class JobTests
     {
         using (var app = new Service())
         {
-            var admin = Admin(app);
+            var admin = app.Admin();
             var settings = (Dictionary<string, object>)app.Call("ParkingAction", "/api/parking/settings", Service.Input("section", "tariff", "freeMinutes", "20", "mode", "hourly", "amount", "750"), admin)["settings"];
             Assert.Equal(750, Convert.ToInt32(((Dictionary<string, object>)settings["tariff"])["amount"]));
             Assert.Equal(2, ((ArrayList)settings["tariffHistory"]).Count);
@@ -78,24 +75,20 @@ public class JobTests
     }
 
     [Fact]
-    public void DemoEntryAndExitMakeAVisitAndCapacityFills()
+    public void CapacityFillsWithADemoEntryAndDemoReadsAreRefusedOutsideDemoMode()
     {
         using (var app = new Service(demo: true))
         {
-            var admin = Admin(app);
+            var admin = app.Admin();
             app.Call("ParkingCapacityAction", "/api/parking/capacity/save", Service.Input("enabled", "true", "allowOverCapacity", "false", "capacity", "1"), admin);
             Assert.Equal(false, app.Call("ParkingCapacityAction", "/api/parking/capacity/status", Service.Input(), admin)["full"]);
-            var entry = (Dictionary<string, object>)app.Call("ParkingAction", "/api/parking/demo", Service.Input("direction", "entry"), admin)["record"];
+            app.Call("ParkingAction", "/api/parking/demo", Service.Input("direction", "entry"), admin);
             var status = app.Call("ParkingCapacityAction", "/api/parking/capacity/status", Service.Input(), admin);
             Assert.Equal(true, status["full"]);
             Assert.Equal(1, status["inside"]);
-            app.Call("ParkingAction", "/api/parking/demo", Service.Input("direction", "exit"), admin);
-            var today = DateTime.Now.ToString("yyyy-MM-dd");
-            var events = Rows(app.Call("ParkingAction", "/api/parking/events", Service.Input("start", today, "end", today), admin)["records"]).Where(r => (string)r["plate"] == (string)entry["plate"]).ToList();
-            Assert.Equal(new[] { "entry", "exit" }, events.Select(r => (string)r["direction"]).OrderBy(d => d));
         }
         using (var app = new Service())
-            Assert.Contains("only in Demo mode", Refused(() => app.Call("ParkingAction", "/api/parking/demo", Service.Input("direction", "entry"), Admin(app))).Message);
+            Assert.Contains("only in Demo mode", Refused(() => app.Call("ParkingAction", "/api/parking/demo", Service.Input("direction", "entry"), app.Admin())).Message);
     }
 
     [Fact]
@@ -103,14 +96,14 @@ public class JobTests
     {
         using (var app = new Service())
         {
-            var admin = Admin(app);
+            var admin = app.Admin();
             app.Call("ParkingAction", "/api/parking/settings", Service.Input("section", "tariff", "freeMinutes", "0", "mode", "fixed", "amount", "500"), admin);
             var added = Service.Invoke(app.Instance, "HistoryStart", "admin", "Add plate", null, "AB123", "Allowlist", null, null, (decimal?)2500m, "IQD", "");
             Service.Invoke(app.Instance, "HistoryEnd", added, "Completed", null, "");
             var today = DateTime.Now.ToString("yyyy-MM-dd");
-            var settings = Rows(app.Call("ReadHistory", Service.Input("start", today, "end", today + " 23:59:59", "action", "settings"))["records"]).ToList();
+            var settings = Service.Rows(app.Call("ReadHistory", Service.Input("start", today, "end", today + " 23:59:59", "action", "settings"))["records"]).ToList();
             Assert.Equal(new[] { "Change parking tariff" }, settings.Select(r => (string)r["action"]));
-            var plate = Rows(app.Call("ReadHistory", Service.Input("start", today, "end", today + " 23:59:59", "plate", "AB123"))["records"]).ToList();
+            var plate = Service.Rows(app.Call("ReadHistory", Service.Input("start", today, "end", today + " 23:59:59", "plate", "AB123"))["records"]).ToList();
             Assert.Equal(new[] { "Add plate" }, plate.Select(r => (string)r["action"]));
             var month = app.Call("ReadAccounting", Service.Input("month", DateTime.Now.ToString("yyyy-MM")));
             Assert.Equal(2500, Convert.ToInt32(month["IQD"]));
@@ -124,8 +117,8 @@ public class JobTests
     {
         using (var app = new Service())
         {
-            Admin(app);
-            var accounts = Accounts(app);
+            app.Admin();
+            var accounts = app.Accounts;
             Service.Invoke(accounts, "SaveUser", "clerk", "Clerk-pass-1", true, "user", new[] { "history" });
             var clerk = SignIn(app, "clerk", "Clerk-pass-1");
             Assert.Null(Service.Invoke(app.Instance.GetType(), "ParkingRequestDenied", "/api/parking/events", clerk, true));
@@ -133,7 +126,7 @@ public class JobTests
             Service.Invoke(accounts, "SetUserDeleted", "clerk", true);
             Refused(() => SignIn(app, "clerk", "Clerk-pass-1"));
             Service.Invoke(accounts, "SetUserDeleted", "clerk", false);
-            var restored = Rows(Service.Map(new { users = Service.Invoke(accounts, "ListUsers") })["users"]).Single(u => (string)u["username"] == "clerk");
+            var restored = Service.Rows(Service.Map(new { users = Service.Invoke(accounts, "ListUsers") })["users"]).Single(u => (string)u["username"] == "clerk");
             Assert.Equal(false, restored["deleted"]);
         }
     }
@@ -143,15 +136,15 @@ public class JobTests
     {
         using (var app = new Service())
         {
-            Admin(app);
-            var accounts = Accounts(app);
+            app.Admin();
+            var accounts = app.Accounts;
             Service.Invoke(accounts, "SaveUser", "guard", "Guard-pass-1", true, "user", new[] { "home" });
             var invite = (string)Service.Invoke(accounts, "CreateInvite", "guard", "Gate phone", "LICENSE");
             var args = new object[] { invite, null };
             var token = (string)Service.Invoke(accounts, "ClaimInvite", args);
             Assert.Contains("expired or was already used", Refused(() => Service.Invoke(accounts, "ClaimInvite", new object[] { invite, null })).Message);
             Assert.NotNull(Service.Invoke(accounts, "CurrentMobile", "braranix_mobile=" + token));
-            var device = Rows(Rows(Service.Map(new { users = Service.Invoke(accounts, "ListUsers") })["users"]).Single(u => (string)u["username"] == "guard")["devices"]).Single();
+            var device = Service.Rows(Service.Rows(Service.Map(new { users = Service.Invoke(accounts, "ListUsers") })["users"]).Single(u => (string)u["username"] == "guard")["devices"]).Single();
             Service.Invoke(accounts, "RevokeMobile", (string)device["id"]);
             Assert.Null(Service.Invoke(accounts, "CurrentMobile", "braranix_mobile=" + token));
         }
@@ -167,7 +160,7 @@ public class JobTests
             File.WriteAllText(Path.Combine(web, "business-update-public-key.xml"), key.ToXmlString(false));
             using (var app = new Service(web: web))
             {
-                Admin(app);
+                app.Admin();
                 app.Call("SaveUpdatePreferences", Service.Input("automatic", "false"), true);
                 var payload = Encoding.UTF8.GetBytes(Service.Serializer.Serialize(new { product = "braranix-parking-business", version = "9.1.0", url = "https://braranix.example/braranix-parking-business-updates/Parking-Business-Setup-9.1.0.msi", sha256 = new string('0', 64), bytes = 10 }));
                 var signature = key.SignData(payload, CryptoConfig.MapNameToOID("SHA256"));
@@ -205,12 +198,12 @@ public class JobTests
     {
         using (var app = new Service())
         {
-            Admin(app);
-            Service.Invoke(Accounts(app), "SaveUser", "clerk", "Clerk-pass-1", true, "user", new[] { "history" });
+            app.Admin();
+            Service.Invoke(app.Accounts, "SaveUser", "clerk", "Clerk-pass-1", true, "user", new[] { "history" });
             int port = Service.FreePort();
             var status = app.Call("SaveOnlineSearch", Service.Input("enabled", "true", "mode", "dedicated", "port", port.ToString(), "publicUrl", "https://reports.example.test"), "LICENSE");
             Assert.Equal(true, status["running"]);
-            Assert.Equal(false, Rows(status["users"]).Single(u => (string)u["username"] == "clerk")["onlineEnabled"]);
+            Assert.Equal(false, Service.Rows(status["users"]).Single(u => (string)u["username"] == "clerk")["onlineEnabled"]);
             var page = Portal(port, "GET / HTTP/1.1\r\nHost: reports.example.test\r\n\r\n");
             Assert.StartsWith("HTTP/1.1 200", page);
             Assert.Contains("text/html", page);
@@ -228,18 +221,18 @@ public class JobTests
         using (var app = new Service())
         {
             var cookie = app.Setup();
-            var admin = Service.Invoke(Accounts(app), "Current", cookie, true);
+            var admin = Service.Invoke(app.Accounts, "Current", cookie, true);
             var cam = CameraTests.SaveDahua(app, camera);
             var id = Service.Map(cam)["id"];
             Service.Invoke(app.Instance, "GetCamera", cam, "recordUpdater.cgi", new Dictionary<string, string> { ["action"] = "insert", ["name"] = "TrafficRedList", ["PlateNumber"] = "ALW1", ["MasterOfCar"] = "Owner", ["BeginTime"] = "2020-01-01 00:00:00", ["CancelTime"] = "2099-01-01 00:00:00" });
             Assert.Equal(true, app.Call("LoginSyncAction", "/api/sync/status", cookie, admin, Service.Input())["required"]);
             var synced = Service.Map(CameraTests.Gated(app, "LoginSyncAction", "/api/sync/camera", cookie, admin, Service.Input("id", id)));
             Assert.Equal(false, synced["required"]);
-            var stored = Rows(app.Call("ReadStoredCamera", cam)["records"]).Single();
+            var stored = Service.Rows(app.Call("ReadStoredCamera", cam)["records"]).Single();
             Assert.Equal("ALW1", stored["plate"]);
             var record = app.Call("RecordInfo", cam, Service.Input("list", "Allowlist", "recordId", stored["id"], "plate", "ALW1"));
             Assert.Equal("Owner", ((Dictionary<string, object>)record["record"])["name"]);
-            Assert.Contains("already exists", Refused(() => CameraTests.Gated(app, "CheckRegistration", Service.Input("id", id, "plate", "ALW1"), false)).Message);
+            Assert.Contains("already exists", Refused(() => CameraTests.Gated(app, "CheckRegistration", Service.Input("id", id, "plate", "ALW1", "vehicleLocation", "Level 1"), false)).Message);
             app.Call("SaveValidityDefaults", Service.Input("enabled", "true", "expiryDate", DateTime.Today.AddYears(1).ToString("yyyy-MM-dd")));
             Assert.Equal(true, Service.Map(Service.Invoke(app.Instance, "ReadValidityDefaults"))["enabled"]);
             Assert.Contains("today or a future", Refused(() => app.Call("SaveValidityDefaults", Service.Input("enabled", "true", "expiryDate", "2001-01-01"))).Message);

@@ -10,8 +10,6 @@ using Xunit;
 public class ParkingTests
 {
     const BindingFlags Private = BindingFlags.Instance | BindingFlags.NonPublic;
-    static object Admin(Service app) { return Service.Invoke(app.Instance.GetType().GetField("accounts", Private).GetValue(app.Instance), "Current", app.Setup(), true); }
-    static IEnumerable<Dictionary<string, object>> Rows(object list) { return ((IEnumerable)list).Cast<Dictionary<string, object>>(); }
     static Dictionary<string, object> Parking(Service app, string path, object user, params object[] input) { return app.Call("ParkingAction", path, Service.Input(input), user); }
 
     /// <summary>The automatic application snapshot, removed so that the next one can be seen.</summary>
@@ -27,7 +25,7 @@ public class ParkingTests
     {
         using (var app = new Service())
         {
-            var admin = Admin(app);
+            var admin = app.Admin();
             var roles = new Dictionary<string, object>();
             foreach (var camera in new[] { "Entrance", "Exit" })
                 roles[(string)app.Call("Save", Service.Input("name", camera, "ip", "127.0.0.1", "username", "admin", "password", "camera-pass", "httpPort", Service.FreePort(), "vendor", "dahua", "phoneField", "auto"))["id"]] = camera == "Entrance" ? "entry" : "exit";
@@ -46,7 +44,7 @@ public class ParkingTests
             Dictionary<string, object> search;
             lock (app.Instance.GetType().GetField("gate", Private).GetValue(app.Instance))
                 search = app.Call("ParkingBlockedAction", "/api/parking/blocked/search", Service.Input("query", "AB123"), admin);
-            Assert.Equal(new[] { "Entrance", "Exit" }, Rows(search["errors"]).Select(e => (string)e["camera"]).OrderBy(c => c));
+            Assert.Equal(new[] { "Entrance", "Exit" }, Service.Rows(search["errors"]).Select(e => (string)e["camera"]).OrderBy(c => c));
             Assert.Equal(0, search["total"]);
             Assert.Equal(false, search["complete"]);
         }
@@ -57,16 +55,16 @@ public class ParkingTests
     {
         using (var app = new Service(demo: true))
         {
-            var admin = Admin(app);
+            var admin = app.Admin();
             app.Call("SetAutomaticBackup", Service.Input("automatic", "true"));
             // The synthetic entry is 90 minutes old: 15 free minutes leave two started hours of 1000.
             var entry = (Dictionary<string, object>)Parking(app, "/api/parking/demo", admin, "direction", "entry")["record"];
             var exit = (Dictionary<string, object>)Parking(app, "/api/parking/demo", admin, "direction", "exit")["record"];
             var status = Parking(app, "/api/parking/status", admin);
             Assert.Equal(2000, Convert.ToInt32(status["todayTotal"]));
-            Assert.Equal(2000, Convert.ToInt32(Rows(status["latest"]).Single()["amountDue"]));
+            Assert.Equal(2000, Convert.ToInt32(Service.Rows(status["latest"]).Single()["amountDue"]));
             var today = DateTime.Now.ToString("yyyy-MM-dd");
-            Assert.Equal(2000, Convert.ToInt32(Rows(Parking(app, "/api/parking/events", admin, "start", today, "end", today)["records"]).Single(e => (string)e["id"] == (string)exit["id"])["amount"]));
+            Assert.Equal(2000, Convert.ToInt32(Service.Rows(Parking(app, "/api/parking/events", admin, "start", today, "end", today)["records"]).Single(e => (string)e["id"] == (string)exit["id"])["amount"]));
             Assert.Equal(2000, Convert.ToInt32(Parking(app, "/api/parking/report", admin, "start", today, "end", today)["dueIQD"]));
             Assert.Equal(1, app.Call("ParkingOutstandingDebts", Service.Input(), admin)["total"]);
             var snapshot = FreshSnapshot(app);
@@ -82,7 +80,7 @@ public class ParkingTests
     {
         using (var app = new Service())
         {
-            var admin = Admin(app);
+            var admin = app.Admin();
             var snapshot = FreshSnapshot(app);
             Parking(app, "/api/parking/settings", admin, "section", "tariff", "freeMinutes", "10", "mode", "hourly", "amount", "500");
             Assert.False(File.Exists(snapshot));

@@ -89,6 +89,13 @@ sealed class Service : IDisposable
         return "braranix_session=" + reply.Cookie("braranix_session");
     }
 
+    public object Accounts { get { return Instance.GetType().GetField("accounts", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(Instance); } }
+
+    /// <summary>Creates the first Admin and returns its session as Serve resolves it.</summary>
+    public object Admin() { return Invoke(Accounts, "Current", Setup(), true); }
+
+    public static IEnumerable<Dictionary<string, object>> Rows(object list) { return ((System.Collections.IEnumerable)list).Cast<Dictionary<string, object>>(); }
+
     /// <summary>Calls a member of AppService as Serve would, and returns its result as plain JSON data.</summary>
     public Dictionary<string, object> Call(string name, params object[] args)
     {
