@@ -346,6 +346,20 @@ internal partial class AppService : IDisposable
     private Dictionary<string, object> BusinessHostedPost(Dictionary<string, object> body, BusinessHostedState state, bool signed)
     {
         string payload = Json().Serialize(body);
+        Dictionary<string, string> headers = HostedHeaders(payload, state.agentKey, signed);
+        Dictionary<string, object> data;
+        if (BusinessHostedTransportOverride != null)
+            data = BusinessHostedTransportOverride(BusinessHostedEndpoint, payload, headers);
+        else
+            data = HostedSend(BusinessHostedEndpoint, payload, headers, "BRARANIX hosted reports");
+        // The version is checked before "error", so a server on another protocol version reports
+        // the need for an update instead of its own error.
+        if (data == null || !data.ContainsKey("onlineProtocolVersion") || Convert.ToInt32(data["onlineProtocolVersion"]) != 1) throw new IOException("The hosted reporting service needs a compatible update.");
+        if (data.ContainsKey("error")) throw new IOException(HostedValue(data, "error"));
+        return data;
+    }
+    private static Dictionary<string, string> HostedHeaders(string payload, string agentKey, bool signed)
+    {
         Dictionary<string, string> headers = new Dictionary<string, string>();
         if (signed)
         {
@@ -354,59 +368,54 @@ internal partial class AppService : IDisposable
             string signature;
             // The signature covers Unix seconds, newline, nonce, newline and the exact serialized
             // payload, as lowercase hex. The body must be sent byte for byte as signed.
-            using (HMACSHA256 h = new HMACSHA256(HostedKey(state.agentKey))) signature = BitConverter.ToString(h.ComputeHash(Encoding.UTF8.GetBytes(time + "\n" + nonce + "\n" + payload))).Replace("-", "").ToLowerInvariant();
+            using (HMACSHA256 h = new HMACSHA256(HostedKey(agentKey))) signature = BitConverter.ToString(h.ComputeHash(Encoding.UTF8.GetBytes(time + "\n" + nonce + "\n" + payload))).Replace("-", "").ToLowerInvariant();
             headers["X-BRARANIX-Time"] = time; headers["X-BRARANIX-Nonce"] = nonce; headers["X-BRARANIX-Signature"] = signature; headers["Authorization"] = "BRARANIX " + signature;
         }
+        return headers;
+    }
+    private static Dictionary<string, object> HostedSend(string endpoint, string payload, Dictionary<string, string> headers, string service)
+    {
         Dictionary<string, object> data;
-        if (BusinessHostedTransportOverride != null)
-            data = BusinessHostedTransportOverride(BusinessHostedEndpoint, payload, headers);
-        else
+        // Direct fixed endpoint; redirects remain disabled.
+        ServicePointManager.SecurityProtocol |= SecurityProtocolType.Tls12;
+        // Redirects are off, and connect and read-write timeouts are 15 seconds each.
+        HttpWebRequest r = (HttpWebRequest)WebRequest.Create(endpoint); r.Method = "POST"; r.ContentType = "application/json"; r.AllowAutoRedirect = false; r.Timeout = 15000; r.ReadWriteTimeout = 15000;
+        foreach (KeyValuePair<string, string> h in headers) r.Headers[h.Key] = h.Value;
+        byte[] data_bytes = Encoding.UTF8.GetBytes(payload); r.ContentLength = data_bytes.Length;
+        try
         {
-            // Direct fixed endpoint; redirects remain disabled.
-            ServicePointManager.SecurityProtocol |= SecurityProtocolType.Tls12;
-            // Redirects are off, and connect and read-write timeouts are 15 seconds each.
-            HttpWebRequest r = (HttpWebRequest)WebRequest.Create(BusinessHostedEndpoint); r.Method = "POST"; r.ContentType = "application/json"; r.AllowAutoRedirect = false; r.Timeout = 15000; r.ReadWriteTimeout = 15000;
-            foreach (KeyValuePair<string, string> h in headers) r.Headers[h.Key] = h.Value;
-            byte[] data_bytes = Encoding.UTF8.GetBytes(payload); r.ContentLength = data_bytes.Length;
-            try
+            using (Stream req = r.GetRequestStream()) req.Write(data_bytes, 0, data_bytes.Length);
+            using (WebResponse resp = r.GetResponse())
+            using (Stream s = resp.GetResponseStream())
+            using (MemoryStream m = new MemoryStream())
             {
-                using (Stream req = r.GetRequestStream()) req.Write(data_bytes, 0, data_bytes.Length);
-                using (WebResponse resp = r.GetResponse())
-                using (Stream s = resp.GetResponseStream())
-                using (MemoryStream m = new MemoryStream())
+                byte[] buffer = new byte[8192]; int n;
+                while ((n = s.Read(buffer, 0, buffer.Length)) > 0)
                 {
-                    byte[] buffer = new byte[8192]; int n;
-                    while ((n = s.Read(buffer, 0, buffer.Length)) > 0)
-                    {
-                        // Responses over 262144 bytes (256 KiB) are refused.
-                        if (m.Length + n > 262144) throw new IOException("Hosted service response is too large.");
-                        m.Write(buffer, 0, n);
-                    }
-                    data = Json().Deserialize<Dictionary<string, object>>(Encoding.UTF8.GetString(m.ToArray()));
+                    // Responses over 262144 bytes (256 KiB) are refused.
+                    if (m.Length + n > 262144) throw new IOException("Hosted service response is too large.");
+                    m.Write(buffer, 0, n);
                 }
-            }
-            catch (WebException hosted)
-            {
-                using (WebResponse err = hosted.Response)
-                if (err != null)
-                {
-                    using (Stream s = err.GetResponseStream())
-                    using (StreamReader sr = new StreamReader(s))
-                    {
-                        // Up to 16384 characters of an error body are read. If they hold an
-                        // "error" field, that message is thrown. Unparsable JSON falls through to
-                        // the generic message.
-                        char[] chars = new char[16384]; int count = sr.ReadBlock(chars, 0, chars.Length);
-                        try { Dictionary<string, object> errData = Json().Deserialize<Dictionary<string, object>>(new string(chars, 0, count)); string msg = HostedValue(errData, "error"); if (msg != "") throw new IOException(msg); } catch (ArgumentException) { }
-                    }
-                }
-                throw new IOException("Cannot reach BRARANIX hosted reports. Check the Internet connection and Windows time. " + hosted.Status, hosted);
+                data = Json().Deserialize<Dictionary<string, object>>(Encoding.UTF8.GetString(m.ToArray()));
             }
         }
-        // The version is checked before "error", so a server on another protocol version reports
-        // the need for an update instead of its own error.
-        if (data == null || !data.ContainsKey("onlineProtocolVersion") || Convert.ToInt32(data["onlineProtocolVersion"]) != 1) throw new IOException("The hosted reporting service needs a compatible update.");
-        if (data.ContainsKey("error")) throw new IOException(HostedValue(data, "error"));
+        catch (WebException hosted)
+        {
+            using (WebResponse err = hosted.Response)
+            if (err != null)
+            {
+                using (Stream s = err.GetResponseStream())
+                using (StreamReader sr = new StreamReader(s))
+                {
+                    // Up to 16384 characters of an error body are read. If they hold an
+                    // "error" field, that message is thrown. Unparsable JSON falls through to
+                    // the generic message.
+                    char[] chars = new char[16384]; int count = sr.ReadBlock(chars, 0, chars.Length);
+                    try { Dictionary<string, object> errData = Json().Deserialize<Dictionary<string, object>>(new string(chars, 0, count)); string msg = HostedValue(errData, "error"); if (msg != "") throw new IOException(msg); } catch (ArgumentException) { }
+                }
+            }
+            throw new IOException("Cannot reach " + service + ". Check the Internet connection and Windows time. " + hosted.Status, hosted);
+        }
         return data;
     }
     // Public customer paths are exact; projectId alone never becomes a URL.

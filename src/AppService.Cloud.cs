@@ -3,9 +3,6 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Linq;
-using System.Net;
-using System.Security.Cryptography;
-using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
@@ -29,53 +26,10 @@ internal partial class AppService
     void SaveCloudState() { lock (cloudStateGate) ProtectedLocalFile.Write(Path.Combine(dataDir, "cloud-online.json"), Json().Serialize(cloudOptions)); }
     Dictionary<string, object> CloudPost(Dictionary<string, object> body, bool signed)
     {
-        Dictionary<string, string> headers = new Dictionary<string, string>();
         // Signed calls name the enrolled tenant, as hosted pushes name their project.
         if (signed) body["tenantId"] = cloudOptions.tenantId;
         string payload = Json().Serialize(body);
-        if (signed)
-        {
-            string time = ((long)(DateTime.UtcNow - new DateTime(1970, 1, 1)).TotalSeconds).ToString(CultureInfo.InvariantCulture);
-            string nonce = CloudCrypto.Random().Substring(0, 32);
-            string signature;
-            using (HMACSHA256 h = new HMACSHA256(HostedKey(cloudOptions.deviceKey))) signature = BitConverter.ToString(h.ComputeHash(Encoding.UTF8.GetBytes(time + "\n" + nonce + "\n" + payload))).Replace("-", "").ToLowerInvariant();
-            headers["X-BRARANIX-Time"] = time; headers["X-BRARANIX-Nonce"] = nonce; headers["X-BRARANIX-Signature"] = signature; headers["Authorization"] = "BRARANIX " + signature;
-        }
-        Dictionary<string, object> data;
-        ServicePointManager.SecurityProtocol |= SecurityProtocolType.Tls12;
-        HttpWebRequest r = (HttpWebRequest)WebRequest.Create(cloudOptions.endpoint); r.Method = "POST"; r.ContentType = "application/json"; r.AllowAutoRedirect = false; r.Timeout = 15000; r.ReadWriteTimeout = 15000;
-        foreach (KeyValuePair<string, string> h in headers) r.Headers[h.Key] = h.Value;
-        byte[] data_bytes = Encoding.UTF8.GetBytes(payload); r.ContentLength = data_bytes.Length;
-        try
-        {
-            using (Stream req = r.GetRequestStream()) req.Write(data_bytes, 0, data_bytes.Length);
-            using (WebResponse resp = r.GetResponse())
-            using (Stream s = resp.GetResponseStream())
-            using (MemoryStream m = new MemoryStream())
-            {
-                byte[] buffer = new byte[8192]; int n;
-                while ((n = s.Read(buffer, 0, buffer.Length)) > 0)
-                {
-                    if (m.Length + n > 262144) throw new IOException("Online service response is too large.");
-                    m.Write(buffer, 0, n);
-                }
-                data = Json().Deserialize<Dictionary<string, object>>(Encoding.UTF8.GetString(m.ToArray()));
-            }
-        }
-        catch (WebException online)
-        {
-            using (WebResponse err = online.Response)
-            if (err != null)
-            {
-                using (Stream s = err.GetResponseStream())
-                using (StreamReader sr = new StreamReader(s))
-                {
-                    char[] chars = new char[16384]; int count = sr.ReadBlock(chars, 0, chars.Length);
-                    try { Dictionary<string, object> errData = Json().Deserialize<Dictionary<string, object>>(new string(chars, 0, count)); string msg = HostedValue(errData, "error"); if (msg != "") throw new IOException(msg); } catch (ArgumentException) { }
-                }
-            }
-            throw new IOException("Cannot reach BRARANIX Online Access. Check the Internet connection and Windows time. " + online.Status, online);
-        }
+        Dictionary<string, object> data = HostedSend(cloudOptions.endpoint, payload, HostedHeaders(payload, cloudOptions.deviceKey, signed), "BRARANIX Online Access");
         if (data == null) throw new IOException("The online service returned an invalid reply.");
         if (data.ContainsKey("error")) throw new IOException(HostedValue(data, "error"));
         return data;
