@@ -156,6 +156,15 @@ partial class AppService : IDisposable {
         var id = S(body, "id"); var c = cameras.Find(x => x.id == id);
         // A new camera joins the list only after every check below has passed.
         if (c == null) { c = new Cam { id = Guid.NewGuid().ToString("N") }; }
+        ApplyCameraForm(body, c);
+        if (!cameras.Contains(c)) cameras.Add(c);
+        // Demo edits stay in memory only.
+        if (!demo) {
+            Persist();
+        }
+        return new { id = c.id, cameras = Config() };
+    }
+    private void ApplyCameraForm(Dictionary<string, object> body, Cam c) {
         var name = S(body, "name").Trim(); var ip = S(body, "ip").Trim(); var user = S(body, "username").Trim(); IPAddress parsed;
         // The name must be 1 to 80 characters. Only IPv4 addresses are accepted.
         if (name.Length < 1 || name.Length > 80 || !IPAddress.TryParse(ip, out parsed) || parsed.AddressFamily != System.Net.Sockets.AddressFamily.InterNetwork || user.Length < 1) throw new Exception("Enter a camera name, valid IPv4 address and username.");
@@ -176,12 +185,6 @@ partial class AppService : IDisposable {
         c.phoneField = phone;
         // A blank password keeps the stored secret.
         if (S(body, "password") != "") c.secret = Protect(S(body, "password"));
-        if (!cameras.Contains(c)) cameras.Add(c);
-        // Demo edits stay in memory only.
-        if (!demo) {
-            Persist();
-        }
-        return new { id = c.id, cameras = Config() };
     }
     /// <summary>
     /// Tests the camera as the Settings form has it, checked as Save checks it; a blank password
@@ -189,13 +192,9 @@ partial class AppService : IDisposable {
     /// paused.
     /// </summary>
     private object TestCameraConnection(Dictionary<string, object> input) {
-        var saved = cameras.Find(x => x.id == S(input, "id")); IPAddress parsed;
-        var c = new Cam { id = S(input, "id"), name = S(input, "name").Trim(), ip = S(input, "ip").Trim(), username = S(input, "username").Trim(), httpPort = I(input, "httpPort", 80), sdkPort = I(input, "sdkPort", 37777),
-            vendor = S(input, "vendor") == "" ? (saved != null ? saved.vendor : "dahua") : S(input, "vendor"), reader = S(input, "reader") == "sdk" ? "sdk" : "auto" };
-        if (c.name.Length < 1 || c.name.Length > 80 || !IPAddress.TryParse(c.ip, out parsed) || parsed.AddressFamily != System.Net.Sockets.AddressFamily.InterNetwork || c.username.Length < 1) throw new Exception("Enter a camera name, valid IPv4 address and username.");
-        if (c.httpPort < 1 || c.httpPort > 65535 || c.sdkPort < 1 || c.sdkPort > 65535) throw new Exception("Invalid port or channel.");
-        if (c.vendor != "dahua" && c.vendor != "hikvision") throw new Exception("Choose Dahua or Hikvision.");
-        c.secret = S(input, "password") != "" ? Protect(S(input, "password")) : saved != null ? saved.secret : "";
+        var saved = cameras.Find(x => x.id == S(input, "id"));
+        var c = saved == null ? new Cam() : Json().Deserialize<Cam>(Json().Serialize(saved));
+        ApplyCameraForm(input, c);
         if (demo) return new { ok = true, cameraTime = ParkingTime(DateTime.Now), method = "Demo", warnings = new string[0] };
         return WithoutCameraGate<object>(() => {
             using (CameraTransport.ConnectionReadScope()) {

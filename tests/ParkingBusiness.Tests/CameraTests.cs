@@ -31,7 +31,7 @@ public class CameraTests
         using (var camera = Camera.Start("dahua", Service.FreePort(), "admin", "secret"))
         using (var app = new Service())
         {
-            var form = Service.Input("id", Service.Map(SaveDahua(app, camera))["id"], "name", "Gate", "ip", "127.0.0.1", "username", "admin", "password", "", "httpPort", camera.Port, "vendor", "dahua");
+            var form = Service.Input("id", Service.Map(SaveDahua(app, camera))["id"], "name", "Gate", "ip", "127.0.0.1", "username", "admin", "password", "", "httpPort", camera.Port, "vendor", "dahua", "phoneField", "auto");
             var reply = Service.Map(Gated(app, "TestCameraConnection", form));
             Assert.Equal("HTTP clock / RPC login", reply["method"]);
             Assert.InRange(DateTime.Parse((string)reply["cameraTime"]), DateTime.Now.AddMinutes(-1), DateTime.Now.AddMinutes(1));

@@ -40,7 +40,7 @@ public class HikTests
         using (var camera = Camera.Start("hikvision", Service.FreePort(), "admin", "secret"))
         using (var app = new Service())
         {
-            var form = Service.Input("id", Service.Map(Save(app, camera))["id"], "name", "Gate", "ip", "127.0.0.1", "username", "admin", "password", "", "httpPort", camera.Port, "vendor", "hikvision");
+            var form = Service.Input("id", Service.Map(Save(app, camera))["id"], "name", "Gate", "ip", "127.0.0.1", "username", "admin", "password", "", "httpPort", camera.Port, "vendor", "hikvision", "phoneField", "auto");
             Environment.SetEnvironmentVariable("BRARANIX_CAMERA_IO_PAUSED", "1");
             try
             {
