@@ -145,6 +145,19 @@ string BackupDigest(CameraBackupTypes.Document document)
 { return RecordVersion(new Dictionary<string,object>{{"records",document.records.OrderBy(r=>r.list,StringComparer.Ordinal).ThenBy(r=>r.plate,StringComparer.Ordinal).Select(r=>new{r.id,r.list,r.plate,r.name,r.phone,r.location,r.start,r.end,r.registeredAt,raw=TransferValue(r.raw)}).ToArray()}}); }
 string BackupRawVersion(Dictionary<string,object> raw)
 { return RecordVersion(new Dictionary<string,object>{{"record",TransferValue(raw)}}); }
+/// <summary>
+/// Classes a backup row against the camera's records as "conflict", "add", "update" or "skip",
+/// with its same-list camera record.
+/// </summary>
+static Func<CameraBackupTypes.Plate,Tuple<string,CameraBackupTypes.Plate>> BackupRowKinds(CameraBackupTypes.Document source,CameraBackupTypes.Document current,bool update)
+{
+ // A plate repeated in the backup, ignoring case, counts every copy as a conflict.
+ var duplicatesInBackup=new HashSet<string>(source.records.GroupBy(r=>r.plate,StringComparer.OrdinalIgnoreCase).Where(g=>g.Count()>1).Select(g=>g.Key),StringComparer.OrdinalIgnoreCase);
+ var index=current.records.ToLookup(r=>r.plate,StringComparer.OrdinalIgnoreCase);
+ // If the plate is on the camera in the other list, the row is a conflict even when it also
+ // matches the same list. A same-list match counts as an update only when updateExisting is set.
+ return row=>{ var match=index[row.plate].FirstOrDefault(r=>r.list==row.list); return Tuple.Create(duplicatesInBackup.Contains(row.plate) || index[row.plate].Any(r=>r.list!=row.list) ? "conflict" : match==null ? "add" : update ? "update" : "skip",match); };
+}
 object PlanBackupSend(Dictionary<string,object> b,string actor)
 {
  var cam=Find(S(b,"id"));
@@ -153,13 +166,8 @@ object PlanBackupSend(Dictionary<string,object> b,string actor)
  ValidateBackupForSend(document);
  var current=CaptureCameraBackup(cam);
  bool update=S(b,"updateExisting").ToLowerInvariant()=="true";
- int add=0,update2=0,skip=0,invalid=0;
- // A plate repeated in the backup, ignoring case, counts every copy as a conflict.
- var duplicatesInBackup=new HashSet<string>(document.records.GroupBy(r=>r.plate,StringComparer.OrdinalIgnoreCase).Where(g=>g.Count()>1).Select(g=>g.Key),StringComparer.OrdinalIgnoreCase);
- var index=current.records.ToLookup(r=>r.plate,StringComparer.OrdinalIgnoreCase);
- // If the plate is on the camera in the other list, the row is a conflict even when it also
- // matches the same list. A same-list match counts as an update only when updateExisting is set.
- foreach(var row in document.records){ if(duplicatesInBackup.Contains(row.plate)){invalid++;continue;} var match=index[row.plate].FirstOrDefault(r=>r.list==row.list); if(index[row.plate].Any(r=>r.list!=row.list))invalid++; else if(match==null)add++; else if(update)update2++; else skip++; }
+ int add=0,update2=0,skip=0,invalid=0; var kinds=BackupRowKinds(document,current,update);
+ foreach(var row in document.records){ var kind=kinds(row).Item1; if(kind=="conflict")invalid++; else if(kind=="add")add++; else if(kind=="update")update2++; else skip++; }
  foreach(var k in backupPlans.Where(p=>p.Value.expires<DateTime.UtcNow).Select(p=>p.Key).ToArray())backupPlans.Remove(k);
  // Expired plans are purged first, so the limit of 8 counts only live plans.
  if(backupPlans.Count>=8)throw new Exception("Finish or cancel the current sync before creating more plans.");
@@ -177,14 +185,12 @@ object SendBackupPlan(Dictionary<string,object> b,string actor)
  backupPlans.Remove(S(b,"token"));
  var cam=Find(plan.targetId); var current=CaptureCameraBackup(cam);
  if(BackupDigest(current)!=plan.destinationVersion)throw new Exception("Camera data changed after the send plan was made. No camera records were changed. Review a new send plan.");
- // Each row is classed as PlanBackupSend counted it: only a new plate, or a same-list match
- // with updateExisting, is written.
- var duplicatesInBackup=new HashSet<string>(plan.source.records.GroupBy(r=>r.plate,StringComparer.OrdinalIgnoreCase).Where(g=>g.Count()>1).Select(g=>g.Key),StringComparer.OrdinalIgnoreCase);
- var index=current.records.ToLookup(r=>r.plate,StringComparer.OrdinalIgnoreCase);
+ // Each row is classed as PlanBackupSend counted it: only an added or updated row is written.
+ var kinds=BackupRowKinds(plan.source,current,plan.update);
  int added=0,updated=0,skipped=0; var updaters=new Dictionary<string,object>();
  using(var rpc=demo?null:new CameraRpc(cam,Password(cam)))
-  foreach(var row in plan.source.records){ var match=index[row.plate].FirstOrDefault(r=>r.list==row.list);
-   if(duplicatesInBackup.Contains(row.plate) || index[row.plate].Any(r=>r.list!=row.list) || (match!=null && !plan.update)){skipped++;continue;}
+  foreach(var row in plan.source.records){ var kind=kinds(row); var match=kind.Item2;
+   if(kind.Item1!="add" && kind.Item1!="update"){skipped++;continue;}
    var record=BackupWritableRecord(row,plan.source.nativeFields); Dictionary<string,object> back;
    var e=HistoryStart(actor,match==null?"Backup add plate":"Backup update plate",cam,row.plate,row.list,match==null?null:match.raw,record);
    try
