@@ -207,6 +207,7 @@ async function activate(code) {
 function showLicense(message) {
   gate('Activate your licence', bad(message),
     form('', [['code', 'Licence code']], 'Activate', async v => { await activate(v.code.trim()); start(); }));
+  $('#logout').hidden = false;
 }
 
 function showLogin(message) {
@@ -229,7 +230,7 @@ function recovery(purpose) {
 }
 function startFresh() {
   let challengeId = '';
-  return [form('', [['email', 'Email for the new Admin', 'email']], 'Send code', async v => { const r = await api('/api/start-fresh/send', v); challengeId = r.challengeId; return r.message || 'Code sent. Check your email.'; }),
+  return [form('', [['email', 'Recovery email of the current Admin', 'email']], 'Send code', async v => { const r = await api('/api/start-fresh/send', v); challengeId = r.challengeId; return r.message || 'Code sent. Check your email.'; }),
     form('', [['email', 'Email', 'email'], ['code', 'Code'], ['password', 'New Admin password', 'password'], ['confirmation', 'Confirm password', 'password']], 'Create the new account',
       async v => { const r = await api('/api/start-fresh', Object.assign(v, { challengeId })); showRestart(r.message || 'Close and reopen the app to finish creating your new account.'); })];
 }
@@ -272,14 +273,16 @@ section('Dashboard', () => true, sec => {
   const stats = el('div', { className: 'stats' });
   const latest = table(eventColumns(() => refresh()), async () => ({ records: (status.latest || []).concat(status.latestEntry || []) }));
   const plates = table([['Plate', 'plate'], ['Entry', 'entryTime'], ['Exit', 'exitTime']], at => api('/api/parking/plates', { kind, offset: at }), 20);
+  const monitor = el('p', { className: 'bad' });
   const alerts = table([['Time', 'time'], ['Plate', 'plate'], ['Camera', 'camera'], ['Direction', 'direction'], ['Reason', 'reason'],
-    ['', r => btn('Photo', async () => view((await api('/api/parking/blocked/photo', { id: r.id })).image, r.photoNote))]], () => api('/api/parking/blocked/alerts'));
+    ['', r => btn('Photo', async () => view((await api('/api/parking/blocked/photo', { id: r.id })).image, r.photoNote))]],
+    async () => { const r = await api('/api/parking/blocked/alerts'); monitor.textContent = [r.error].concat(r.monitorErrors || []).filter(Boolean).join(' '); return r; });
   const simulate = async direction => { const r = await api('/api/parking/demo', { direction }); note('Demo ' + direction + ': ' + r.record.plate + ' (' + r.record.status + ').'); await refresh(); };
   sec.append(stats, el('h3', {}, 'Latest'), latest);
   if (admin()) sec.append(el('p', {}, btn('Synchronize camera archives now', async () => { status = await api('/api/parking/scan'); await show(); }),
     info.demo && btn('Simulate entry', () => simulate('entry')), info.demo && btn('Simulate exit', () => simulate('exit'))));
   if (can('register')) {
-    sec.append(el('h3', {}, 'Blocked plate alerts'), alerts,
+    sec.append(el('h3', {}, 'Blocked plate alerts'), monitor, alerts,
       form('Vehicles', [['kind', 'List', 'select', [['inside', 'Inside now'], ['entries', "Today's entries"], ['exits', "Today's exits"]]]], 'Show', async v => { kind = v.kind; await plates.load(0); }), plates,
       form('Live picture', [['id', 'Camera', 'camera']], 'Show picture', async v => view(URL.createObjectURL(await api('/api/snapshot', v, { blob: true })))));
     plates.load(0).catch(e => note(e.message, true));
@@ -366,12 +369,12 @@ section('Blocked and fee-exempt plates', admin, sec => {
     ['Cameras', r => r.cameras.map(c => c.camera + ': ' + c.status + (c.error ? ' (' + c.error + ')' : '')).join('; ')],
     ['', r => [r.active && btn('Edit', async () => save.fill(r)), r.active && btn(r.list === 'Allowlist' ? 'Remove exemption' : 'Unblock', () => change('unblock', r)), btn('Retry', () => change('retry', r))]]],
     async at => { const r = await api('/api/parking/blocked/list', Object.assign({ offset: at }, query)); if (r.error) note(r.error, true); return r; }, 25);
-  // The archive search runs in the background: the same searchId is asked again until complete.
+  // The archive search runs in the background: the same searchId is asked again until every camera is done.
   const found = table([['Plate', 'plate'], ['Last entry', 'lastEntry'], ['Camera', 'camera'], ['Direction', 'direction'], ['Blocked', 'blocked'], ['Fee-exempt', 'allowed'],
     ['', r => btn('Use', async () => save.fill({ plate: r.plate, archiveToken: r.archiveToken, list: 'Blocklist' }))]],
     async at => {
       let r;
-      for (let i = 0; i < 60; i++) { r = await api('/api/parking/blocked/search', Object.assign({ offset: at }, search)); search.searchId = r.searchId; if (r.complete) break; await sleep(2000); }
+      for (let i = 0; i < 60; i++) { r = await api('/api/parking/blocked/search', Object.assign({ offset: at }, search)); search.searchId = r.searchId; if (r.total != null) break; await sleep(2000); }
       return r;
     }, 25);
   const lists = form('', [['list', 'List', 'select', [['Blocklist', 'Blocked plates'], ['Allowlist', 'Fee-exempt plates']]], ['query', 'Plate contains']], 'Show',
@@ -380,7 +383,7 @@ section('Blocked and fee-exempt plates', admin, sec => {
     form('Find a plate in the camera archives', [['query', 'Plate'], ['cameraId', 'Camera', 'camera', 'all'], ['start', 'From', 'date'], ['end', 'To', 'date']], 'Search', async v => {
       search = v.start || v.end ? withTimes(v) : Object.assign(v, { start: '', end: '' });
       const r = await found.load(0);
-      return [].concat(r.errors || [], r.warnings || []).map(cell).join(' ') || (r.total == null ? '' : r.total + ' plates.');
+      return [].concat(r.errors || [], r.warnings || []).map(x => x.camera + ': ' + (x.error || x.warning)).join(' ') || (r.total == null ? '' : r.total + ' plates.');
     }), found);
   return async () => lists.requestSubmit();
 });
@@ -481,7 +484,7 @@ section('Users', admin, sec => {
 
 section('Settings', admin, sec => {
   const blank = { httpPort: 80, sdkPort: 37777, vendor: 'dahua', reader: 'auto', phoneField: 'auto' };
-  const test = async body => note(describe(await api('/api/camera/test', body)) || 'Connected.');
+  const test = async body => { const r = await api('/api/camera/test', body); note([describe(r)].concat(r.warnings || []).join(' · ') || 'Connected.'); };
   const cam = form('Camera', [['id', '', 'hidden'], ['name', 'Name'], ['ip', 'IP address'], ['username', 'Username'], ['password', 'Password (blank keeps it)', 'password'], ['location', 'Location'],
     ['httpPort', 'HTTP port', 'number'], ['sdkPort', 'SDK port', 'number'], ['vendor', 'Make', 'select', [['dahua', 'Dahua'], ['hikvision', 'Hikvision']]],
     ['reader', 'Reader', 'select', [['auto', 'Automatic'], ['sdk', 'SDK']]], ['phoneField', 'Phone field', 'select', ['auto', 'TelephoneNumber', 'Telephone', 'PhoneNumber', 'Phone', 'Mobile', 'Local', 'LegacyOwner']]],

@@ -181,7 +181,7 @@ object PlanBackupSend(Dictionary<string,object> b,string actor)
 object SendBackupPlan(Dictionary<string,object> b,string actor)
 {
  BackupPlan plan;
- if(!backupPlans.TryGetValue(S(b,"token"),out plan) || plan.actor!=actor || plan.expires<DateTime.UtcNow)throw new Exception("Review a current send plan first.");
+ if(S(b,"confirmed")!="SEND" || !backupPlans.TryGetValue(S(b,"token"),out plan) || plan.actor!=actor || plan.expires<DateTime.UtcNow)throw new Exception("Review a current send plan first.");
  backupPlans.Remove(S(b,"token"));
  var cam=Find(plan.targetId); var current=CaptureCameraBackup(cam);
  if(BackupDigest(current)!=plan.destinationVersion)throw new Exception("Camera data changed after the send plan was made. No camera records were changed. Review a new send plan.");

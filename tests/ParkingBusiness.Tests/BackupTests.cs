@@ -95,9 +95,10 @@ public class BackupTests
             var plan = Backup(app, "plan-send", "id", target, "sourceId", source);
             Assert.Equal(1, plan["add"]);
             Insert(app, target, "OTHER1");
-            Assert.Contains("Camera data changed", Assert.Throws<Exception>(() => Backup(app, "send", "token", plan["token"])).Message);
+            Assert.Contains("Camera data changed", Assert.Throws<Exception>(() => Backup(app, "send", "token", plan["token"], "confirmed", "SEND")).Message);
             plan = Backup(app, "plan-send", "id", target, "sourceId", source);
-            Assert.Equal(1, Backup(app, "send", "token", plan["token"])["added"]);
+            Assert.Contains("Review a current send plan", Assert.Throws<Exception>(() => Backup(app, "send", "token", plan["token"], "confirmed", "send")).Message);
+            Assert.Equal(1, Backup(app, "send", "token", plan["token"], "confirmed", "SEND")["added"]);
             Assert.Contains(second.Records("Allowlist"), r => (string)r["PlateNumber"] == "ALW1" && (string)r["MasterOfCar"] == "Owner");
             var history = Service.Serializer.Serialize(Service.Invoke(app.Instance, "BackupAction", "/api/backup/history", Service.Input("id", target), "admin"));
             Assert.Contains(Service.Serializer.Deserialize<List<Dictionary<string, object>>>(history), e => (string)e["action"] == "Backup add plate" && (string)e["status"] == "Completed");

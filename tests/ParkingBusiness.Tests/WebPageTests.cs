@@ -23,4 +23,11 @@ public class WebPageTests
                 Assert.Equal("image/png", app.Send("GET", image, null).Headers["Content-Type"]);
         }
     }
+
+    [Fact]
+    public void TheShippedUpdateKeyLetsUpdateStatusAnswer()
+    {
+        using (var app = new Service())
+            Assert.Equal("idle", app.Call("UpdateAction", "/api/update/status", Service.Input(), true)["status"]);
+    }
 }
