@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using System.Linq;
 using Cameras;
 using Xunit;
+using static CameraTests;
 
 /// <summary>Job 25 (backup) and the imported-record details of job 28, behind the licence check.</summary>
 public class BackupTests
@@ -72,16 +73,6 @@ public class BackupTests
         }
     }
 
-    static string SaveDahua(Service app, Camera camera, string name)
-    {
-        return (string)app.Call("Save", Service.Input("name", name, "ip", "127.0.0.1", "username", "admin", "password", "secret", "httpPort", camera.Port, "vendor", "dahua", "reader", "auto", "phoneField", "auto"))["id"];
-    }
-
-    static void Insert(Service app, string id, string plate)
-    {
-        Service.Invoke(app.Instance, "GetCamera", Service.Invoke(app.Instance, "Find", id), "recordUpdater.cgi", new Dictionary<string, string> { ["action"] = "insert", ["name"] = "TrafficRedList", ["PlateNumber"] = plate, ["MasterOfCar"] = "Owner", ["BeginTime"] = "2020-01-01 00:00:00", ["CancelTime"] = "2099-01-01 00:00:00" });
-    }
-
     [Fact]
     public void ACameraBackupIsReceivedAndSentToACameraThroughAPlanThatTheCameraMustNotHaveOutdated()
     {
@@ -89,12 +80,13 @@ public class BackupTests
         using (var second = Camera.Start("dahua", Service.FreePort(), "admin", "secret"))
         using (var app = new Service())
         {
-            string source = SaveDahua(app, first, "Gate"), target = SaveDahua(app, second, "Exit");
-            Insert(app, source, "ALW1");
+            object gate = Save(app, first), exit = Save(app, second, name: "Exit");
+            string source = (string)Service.Map(gate)["id"], target = (string)Service.Map(exit)["id"];
+            Insert(app, gate, "TrafficRedList", "ALW1");
             Assert.Equal(1, ((ArrayList)((Dictionary<string, object>)Backup(app, "receive", "id", source)["document"])["records"]).Count);
             var plan = Backup(app, "plan-send", "id", target, "sourceId", source);
             Assert.Equal(1, plan["add"]);
-            Insert(app, target, "OTHER1");
+            Insert(app, exit, "TrafficRedList", "OTHER1");
             Assert.Contains("Camera data changed", Assert.Throws<Exception>(() => Backup(app, "send", "token", plan["token"], "confirmed", "SEND")).Message);
             plan = Backup(app, "plan-send", "id", target, "sourceId", source);
             Assert.Contains("Review a current send plan", Assert.Throws<Exception>(() => Backup(app, "send", "token", plan["token"], "confirmed", "send")).Message);

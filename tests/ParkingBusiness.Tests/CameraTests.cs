@@ -9,10 +9,16 @@ using Xunit;
 /// <summary>Camera jobs against the camera stand-in, through the handlers Serve calls after the licence check.</summary>
 public class CameraTests
 {
-    internal static object SaveDahua(Service app, Camera camera)
+    internal static object Save(Service app, Camera camera, string vendor = "dahua", string name = "Gate")
     {
-        var saved = app.Call("Save", Service.Input("name", "Gate", "ip", "127.0.0.1", "username", "admin", "password", "secret", "httpPort", camera.Port, "vendor", "dahua", "reader", "auto", "phoneField", "auto"));
+        var saved = app.Call("Save", Service.Input("name", name, "ip", "127.0.0.1", "username", "admin", "password", "secret", "httpPort", camera.Port, "vendor", vendor, "reader", "auto", "phoneField", "auto"));
         return Service.Invoke(app.Instance, "Find", saved["id"]);
+    }
+
+    // Adds a plate to a Dahua camera list (TrafficRedList or TrafficBlackList) over the camera's HTTP API.
+    internal static void Insert(Service app, object cam, string list, string plate)
+    {
+        Service.Invoke(app.Instance, "GetCamera", cam, "recordUpdater.cgi", new Dictionary<string, string> { ["action"] = "insert", ["name"] = list, ["PlateNumber"] = plate, ["MasterOfCar"] = "Owner", ["BeginTime"] = "2020-01-01 00:00:00", ["CancelTime"] = "2099-01-01 00:00:00" });
     }
 
     // Serve holds the camera gate around handlers that release it while they reach the camera.
@@ -21,9 +27,23 @@ public class CameraTests
         lock (app.Instance.GetType().GetField("gate", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(app.Instance)) return Service.Invoke(app.Instance, name, args);
     }
 
-    static IDisposable Scope(string name) { return (IDisposable)Service.App.GetType("CameraTransport").GetMethod(name).Invoke(null, null); }
+    internal static IDisposable Scope(string name) { return (IDisposable)Service.App.GetType("CameraTransport").GetMethod(name).Invoke(null, null); }
 
-    static bool Jpeg(byte[] bytes) { return bytes.Length > 128 && bytes[0] == 0xFF && bytes[1] == 0xD8; }
+    internal static bool Jpeg(byte[] bytes) { return bytes.Length > 128 && bytes[0] == 0xFF && bytes[1] == 0xD8; }
+
+    // Two reads go into the camera's archive: the search finds the one plate, and its picture is read back with the vendor's reader.
+    internal static Dictionary<string, object> ArchiveFinds(Service app, Camera camera, object cam, string plate, string photoReader)
+    {
+        camera.AddRead(plate); camera.AddRead("OTHER1");
+        var query = Service.Input("start", DateTime.Now.AddHours(-1).ToString("yyyy-MM-dd HH:mm:ss"), "end", DateTime.Now.AddHours(1).ToString("yyyy-MM-dd HH:mm:ss"), "plate", plate.Substring(0, 3), "source", "snapshots");
+        Dictionary<string, object> found;
+        using (Scope("ArchiveReadScope")) found = Service.Map(Service.Invoke(app.Instance, "ParkingReadArchive", cam, query));
+        var row = ((ArrayList)found["records"]).Cast<Dictionary<string, object>>().Single();
+        Assert.Equal(plate, row["PlateNumber"]);
+        using (Scope("ArchivePhotoReadScope"))
+            Assert.True(Jpeg((byte[])Service.Invoke(app.Instance, photoReader, cam, row.ToDictionary(p => p.Key, p => Convert.ToString(p.Value)))));
+        return found;
+    }
 
     [Fact]
     public void ConnectionTestReachesASavedDahuaCameraAndRefusesAWrongPassword()
@@ -31,7 +51,7 @@ public class CameraTests
         using (var camera = Camera.Start("dahua", Service.FreePort(), "admin", "secret"))
         using (var app = new Service())
         {
-            var form = Service.Input("id", Service.Map(SaveDahua(app, camera))["id"], "name", "Gate", "ip", "127.0.0.1", "username", "admin", "password", "", "httpPort", camera.Port, "vendor", "dahua", "phoneField", "auto");
+            var form = Service.Input("id", Service.Map(Save(app, camera))["id"], "name", "Gate", "ip", "127.0.0.1", "username", "admin", "password", "", "httpPort", camera.Port, "vendor", "dahua", "phoneField", "auto");
             var reply = Service.Map(Gated(app, "TestCameraConnection", form));
             Assert.Equal("HTTP clock / RPC login", reply["method"]);
             Assert.InRange(DateTime.Parse((string)reply["cameraTime"]), DateTime.Now.AddMinutes(-1), DateTime.Now.AddMinutes(1));
@@ -47,7 +67,7 @@ public class CameraTests
     {
         using (var camera = Camera.Start("dahua", Service.FreePort(), "admin", "secret"))
         using (var app = new Service())
-            Assert.True(Jpeg((byte[])Service.Invoke(app.Instance, "GetCamera", SaveDahua(app, camera), "snapshot.cgi", new Dictionary<string, string> { ["channel"] = "1" })));
+            Assert.True(Jpeg((byte[])Service.Invoke(app.Instance, "GetCamera", Save(app, camera), "snapshot.cgi", new Dictionary<string, string> { ["channel"] = "1" })));
     }
 
     [Fact]
@@ -56,8 +76,8 @@ public class CameraTests
         using (var camera = Camera.Start("dahua", Service.FreePort(), "admin", "secret"))
         using (var app = new Service())
         {
-            var cam = SaveDahua(app, camera);
-            Service.Invoke(app.Instance, "GetCamera", cam, "recordUpdater.cgi", new Dictionary<string, string> { ["action"] = "insert", ["name"] = "TrafficBlackList", ["PlateNumber"] = "BLK42", ["MasterOfCar"] = "Owner", ["BeginTime"] = "2020-01-01 00:00:00", ["CancelTime"] = "2099-01-01 00:00:00" });
+            var cam = Save(app, camera);
+            Insert(app, cam, "TrafficBlackList", "BLK42");
             var read = Service.Map(Service.Invoke(app.Instance, "Read", cam));
             Assert.Equal(true, read["complete"]);
             Assert.Equal("HTTP API", read["method"]);
@@ -71,16 +91,6 @@ public class CameraTests
     {
         using (var camera = Camera.Start("dahua", Service.FreePort(), "admin", "secret"))
         using (var app = new Service())
-        {
-            var cam = SaveDahua(app, camera);
-            camera.AddRead("ARC777"); camera.AddRead("OTHER1");
-            var query = Service.Input("start", DateTime.Now.AddHours(-1).ToString("yyyy-MM-dd HH:mm:ss"), "end", DateTime.Now.AddHours(1).ToString("yyyy-MM-dd HH:mm:ss"), "plate", "ARC", "source", "snapshots");
-            Dictionary<string, object> found;
-            using (Scope("ArchiveReadScope")) found = Service.Map(Service.Invoke(app.Instance, "ParkingReadArchive", cam, query));
-            var row = ((ArrayList)found["records"]).Cast<Dictionary<string, object>>().Single();
-            Assert.Equal("ARC777", row["PlateNumber"]);
-            using (Scope("ArchivePhotoReadScope"))
-                Assert.True(Jpeg((byte[])Service.Invoke(app.Instance, "ReadDahuaArchivePhoto", cam, row.ToDictionary(p => p.Key, p => Convert.ToString(p.Value)))));
-        }
+            ArchiveFinds(app, camera, Save(app, camera), "ARC777", "ReadDahuaArchivePhoto");
     }
 }

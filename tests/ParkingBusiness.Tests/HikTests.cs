@@ -5,25 +5,11 @@ using System.Linq;
 using System.Reflection;
 using Cameras;
 using Xunit;
+using static CameraTests;
 
 /// <summary>Hikvision camera jobs and the Dahua read-back rule, against the camera stand-in.</summary>
 public class HikTests
 {
-    static object Save(Service app, Camera camera, string vendor = "hikvision")
-    {
-        var saved = app.Call("Save", Service.Input("name", "Gate", "ip", "127.0.0.1", "username", "admin", "password", "secret", "httpPort", camera.Port, "vendor", vendor, "reader", "auto", "phoneField", "auto"));
-        return Service.Invoke(app.Instance, "Find", saved["id"]);
-    }
-
-    static object Gated(Service app, string name, params object[] args)
-    {
-        lock (app.Instance.GetType().GetField("gate", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(app.Instance)) return Service.Invoke(app.Instance, name, args);
-    }
-
-    static IDisposable Scope(string name) { return (IDisposable)Service.App.GetType("CameraTransport").GetMethod(name).Invoke(null, null); }
-
-    static bool Jpeg(byte[] bytes) { return bytes.Length > 128 && bytes[0] == 0xFF && bytes[1] == 0xD8; }
-
     static Dictionary<string, object> Vehicle(string plate, string list) { return Service.Input("plate", plate, "name", "Owner " + plate, "phone", "0712345678", "list", list, "start", DateTime.Now.AddDays(-1).ToString("yyyy-MM-dd HH:mm:ss"), "end", DateTime.Now.AddYears(1).ToString("yyyy-MM-dd HH:mm:ss"), "confirmed", "yes"); }
 
     // A record as the edit form sends it back, with the version of the camera's copy.
@@ -40,7 +26,7 @@ public class HikTests
         using (var camera = Camera.Start("hikvision", Service.FreePort(), "admin", "secret"))
         using (var app = new Service())
         {
-            var form = Service.Input("id", Service.Map(Save(app, camera))["id"], "name", "Gate", "ip", "127.0.0.1", "username", "admin", "password", "", "httpPort", camera.Port, "vendor", "hikvision", "phoneField", "auto");
+            var form = Service.Input("id", Service.Map(Save(app, camera, "hikvision"))["id"], "name", "Gate", "ip", "127.0.0.1", "username", "admin", "password", "", "httpPort", camera.Port, "vendor", "hikvision", "phoneField", "auto");
             Environment.SetEnvironmentVariable("BRARANIX_CAMERA_IO_PAUSED", "1");
             try
             {
@@ -60,7 +46,7 @@ public class HikTests
         using (var camera = Camera.Start("hikvision", Service.FreePort(), "admin", "secret"))
         using (var app = new Service())
         {
-            var cam = Save(app, camera);
+            var cam = Save(app, camera, "hikvision");
             var added = Service.Map(Service.Invoke(app.Instance, "Add", cam, Vehicle("EXM100", "Allowlist"), false));
             Assert.Equal(true, added["verified"]);
             Service.Invoke(app.Instance, "Add", cam, Vehicle("BLK200", "Blocklist"), false);
@@ -78,7 +64,7 @@ public class HikTests
         using (var camera = Camera.Start("hikvision", Service.FreePort(), "admin", "secret"))
         using (var app = new Service())
         {
-            var cam = Save(app, camera);
+            var cam = Save(app, camera, "hikvision");
             Service.Invoke(app.Instance, "Add", cam, Vehicle("EXM100", "Allowlist"), false);
             var edit = Selected(app, cam, "Allowlist", "EXM100"); edit["plate"] = "EXM101"; edit["targetList"] = "Blocklist";
             Assert.Equal(true, Service.Map(Service.Invoke(app.Instance, "ChangeRecord", cam, edit, "admin", false, true))["verified"]);
@@ -94,17 +80,7 @@ public class HikTests
     {
         using (var camera = Camera.Start("hikvision", Service.FreePort(), "admin", "secret"))
         using (var app = new Service())
-        {
-            var cam = Save(app, camera);
-            camera.AddRead("HIK555"); camera.AddRead("OTHER1");
-            var query = Service.Input("start", DateTime.Now.AddHours(-1).ToString("yyyy-MM-dd HH:mm:ss"), "end", DateTime.Now.AddHours(1).ToString("yyyy-MM-dd HH:mm:ss"), "plate", "HIK", "source", "snapshots");
-            Dictionary<string, object> found;
-            using (Scope("ArchiveReadScope")) found = Service.Map(Service.Invoke(app.Instance, "ParkingReadArchive", cam, query));
-            var row = ((ArrayList)found["records"]).Cast<Dictionary<string, object>>().Single();
-            Assert.Equal(new object[] { "HIK555", false }, new[] { row["PlateNumber"], found["hasMore"] });
-            using (Scope("ArchivePhotoReadScope"))
-                Assert.True(Jpeg((byte[])Service.Invoke(app.Instance, "ReadHikArchivePhoto", cam, row.ToDictionary(p => p.Key, p => Convert.ToString(p.Value)))));
-        }
+            Assert.Equal(false, ArchiveFinds(app, camera, Save(app, camera, "hikvision"), "HIK555", "ReadHikArchivePhoto")["hasMore"]);
     }
 
     [Fact]
@@ -112,7 +88,7 @@ public class HikTests
     {
         using (var camera = Camera.Start("hikvision", Service.FreePort(), "admin", "secret"))
         using (var app = new Service())
-            Assert.True(Jpeg((byte[])Service.Invoke(app.Instance, "HikSnapshot", Save(app, camera))));
+            Assert.True(Jpeg((byte[])Service.Invoke(app.Instance, "HikSnapshot", Save(app, camera, "hikvision"))));
     }
 
     // The steps of the Allowlist delivery to a Dahua camera after its licence check: insert over RPC,
@@ -124,7 +100,7 @@ public class HikTests
         using (var app = new Service())
         {
             var rpcType = Service.App.GetType("CameraRpc"); var service = Service.App.GetType("AppService");
-            var rpc = (IDisposable)Activator.CreateInstance(rpcType, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, new[] { Save(app, camera, "dahua"), "secret" }, null);
+            var rpc = (IDisposable)Activator.CreateInstance(rpcType, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, new[] { Save(app, camera), "secret" }, null);
             using (rpc)
             {
                 var d = Service.Input("PlateNumber", "EXM300", "MasterOfCar", "PB Exempt", "BeginTime", "2000-01-01 00:00:00", "CancelTime", DateTime.Now.AddYears(1).ToString("yyyy-MM-dd HH:mm:ss"));

@@ -222,9 +222,9 @@ public class JobTests
         {
             var cookie = app.Setup();
             var admin = Service.Invoke(app.Accounts, "Current", cookie, true);
-            var cam = CameraTests.SaveDahua(app, camera);
+            var cam = CameraTests.Save(app, camera);
             var id = Service.Map(cam)["id"];
-            Service.Invoke(app.Instance, "GetCamera", cam, "recordUpdater.cgi", new Dictionary<string, string> { ["action"] = "insert", ["name"] = "TrafficRedList", ["PlateNumber"] = "ALW1", ["MasterOfCar"] = "Owner", ["BeginTime"] = "2020-01-01 00:00:00", ["CancelTime"] = "2099-01-01 00:00:00" });
+            CameraTests.Insert(app, cam, "TrafficRedList", "ALW1");
             Assert.Equal(true, app.Call("LoginSyncAction", "/api/sync/status", cookie, admin, Service.Input())["required"]);
             var synced = Service.Map(CameraTests.Gated(app, "LoginSyncAction", "/api/sync/camera", cookie, admin, Service.Input("id", id)));
             Assert.Equal(false, synced["required"]);

@@ -40,10 +40,7 @@ public class ParkingTests
             Assert.Contains("Exit: Activate your license to read camera archives.", (string)status["error"]);
             Assert.Equal("", status["lastSync"]);
             Assert.Equal(checkpoints, Service.Map(parking.GetValue(app.Instance))["checkpoints"]);
-            // Serve holds the gate here; the search lets it go while the cameras are read.
-            Dictionary<string, object> search;
-            lock (app.Instance.GetType().GetField("gate", Private).GetValue(app.Instance))
-                search = app.Call("ParkingBlockedAction", "/api/parking/blocked/search", Service.Input("query", "AB123"), admin);
+            var search = Service.Map(CameraTests.Gated(app, "ParkingBlockedAction", "/api/parking/blocked/search", Service.Input("query", "AB123"), admin));
             Assert.Equal(new[] { "Entrance", "Exit" }, Service.Rows(search["errors"]).Select(e => (string)e["camera"]).OrderBy(c => c));
             Assert.Equal(0, search["total"]);
             Assert.Equal(false, search["complete"]);
