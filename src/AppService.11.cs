@@ -139,9 +139,9 @@ void CleanupOldParkingDebtPhotos(){string folder=ParkingDebtPhotoFolder;if(stopp
 /// </summary>
 void StopParkingImages(){Task[]workers;lock(parkingGate){foreach(HttpWebRequest request in parkingImageRequests)request.Abort();workers=parkingImageTasks.ToArray();}try{Task.WaitAll(workers,2500);}catch{}}
 /// <summary>
-/// &amp;&amp; binds tighter than ||, so blocked plate policies keep the worker active even when
-/// connections are paused, parking is disabled or the role is "off". Stop, license and version are
-/// required in every case.
+/// Blocked plate policies keep the worker active even when parking is disabled or the role is
+/// "off", and while connections are paused only if camera access is manual. Stop, license and
+/// version are required in every case.
 /// </summary>
-bool ParkingImageActive(Cam c,string version){lock(parkingGate){return !stopped&&HasActiveBusinessLicense()&&parkingImageWorkers.TryGetValue(c.id,out string active)&&active==version&&(!cameraConnectionsPaused&&ParkingData().settings.enabled&&ParkingData().settings.roles.TryGetValue(c.id,out string role)&&role!="off"||HasBlockedPlatePolicies());}}
+bool ParkingImageActive(Cam c,string version){lock(parkingGate){return !stopped&&HasActiveBusinessLicense()&&parkingImageWorkers.TryGetValue(c.id,out string active)&&active==version&&(!cameraConnectionsPaused&&ParkingData().settings.enabled&&ParkingData().settings.roles.TryGetValue(c.id,out string role)&&role!="off"||(!cameraConnectionsPaused||manualCameraAccess)&&HasBlockedPlatePolicies());}}
 }

@@ -175,13 +175,13 @@ partial class AppService : IDisposable {
         // A blank vendor keeps the saved vendor, or falls back to "dahua" for a new camera.
         var vendor = S(body, "vendor") == "" ? (c.vendor ?? "dahua") : S(body, "vendor");
         if (vendor != "dahua" && vendor != "hikvision") throw new Exception("Choose Dahua or Hikvision.");
+        var phone = S(body, "phoneField");
+        // A blank phoneField is not in this list and is rejected.
+        if (!(new[] { "auto", "TelephoneNumber", "Telephone", "PhoneNumber", "Phone", "Mobile", "Local", "LegacyOwner" }).Contains(phone)) throw new Exception("Invalid phone mapping.");
         c.vendor = vendor;
         c.name = name; c.location = S(body, "location"); c.ip = ip; c.username = user; c.httpPort = http; c.sdkPort = sdk; c.channel = chan;
         // Any reader value other than "sdk" is stored as "auto".
         c.reader = S(body, "reader") == "sdk" ? "sdk" : "auto";
-        var phone = S(body, "phoneField");
-        // A blank phoneField is not in this list and is rejected.
-        if (!(new[] { "auto", "TelephoneNumber", "Telephone", "PhoneNumber", "Phone", "Mobile", "Local", "LegacyOwner" }).Contains(phone)) throw new Exception("Invalid phone mapping.");
         c.phoneField = phone;
         // A blank password keeps the stored secret.
         if (S(body, "password") != "") c.secret = Protect(S(body, "password"));

@@ -63,8 +63,9 @@ object ParkingArchive(Cam c,Dictionary<string,object> b){DateTime start,end;if(!
   // "auto" picks the first phone key present in any locally stored row, otherwise it keeps the
   // phone locally. LegacyOwner swaps phone into MasterOfCar and limits it to 15 bytes.
   if(phone!=""){string field=c.phoneField;if(field=="auto"){var rows=LocalRegistrationRows(c);field=new[]{"TelephoneNumber","Telephone","PhoneNumber","Phone","Mobile"}.FirstOrDefault(k=>rows.Any(r=>r.raw is System.Collections.IDictionary d&&d.Contains(k)));if(field==null)field="Local";}if(field=="LegacyOwner"){if(Encoding.UTF8.GetByteCount(phone)>15)throw new Exception("Legacy phone field supports 15 bytes.");qs["MasterOfCar"]=phone;qs["MasterOfCarEx"]=name;}else if(field!="Local")qs[field]=phone;}else if(Encoding.UTF8.GetByteCount(name)>15)throw new Exception("This add method supports a 15-byte legacy owner name without a verified extended mapping. Nothing was added.");
-  // The expiry is recomputed after the network reads, and start keeps the earlier camera time.
-  if(d.enabled){end=RuleEnd(d);if(end<=start)throw new Exception("The default expiry has passed on this camera. Update Settings before adding a plate.");qs["BeginTime"]=start.ToString("yyyy-MM-dd HH:mm:ss");qs["CancelTime"]=end.ToString("yyyy-MM-dd HH:mm:ss");}
+  // Unless the dates are imported, the expiry is recomputed after the network reads, and start
+  // keeps the earlier camera time.
+  if(d.enabled&&!importedDates){end=RuleEnd(d);if(end<=start)throw new Exception("The default expiry has passed on this camera. Update Settings before adding a plate.");qs["BeginTime"]=start.ToString("yyyy-MM-dd HH:mm:ss");qs["CancelTime"]=end.ToString("yyyy-MM-dd HH:mm:ss");}
   string resp=Encoding.UTF8.GetString(GetCamera(c,"recordUpdater.cgi",qs));
   // Only a RecNo line counts as confirmation.
   if(!Regex.IsMatch(resp,@"(?im)^RecNo=\d+\s*$"))throw new Exception("Camera did not confirm insertion. It may have accepted the record; refresh the list before retrying. Response: "+resp.Substring(0,Math.Min(150,resp.Length)));

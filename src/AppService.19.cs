@@ -135,9 +135,9 @@ internal partial class AppService : IDisposable
                 foreach (Cam camera in snapshot.copy)
                 {
                     bool enabled;
-                    // && binds tighter than ||, so any blocked-plate policy enables every camera,
-                    // even while connections are paused.
-                    lock (parkingGate) { var store = ParkingData(); string role; enabled = !cameraConnectionsPaused && store.settings.enabled && store.settings.roles.TryGetValue(camera.id, out role) && role != "off" || HasBlockedPlatePolicies(); }
+                    // Any blocked-plate policy enables every camera, whatever its role, while
+                    // connections are not paused or camera access is manual.
+                    lock (parkingGate) { var store = ParkingData(); string role; enabled = !cameraConnectionsPaused && store.settings.enabled && store.settings.roles.TryGetValue(camera.id, out role) && role != "off" || (!cameraConnectionsPaused || manualCameraAccess) && HasBlockedPlatePolicies(); }
                     if (!enabled) continue;
                     string identity = Json().Serialize(camera);
                     bool start;

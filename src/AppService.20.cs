@@ -25,8 +25,9 @@ internal partial class AppService : IDisposable {
     // Only unfinished cameras are read, in parallel. Rows are merged by normalized plate, keeping
     // each plate's latest entry, newest first.
     if(selected.cameras.Any(c=>!c.done)) { var q=selected.cameras.Where(c=>!c.done).Select(ReadCamera).ToArray(); Task.WaitAll(q); var fresh=q.SelectMany(task=>task.Result).GroupBy(row=>ParkingPlate(row.plate)).Select(group=>group.OrderByDescending(row=>row.lastEntry).First()).OrderByDescending(row=>row.lastEntry).ToArray();
-     // The cap is checked before any row is stored, so an oversized batch adds nothing to records.
-     if(fresh.Length>50000) throw new Exception("More than 50,000 archive records. Narrow the date range."); foreach(var row in fresh) selected.records.Add(row); }
+     // The cap is checked before any row is stored, so an oversized batch adds nothing to records,
+     // and the cameras are read again when the same search is polled.
+     if(fresh.Length>50000) { foreach(var c in selected.cameras) c.done=false; throw new Exception("More than 50,000 archive records. Narrow the date range."); } foreach(var row in fresh) selected.records.Add(row); }
     // A search that was replaced or removed while cameras were being read is rejected rather than
     // given tokens.
     lock(service.archiveSearchGate) { if(!service.archiveSearches.TryGetValue(selected.id,out var current)||!ReferenceEquals(current,selected)) throw new Exception("The archive search expired. Search again.");

@@ -762,7 +762,7 @@ internal static class HikSdk
                     if (length < 1 || length > 256) throw new Exception("Invalid SDK path.");
                     string relative = Encoding.UTF8.GetString(reader.ReadBytes(length));
                     string destination = Path.GetFullPath(Path.Combine(directory, relative.Replace('/', Path.DirectorySeparatorChar)));
-                    if (!destination.StartsWith(Path.GetFullPath(directory) + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase) || !destination.EndsWith(".dll", StringComparison.OrdinalIgnoreCase)) throw new Exception("Invalid SDK filename.");
+                    if (!destination.StartsWith(Path.GetFullPath(directory).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase) || !destination.EndsWith(".dll", StringComparison.OrdinalIgnoreCase)) throw new Exception("Invalid SDK filename.");
                     int size = reader.ReadInt32();
                     if (size < 1 || size > 80 << 20) throw new Exception("Invalid SDK library size.");
                     byte[] hash = reader.ReadBytes(32);

@@ -103,7 +103,7 @@ partial class AppService : IDisposable
     if (filter == "Allowlist") return new[] { "Add fee exemption", "Edit fee exemption", "Change exempt vehicle plate", "Remove fee exemption", "Send Allowlist plate", "Retry Allowlist delivery" }.Contains(e.action);
     if (filter == "Block plate") return new[] { "Block plate", "Block entered plate", "Edit blocked plate", "Unblock entered plate", "Send Blocklist plate", "Blocked plate detected", "Retry Blocklist delivery", "Retry blocked plate delivery" }.Contains(e.action);
     if (filter == "users") return new[] { "Create User", "Edit User", "Save User", "Create Admin", "Delete User", "Restore User" }.Contains(e.action);
-    if (filter == "settings") return new[] { "Change parking tariff", "Change parking capacity", "Save camera", "Remove camera configuration", "Change registration expiry", "Change Location Parameter" }.Contains(e.action);
+    if (filter == "settings") return new[] { "Change parking tariff", "Change parking camera directions", "Change parking capacity", "Save camera", "Remove camera configuration", "Change registration expiry", "Change Location Parameter" }.Contains(e.action);
     return e.action == filter;
   }
   object ReadHistory(Dictionary<string, object> b)

@@ -242,8 +242,9 @@ sealed class DesktopUpdater : IDisposable {
             var guard = OpenVerifiedPackage(readyFile, candidate); if (guard == null) { var change = new InvalidDataException("Installer verification failed. Download the update again."); Fail(change); throw change; }
             try {
                 BusinessInstallerMetadata.RequireMatch(readyFile, candidate.version);
-                // The override path releases the guard at once, since nothing waits on it.
-                if (InstallerOverride != null) { InstallerOverride(readyFile); guard.Dispose(); }
+                // The override path releases the guard at once, since nothing waits on it, and
+                // finishes as Setup does with exit code 0.
+                if (InstallerOverride != null) { InstallerOverride(readyFile); guard.Dispose(); phase = "installed"; message = "Windows Setup finished. Reopen Parking Business to run the new version."; return Status(); }
                 else {
                     var msiexec = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.System), "msiexec.exe");
                     var process = Process.Start(new ProcessStartInfo(msiexec, "/i \"" + readyFile + "\" /norestart") { UseShellExecute = true });

@@ -168,7 +168,7 @@ static class VehicleSpreadsheet
      // rows.Count>0 skips the header row. A numeric phone cell has already lost its leading zeros.
      if(col==3&&rows.Count>0&&val!=""&&(t==""||t=="n"))throw new Exception("Phone must be a Text cell to preserve leading zeros (row "+r.Attributes["r"].Value+").");
      // Numeric date cells are OLE Automation serials, e.g. 45292.5 becomes 2024-01-01 12:00:00.
-     if(col>=8&&(t==""||t=="n")){double serial;if(val!=""&&double.TryParse(val,NumberStyles.Float,CultureInfo.InvariantCulture,out serial))val=DateTime.FromOADate(serial).ToString("yyyy-MM-dd HH:mm:ss");}
+     if(col>=8&&(t==""||t=="n")){double serial;if(val!=""&&double.TryParse(val,NumberStyles.Float,CultureInfo.InvariantCulture,out serial))val=DateTime.FromOADate(serial).ToString("yyyy-MM-dd HH:mm:ss",CultureInfo.InvariantCulture);}
      vals[col-1]=val.Trim();any|=val.Trim()!="";
     }
     // Rows with no values are dropped, and missing cells become "". 50001 includes the header, so

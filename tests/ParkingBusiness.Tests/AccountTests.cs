@@ -37,6 +37,22 @@ public class AccountTests
     }
 
     [Fact]
+    public void AUserWithOnlyTheLivePermissionLeavesSignInWorkingAfterARestart()
+    {
+        var app = new Service();
+        string data = app.Data, file = Path.Combine(data, "accounts", "users.json");
+        app.Setup();
+        var protectedFile = Service.App.GetType("ProtectedLocalFile");
+        var users = Service.Serializer.Deserialize<List<Dictionary<string, object>>>((string)Service.Invoke(protectedFile, "Read", file));
+        users.Add(new Dictionary<string, object> { ["username"] = "viewer", ["password"] = "Viewer-pass-1", ["role"] = "user", ["enabled"] = true, ["permissions"] = new[] { "live" } });
+        Service.Invoke(protectedFile, "Write", file, Service.Serializer.Serialize(users));
+        Assert.Equal(200, app.Post("/api/user/login", new { username = "admin", password = "Admin-pass-1" }).Status);
+        ((IDisposable)app.Instance).Dispose();
+        using (var restarted = new Service(false, data))
+            Assert.Equal(200, restarted.Post("/api/user/login", new { username = "admin", password = "Admin-pass-1" }).Status);
+    }
+
+    [Fact]
     public void ForgottenPasswordIsResetWithTheCodeThatReachedTheMailServer()
     {
         using (var app = new Service())

@@ -1,7 +1,12 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.Globalization;
+using System.IO;
+using System.IO.Compression;
 using System.Linq;
+using System.Text.RegularExpressions;
+using System.Threading;
 using Cameras;
 using Xunit;
 using static CameraTests;
@@ -70,6 +75,54 @@ public class BackupTests
             Assert.Equal(false, info["parkingEditable"]);
             var other = Assert.Throws<Exception>(() => app.Call("RecordInfo", entry, Service.Input("list", "Blocklist", "recordId", imported["id"], "plate", "NEW123")));
             Assert.Contains("has been sent or changed", other.Message);
+        }
+    }
+
+    [Fact]
+    public void NumericExcelDatesAreImportedInTheFixedFormatUnderAnotherCalendar()
+    {
+        var row = new[] { "NUM123", "Ali Omar", "0722222222", "", "", "Level 3", "Allowlist", "45292.5", "47119.5" };
+        var bytes = (byte[])Service.Invoke(Service.App.GetType("VehicleSpreadsheet"), "Write", new List<string[]> { row });
+        using (var ms = new MemoryStream())
+        {
+            ms.Write(bytes, 0, bytes.Length);
+            using (var zip = new ZipArchive(ms, ZipArchiveMode.Update, true))
+            {
+                var sheet = zip.GetEntry("xl/worksheets/sheet1.xml"); string xml;
+                using (var reader = new StreamReader(sheet.Open())) xml = reader.ReadToEnd();
+                sheet.Delete();
+                using (var writer = new StreamWriter(zip.CreateEntry("xl/worksheets/sheet1.xml").Open())) writer.Write(Regex.Replace(xml, "t=\"inlineStr\"><is><t>(4\\d{4}\\.5)</t></is>", "><v>$1</v>"));
+            }
+            bytes = ms.ToArray();
+        }
+        using (var app = new Service(demo: true))
+        {
+            var culture = Thread.CurrentThread.CurrentCulture;
+            Thread.CurrentThread.CurrentCulture = new CultureInfo("th-TH");
+            try { Backup(app, "excel/import", "token", Backup(app, "excel/preview", "base64", Convert.ToBase64String(bytes), "cameraId", "demo-entry")["token"], "confirmed", "IMPORT"); }
+            finally { Thread.CurrentThread.CurrentCulture = culture; }
+            var stored = ((ArrayList)app.Call("ReadStoredCamera", Service.Invoke(app.Instance, "Find", "demo-entry"))["records"]).Cast<Dictionary<string, object>>().Single(r => (string)r["plate"] == "NUM123");
+            Assert.Equal(new object[] { "2024-01-01 12:00:00", "2029-01-01 12:00:00" }, new[] { stored["start"], stored["end"] });
+        }
+    }
+
+    [Fact]
+    public void AnExcelSendKeepsTheImportedDatesWhileValidityDefaultsAreOn()
+    {
+        using (var camera = Camera.Start("dahua", Service.FreePort(), "admin", "secret"))
+        using (var app = new Service())
+        {
+            var id = (string)Service.Map(Save(app, camera))["id"];
+            app.Call("SaveValidityDefaults", Service.Input("enabled", "true", "expiryDate", DateTime.Today.AddYears(1).ToString("yyyy-MM-dd")));
+            var row = new[] { "NEW123", "Sara Ali", "0711111111", "", "", "Level 2", "Allowlist", "2026-01-01 08:00:00", "2030-01-01 08:00:00" };
+            var workbook = Convert.ToBase64String((byte[])Service.Invoke(Service.App.GetType("VehicleSpreadsheet"), "Write", new List<string[]> { row }));
+            Backup(app, "excel/import", "token", Backup(app, "excel/preview", "base64", workbook, "cameraId", id)["token"], "confirmed", "IMPORT");
+            var job = Backup(app, "excel/send", "token", Backup(app, "excel/plan-send", "cameraId", id)["token"], "confirmed", "SEND")["id"];
+            Dictionary<string, object> status;
+            do { System.Threading.Thread.Sleep(100); status = Backup(app, "excel/status", "id", job); } while ((string)status["state"] == "Running");
+            Assert.Equal("Successful", status["state"]);
+            var sent = camera.Records("Allowlist").Single();
+            Assert.Equal(new object[] { "NEW123", "2026-01-01 08:00:00", "2030-01-01 08:00:00" }, new[] { sent["PlateNumber"], sent["BeginTime"], sent["CancelTime"] });
         }
     }
 
