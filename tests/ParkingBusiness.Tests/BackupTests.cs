@@ -19,6 +19,8 @@ public class BackupTests
         return app.Call("BackupAction", "/api/backup/" + route, Service.Input(pairs), "admin");
     }
 
+    static byte[] Workbook(string[] row) { return (byte[])Service.Invoke(Service.App.GetType("VehicleSpreadsheet"), "Write", new List<string[]> { row }); }
+
     static string LocationName(Service app) { return (string)Service.Map(Service.Invoke(app.Instance, "ReadLocationParameters"))["name"]; }
 
     [Fact]
@@ -61,7 +63,7 @@ public class BackupTests
             Backup(app, "receive", "id", "demo-entry");
             Assert.Equal(2, Backup(app, "excel/export", "cameraId", "demo-entry")["records"]);
             var row = new[] { "NEW123", "Sara Ali", "0711111111", "", "", "Level 2", "Allowlist", "2026-01-01 08:00:00", "2030-01-01 08:00:00" };
-            var workbook = Convert.ToBase64String((byte[])Service.Invoke(Service.App.GetType("VehicleSpreadsheet"), "Write", new List<string[]> { row }));
+            var workbook = Convert.ToBase64String(Workbook(row));
             var preview = Backup(app, "excel/preview", "base64", workbook, "cameraId", "demo-entry");
             Assert.Equal(1, preview["records"]);
             Backup(app, "excel/import", "token", preview["token"], "confirmed", "IMPORT");
@@ -82,7 +84,7 @@ public class BackupTests
     public void NumericExcelDatesAreImportedInTheFixedFormatUnderAnotherCalendar()
     {
         var row = new[] { "NUM123", "Ali Omar", "0722222222", "", "", "Level 3", "Allowlist", "45292.5", "47119.5" };
-        var bytes = (byte[])Service.Invoke(Service.App.GetType("VehicleSpreadsheet"), "Write", new List<string[]> { row });
+        var bytes = Workbook(row);
         using (var ms = new MemoryStream())
         {
             ms.Write(bytes, 0, bytes.Length);
@@ -115,11 +117,11 @@ public class BackupTests
             var id = (string)Service.Map(Save(app, camera))["id"];
             app.Call("SaveValidityDefaults", Service.Input("enabled", "true", "expiryDate", DateTime.Today.AddYears(1).ToString("yyyy-MM-dd")));
             var row = new[] { "NEW123", "Sara Ali", "0711111111", "", "", "Level 2", "Allowlist", "2026-01-01 08:00:00", "2030-01-01 08:00:00" };
-            var workbook = Convert.ToBase64String((byte[])Service.Invoke(Service.App.GetType("VehicleSpreadsheet"), "Write", new List<string[]> { row }));
+            var workbook = Convert.ToBase64String(Workbook(row));
             Backup(app, "excel/import", "token", Backup(app, "excel/preview", "base64", workbook, "cameraId", id)["token"], "confirmed", "IMPORT");
             var job = Backup(app, "excel/send", "token", Backup(app, "excel/plan-send", "cameraId", id)["token"], "confirmed", "SEND")["id"];
             Dictionary<string, object> status;
-            do { System.Threading.Thread.Sleep(100); status = Backup(app, "excel/status", "id", job); } while ((string)status["state"] == "Running");
+            do { Thread.Sleep(100); status = Backup(app, "excel/status", "id", job); } while ((string)status["state"] == "Running");
             Assert.Equal("Successful", status["state"]);
             var sent = camera.Records("Allowlist").Single();
             Assert.Equal(new object[] { "NEW123", "2026-01-01 08:00:00", "2030-01-01 08:00:00" }, new[] { sent["PlateNumber"], sent["BeginTime"], sent["CancelTime"] });
