@@ -340,7 +340,7 @@ partial class AppService : IDisposable {
       if (sdkReady) return;
       if (cameraConnectionsPaused && !manualCameraAccess)
         throw new Exception("Camera connections are paused.");
-      try { sdkReady = NETClient.Init(dc, IntPtr.Zero, null); }
+      try { sdkReady = NETClient.Init(disconnectCallback, IntPtr.Zero, null); }
       catch { sdkReady = false; }
     }
   }
@@ -449,9 +449,9 @@ partial class AppService : IDisposable {
     });
   }
 
-  // jv carries the search's arguments; its bsy reads the unfinished cameras and builds the page.
+  // ArchivePlateSearchPage carries the search's arguments; Build reads the unfinished cameras and builds the page.
   object SearchCameraPlatesPage(Dictionary<string, object> b, string key, string cameraId, DateTime start, DateTime end, int offset, ArchiveSearchSession selected) {
-    return new jv { key = key, cameraId = cameraId, start = start, end = end, offset = offset, selected = selected, service = this, result = b }.bsy();
+    return new ArchivePlateSearchPage { key = key, cameraId = cameraId, start = start, end = end, offset = offset, selected = selected, service = this, result = b }.Build();
   }
 
   static bool CanRecordParkingPayment(UserSession user) {

@@ -113,13 +113,13 @@ partial class AppService : IDisposable {
         }
         // The callbacks are kept in fields so the delegates stay alive while the native SDK holds
         // pointers to them.
-        dc = new fDisConnectCallBack((loginId, deviceIp, devicePort, user) => { });
-        rc = new fHaveReConnectCallBack((loginId, deviceIp, devicePort, user) => { });
+        disconnectCallback = new fDisConnectCallBack((loginId, deviceIp, devicePort, user) => { });
+        reconnectCallback = new fHaveReConnectCallBack((loginId, deviceIp, devicePort, user) => { });
         try {
             // When camera I/O is paused the SDK is never initialised. sdkReady stays false and SDK
             // reads throw.
-            sdkReady = !cameraConnectionsPaused && NETClient.Init(dc, IntPtr.Zero, null);
-            if (sdkReady) NETClient.SetAutoReconnect(rc, IntPtr.Zero);
+            sdkReady = !cameraConnectionsPaused && NETClient.Init(disconnectCallback, IntPtr.Zero, null);
+            if (sdkReady) NETClient.SetAutoReconnect(reconnectCallback, IntPtr.Zero);
         } catch { sdkReady = false; }
         var usersFile = Path.Combine(dataDir, "accounts", "users.json");
         if (!ProtectedLocalFile.Exists(usersFile)) ProtectedLocalFile.Write(usersFile, "[{\"username\":\"admin\",\"password\":\"\",\"role\":\"admin\",\"enabled\":true}]");

@@ -236,7 +236,7 @@ internal partial class AppService : IDisposable {
         try { return SnapshotRpc (c, start, end, plate, offset); } catch (Exception ex) { try { return SnapshotHttp (c, start, end, plate, offset); } catch (Exception httpEx) { try { return SnapshotSdk (c, start, end, plate, offset); } catch (Exception sdkEx) { throw new Exception ("Snapshot Records / ANPR could not be read. Record database: " + ex.Message + " HTTP: " + httpEx.Message + " SDK: " + sdkEx.Message); } } }
     }
     object SnapshotRpc (Cam c, DateTime start, DateTime end, string plate, int offset) {
-        // Asks for 51 rows. SnapshotReply returns at most ParkingDebtPageSize rows and sets
+        // Asks for 51 rows. SnapshotReply returns at most PageSize rows and sets
         // hasMore when more were read.
         return SnapshotRpcWindow (c, start, end, plate, offset, 51);
     }
@@ -303,7 +303,7 @@ internal partial class AppService : IDisposable {
         return values;
     }
     object SnapshotReply (Cam c, List<Dictionary<string,string>> records, int offset, string source, int? total=null) {
-        return new { total = total, records = records.Take(ParkingDebtPageSize).ToArray(), offset = offset, hasMore = records.Count > ParkingDebtPageSize, cameraName = c.name, location = c.location, source = source, timeBasis = "Camera local time" };
+        return new { total = total, records = records.Take(PageSize).ToArray(), offset = offset, hasMore = records.Count > PageSize, cameraName = c.name, location = c.location, source = source, timeBasis = "Camera local time" };
     }
     bool SnapshotMatches (Dictionary<string,string> row, DateTime start, DateTime end, string plate) {
         DateTime timestamp;

@@ -18,19 +18,19 @@ using System.Windows.Forms;
 
 internal partial class AppService : IDisposable
 {
-    private sealed partial class bi
+    private sealed partial class DahuaStoredImageDownload
     {
-        public AppService aqo;
+        public AppService service;
         public Cam camera;
         public string locator;
         public byte[] DownloadStoredImage()
         {
             // The SDK is initialised on first use and checked again, because initialisation can
             // leave it unavailable.
-            if (!aqo.sdkReady) aqo.EnsureReadOnlyDahuaSdk();
-            if (!aqo.sdkReady) throw new Exception("Dahua recorded-image module is unavailable.");
+            if (!service.sdkReady) service.EnsureReadOnlyDahuaSdk();
+            if (!service.sdkReady) throw new Exception("Dahua recorded-image module is unavailable.");
             NetSDKCS.NET_DEVICEINFO_Ex device = new NetSDKCS.NET_DEVICEINFO_Ex();
-            IntPtr login = NetSDKCS.NETClient.LoginWithHighLevelSecurity(camera.ip, (ushort)camera.sdkPort, camera.username, aqo.Password(camera), NetSDKCS.EM_LOGIN_SPAC_CAP_TYPE.TCP, IntPtr.Zero, ref device);
+            IntPtr login = NetSDKCS.NETClient.LoginWithHighLevelSecurity(camera.ip, (ushort)camera.sdkPort, camera.username, service.Password(camera), NetSDKCS.EM_LOGIN_SPAC_CAP_TYPE.TCP, IntPtr.Zero, ref device);
             if (login == IntPtr.Zero) throw new Exception("Dahua recorded-image login failed. " + NetSDKCS.NETClient.GetLastError());
             IntPtr name = IntPtr.Zero, output = IntPtr.Zero;
             try
@@ -159,7 +159,7 @@ internal partial class AppService : IDisposable
     }
 
 
-    private sealed partial class jv
+    private sealed partial class ArchivePlateSearchPage
     {
         public string key;
         public string cameraId;

@@ -62,7 +62,7 @@ internal partial class AppService : IDisposable
         if(locator.Length>4096||locator.Any(char.IsControl)||locator.Contains("://")||locator.Split('/','\\').Any(part=>part==".."||part==".")||!new[]{".jpg",".jpeg"}.Any(part=>locator.EndsWith(part,StringComparison.OrdinalIgnoreCase)))
             throw new InvalidOperationException("The selected archive row has an unsupported recorded-image locator.");
         // A camera read through the SDK downloads through it too (SDK rows carry the file path).
-        if(camera.reader=="sdk")return CameraTransport.Run("Dahua recorded image download",new bi{aqo=this,camera=camera,locator=locator}.DownloadStoredImage);
+        if(camera.reader=="sdk")return CameraTransport.Run("Dahua recorded image download",new DahuaStoredImageDownload{service=this,camera=camera,locator=locator}.DownloadStoredImage);
         return CameraTransport.Run("Dahua recorded image download",()=>{
             // Only spaces are percent-encoded. The locator is otherwise appended after
             // /RPC_Loadfile unchanged.

@@ -19,8 +19,8 @@ using System.Windows.Forms;
 using System.Net.NetworkInformation;
 
 internal partial class AppService : IDisposable {
- private sealed partial class jv {
-  public object bsy() {
+ private sealed partial class ArchivePlateSearchPage {
+  public object Build() {
    lock(selected) {
     // Only unfinished cameras are read, in parallel. Rows are merged by normalized plate, keeping
     // each plate's latest entry, newest first.

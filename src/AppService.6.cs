@@ -16,7 +16,7 @@ internal partial class AppService : System.IDisposable {
         // The same searchID is sent on every page so the camera serves all pages from a single
         // search.
         string searchId = System.Guid.NewGuid().ToString("N");
-        int pageSize = ParkingDebtPageSize;
+        int pageSize = PageSize;
         int position = 0;
         int knownTotal = -1;
         int seen = 0;
@@ -114,7 +114,7 @@ internal partial class AppService : System.IDisposable {
         // Missing count fields fall back to -1, so they are rejected as invalid.
         total = I(reply, "totalMatches", -1);
         int reported = I(reply, "numOfMatches", -1);
-        if (total < 0 || reported < 0 || reported > ParkingDebtPageSize || offset < 0) {
+        if (total < 0 || reported < 0 || reported > PageSize || offset < 0) {
             throw new System.Exception("Hikvision returned an invalid Parking Record count.");
         }
         System.Collections.IEnumerable matches = reply.ContainsKey("matchResults") ? reply["matchResults"] as System.Collections.IEnumerable : null;
@@ -124,10 +124,10 @@ internal partial class AppService : System.IDisposable {
         // This is tolerated only when the page ends exactly at total, or is empty at or after
         // total. For example, with a page size of 50 and a total of 105, the page at offset 100
         // may report 50 but hold 5.
-        bool shortLastPage = reported == ParkingDebtPageSize && count < ParkingDebtPageSize && (offset + count == total || count == 0 && !(offset < total));
+        bool shortLastPage = reported == PageSize && count < PageSize && (offset + count == total || count == 0 && !(offset < total));
         // An empty page before total is rejected here. Otherwise the caller's position would never
         // advance and paging would not end.
-        if (count > ParkingDebtPageSize || count > reported || (count > 0 && offset + count > total || (offset < total && count == 0 || reported != count && !shortLastPage))) {
+        if (count > PageSize || count > reported || (count > 0 && offset + count > total || (offset < total && count == 0 || reported != count && !shortLastPage))) {
             throw new System.Exception("Hikvision returned an incomplete Parking Record page.");
         }
         System.Collections.Generic.List<System.Collections.Generic.Dictionary<string, string>> rows = new System.Collections.Generic.List<System.Collections.Generic.Dictionary<string, string>>();

@@ -133,7 +133,7 @@ internal partial class AppService : IDisposable
                 // plate matches every event; otherwise the normalized plate must contain it.
                 var events = d.events.Where(e => string.CompareOrdinal(e.time, first) >= 0 && string.CompareOrdinal(e.time, last) < 0 && (plate == "" || ParkingPlate(e.plate).Contains(plate))).OrderByDescending(e => e.time, StringComparer.Ordinal).ToList();
                 // An offset past the end gives an empty page with hasMore false.
-                return new { total = events.Count, offset = offset, hasMore = offset + ParkingDebtPageSize < events.Count, records = events.Skip(offset).Take(ParkingDebtPageSize).Select(e => ParkingEventReply(d, e, monitor || accountant)).ToArray() };
+                return new { total = events.Count, offset = offset, hasMore = offset + PageSize < events.Count, records = events.Skip(offset).Take(PageSize).Select(e => ParkingEventReply(d, e, monitor || accountant)).ToArray() };
             }
         }
         throw new Exception("Unknown parking action.");

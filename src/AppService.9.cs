@@ -260,7 +260,7 @@ internal partial class AppService : IDisposable
       var result=Json().Deserialize<Dictionary<string,object>>(Json().Serialize(ManualCameraArchive(camera,request)));
       var records=result.ContainsKey("records")?result["records"] as ArrayList:null;
       // A missing page or an oversized page fails this camera's scan.
-      if(records==null||records.Count>ParkingDebtPageSize)throw new Exception("The camera returned an incomplete archive page.");
+      if(records==null||records.Count>PageSize)throw new Exception("The camera returned an incomplete archive page.");
       foreach(Dictionary<string,object> row in records)
       {
        var plate=S(row,"PlateNumber");DateTime captured;

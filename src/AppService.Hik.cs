@@ -232,7 +232,7 @@ internal partial class AppService
         if (!DateTime.TryParse(S(b, "start"), out start) || !DateTime.TryParse(S(b, "end"), out end) || end < start) throw new Exception("Choose a valid archive start and end date, in camera local time.");
         if (Encoding.UTF8.GetByteCount(plate) > 32 || plate.IndexOfAny(new[] { '*', '?', '[', ']' }) >= 0) throw new Exception("Enter a plate without wildcard characters.");
         if (offset < 0 || offset > 50000) throw new Exception("Narrow the archive date range.");
-        return HikArchiveWindow(c, start, end, plate, offset, ParkingDebtPageSize + 1);
+        return HikArchiveWindow(c, start, end, plate, offset, PageSize + 1);
     }
     /// <summary>
     /// The live picture over HTTP, trying the channel that worked last, then the main stream and the

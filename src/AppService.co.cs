@@ -31,7 +31,7 @@ internal partial class AppService : IDisposable
     /// Also 1 &lt;&lt; 24, which is 16,777,216 characters.
     /// </summary>
     private const int DecodedHistoryCharacterLimit = 1 << 24;
-    private const int ParkingDebtPageSize = 50;
+    private const int PageSize = 50;
     /// <summary>
     /// Standard data-URI prefix for base64-encoded JPEG content.
     /// </summary>
@@ -103,8 +103,8 @@ internal partial class AppService : IDisposable
     [DllImport("dhnetsdk.dll", CallingConvention = CallingConvention.StdCall, EntryPoint = "CLIENT_GetLastError")]
     private static extern uint SnapshotSdkLastError();
     private bool sdkReady;
-    private NetSDKCS.fDisConnectCallBack dc;
-    private NetSDKCS.fHaveReConnectCallBack rc;
+    private NetSDKCS.fDisConnectCallBack disconnectCallback;
+    private NetSDKCS.fHaveReConnectCallBack reconnectCallback;
     internal Action ShutdownRequested;
 
     private DesktopUpdater desktopUpdater;

@@ -26,9 +26,9 @@ partial class AppService:IDisposable {
       else if(period=="year"){int year;if(!int.TryParse(S(b,"year"),out year)||year<1900||year>9998)throw new Exception("Choose a valid year.");start=new DateTime(year,1,1);end=new DateTime(year,12,31);}
       else if(period=="custom"){if(!DateTime.TryParseExact(S(b,"startDate"),"yyyy-MM-dd",CultureInfo.InvariantCulture,DateTimeStyles.None,out start)||!DateTime.TryParseExact(S(b,"endDate"),"yyyy-MM-dd",CultureInfo.InvariantCulture,DateTimeStyles.None,out end)||end<start||end-start>TimeSpan.FromDays(3660))throw new Exception("Choose a valid date range of up to ten years.");}
       else throw new Exception("Choose Month, Year or Custom range.");
-      // The offset must fall on a page boundary, e.g. 0, 1×ParkingDebtPageSize,
-      // 2×ParkingDebtPageSize.
-      int offset=I(b,"offset",0);if(offset<0||offset>10000000||offset%ParkingDebtPageSize!=0)throw new Exception("Invalid report page.");
+      // The offset must fall on a page boundary, e.g. 0, 1×PageSize,
+      // 2×PageSize.
+      int offset=I(b,"offset",0);if(offset<0||offset>10000000||offset%PageSize!=0)throw new Exception("Invalid report page.");
       var entries=new List<HistoryEntry>();
       // History files are named by local date and filtered on that name, inclusive at both ends. A
       // single unreadable line stops the whole report rather than showing smaller totals.
@@ -38,9 +38,9 @@ partial class AppService:IDisposable {
       // "paid" is every Completed registration and "settled" only those with a price. Everything
       // not Completed counts as needing review.
       foreach(HistoryEntry e in all.Where(e=>e.price.HasValue))if(!new[]{"IQD","USD"}.Contains(e.currency)||e.price<0)throw new Exception("Accounting contains an invalid currency or amount.");paid=all.Where(e=>e.status=="Completed").ToList();var settled=paid.Where(e=>e.price.HasValue).ToList();
-      page=paid.Skip(offset).Take(ParkingDebtPageSize).ToList();
+      page=paid.Skip(offset).Take(PageSize).ToList();
       // Totals use every settled entry in the range, not just the page shown.
-      return new{startDate=start.ToString("yyyy-MM-dd"),endDate=end.ToString("yyyy-MM-dd"),IQD=settled.Where(e=>e.currency=="IQD").Sum(e=>e.price.Value),USD=settled.Where(e=>e.currency=="USD").Sum(e=>e.price.Value),registeredCount=paid.Count,completedCount=settled.Count,reviewCount=all.Count-paid.Count,total=paid.Count,offset=offset,hasMore=offset+ParkingDebtPageSize<paid.Count,timeBasis="Windows host local calendar dates",records=page.Select(e=>new{e.id,e.time,e.actor,e.camera,location=e.registrationLocation,owner=e.ownerName,phone=e.phoneNumber,e.plate,e.list,e.price,e.currency,e.status})};
+      return new{startDate=start.ToString("yyyy-MM-dd"),endDate=end.ToString("yyyy-MM-dd"),IQD=settled.Where(e=>e.currency=="IQD").Sum(e=>e.price.Value),USD=settled.Where(e=>e.currency=="USD").Sum(e=>e.price.Value),registeredCount=paid.Count,completedCount=settled.Count,reviewCount=all.Count-paid.Count,total=paid.Count,offset=offset,hasMore=offset+PageSize<paid.Count,timeBasis="Windows host local calendar dates",records=page.Select(e=>new{e.id,e.time,e.actor,e.camera,location=e.registrationLocation,owner=e.ownerName,phone=e.phoneNumber,e.plate,e.list,e.price,e.currency,e.status})};
     }
     /// <summary>
     /// DPAPI with CurrentUser scope means only the same Windows account can open this. The 32 MB

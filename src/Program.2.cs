@@ -124,7 +124,7 @@ partial class AppService : IDisposable
     if (File.Exists(legacy)) foreach (var line in ReadDecodedHistoryLines(legacy)) try { var row = Json().Deserialize<Dictionary<string, object>>(line); string time = S(row, "time"); if (!DateTime.TryParse(time, out day) || day < start || day > end) continue; string id; using (var sha = SHA256.Create()) id = "legacy-" + Convert.ToBase64String(sha.ComputeHash(Encoding.UTF8.GetBytes(line))); entries[id] = new HistoryEntry { id = id, time = time, actor = "Legacy / unknown", action = "Add plate", camera = S(row, "camera"), plate = S(row, "plate"), list = S(row, "list"), status = "Legacy", after = row, note = "Imported from the previous host registration log; actor was not recorded." }; } catch {}
     // Entries whose status starts with "Failed" are never shown.
     var filtered = entries.Values.Where(e => !e.status.StartsWith("Failed", StringComparison.OrdinalIgnoreCase) && HistoryActionMatch(e, actionFilter) && DateTime.TryParse(e.time, out var at) && at >= start && at <= end && (S(b, "plate") == "" || HistoryPlateMatch(e, S(b, "plate")))).OrderByDescending(e => e.time).ToList();
-    return new { records = filtered.Skip(page).Take(ParkingDebtPageSize).ToArray(), total = filtered.Count, offset = page, hasMore = page + ParkingDebtPageSize < filtered.Count };
+    return new { records = filtered.Skip(page).Take(PageSize).ToArray(), total = filtered.Count, offset = page, hasMore = page + PageSize < filtered.Count };
   }
   string ParkingPath { get { return Path.Combine(dataDir, "hourly-parking.json"); } }
   ParkingStore ParkingData()

@@ -124,8 +124,8 @@ internal partial class AppService : IDisposable
         var allDays = exitsByDay.Select(g => g.Key).Union(receiptsByDay.Keys);
         return new {
             total = due.Count, IQD = due.Sum(r => r.visit.amount), receivedIQD = receiptsByDay.Values.Sum(), visitPaymentsIQD = due.Sum(r => r.paidAmount), dueIQD = due.Sum(r => r.amountDue), currency = "IQD", offset = offset,
-            hasMore = offset + ParkingDebtPageSize < due.Count, records = due.OrderByDescending(r => r.visit.exit, StringComparer.Ordinal)
-                .Skip(offset).Take(ParkingDebtPageSize).Select(r => { ParkingEvent payableExit = offerPayment && r.amountDue > 0 && r.visit.feeExempt == false && ParkingPaymentId(r.visit.id) ? ParkingUniquePayableExit(data, r.visit) : null;
+            hasMore = offset + PageSize < due.Count, records = due.OrderByDescending(r => r.visit.exit, StringComparer.Ordinal)
+                .Skip(offset).Take(PageSize).Select(r => { ParkingEvent payableExit = offerPayment && r.amountDue > 0 && r.visit.feeExempt == false && ParkingPaymentId(r.visit.id) ? ParkingUniquePayableExit(data, r.visit) : null;
                     return new { id = r.visit.id, plate = r.visit.plate, entry = r.visit.entry, exit = r.visit.exit, entryCamera = r.visit.entryCamera, exitCamera = r.visit.exitCamera, status = r.visit.status, tariff = r.visit.tariff, amount = r.visit.amount, minutes = r.visit.minutes, feeExempt = r.visit.feeExempt, paidAmount = r.paidAmount, amountDue = r.amountDue, paidAt = r.paidAt, paidBy = r.paidBy, exitEventId = payableExit == null ? "" : payableExit.id, canPay = payableExit != null }; }).ToArray(),
             daily = allDays.OrderByDescending(day => day, StringComparer.Ordinal).Select(day => { var rows = exitsByDay[day]; decimal receipts; receiptsByDay.TryGetValue(day, out receipts); return new { day = day, count = rows.Count(), amount = rows.Sum(r => r.visit.amount), received = receipts, due = rows.Sum(r => r.amountDue) }; }).ToArray()
         };
