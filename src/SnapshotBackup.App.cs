@@ -119,11 +119,11 @@ internal partial class AppService : IDisposable {
   path = Path.GetFullPath(path);
   snapshotCameraJson.Remove(path);
   // The old entry is removed first, so text over 16M characters leaves no stale cache entry.
-  if (text.Length > 16 * 1024 * 1024) return;
+  if (text.Length > SnapshotCameraCharacterLimit) return;
   FileInfo i = new FileInfo(SnapshotPhysicalFile(path));
   snapshotCameraJson[path] = new SnapshotCameraJson { length = i.Length, ticks = i.LastWriteTimeUtc.Ticks, text = text };
   while (snapshotCameraJson.Count > 100) snapshotCameraJson.Remove(snapshotCameraJson.Keys.First());
-  while (snapshotCameraJson.Values.Sum(e => (long)e.text.Length) > 16 * 1024 * 1024) snapshotCameraJson.Remove(snapshotCameraJson.Keys.First());
+  while (snapshotCameraJson.Values.Sum(e => (long)e.text.Length) > SnapshotCameraCharacterLimit) snapshotCameraJson.Remove(snapshotCameraJson.Keys.First());
  }
 
  string ReadCameraSnapshotJson(string id, CameraBackupTypes.Entry entry) {
@@ -171,10 +171,10 @@ internal partial class AppService : IDisposable {
    // If the file changed during the read, this attempt is discarded and retried. A second change
    // throws.
    if (!after.Exists || after.FullName != i.FullName || after.Length != length || after.LastWriteTimeUtc.Ticks != ticks || after.CreationTimeUtc.Ticks != created) continue;
-   if (serialized.Length <= 16 * 1024 * 1024) {
+   if (serialized.Length <= SnapshotArchiveCharacterLimit) {
     snapshotArchiveJson[path] = new SnapshotArchiveJson { physical = physical, length = length, ticks = ticks, created = created, text = serialized };
     while (snapshotArchiveJson.Count > 10000) snapshotArchiveJson.Remove(snapshotArchiveJson.Keys.First());
-    while (snapshotArchiveJson.Values.Sum(e => (long)e.text.Length) > 16 * 1024 * 1024) snapshotArchiveJson.Remove(snapshotArchiveJson.Keys.First());
+    while (snapshotArchiveJson.Values.Sum(e => (long)e.text.Length) > SnapshotArchiveCharacterLimit) snapshotArchiveJson.Remove(snapshotArchiveJson.Keys.First());
    }
    return serialized;
   }
