@@ -11,7 +11,7 @@ using System.Windows.Forms;
 namespace Microsoft.Web.WebView2.Core
 {
     public class WebView2RuntimeNotFoundException : Exception { }
-    // Named only by using aliases in Program.4.cs.
+    // Named only by using aliases in src/Program.cs.
     public enum CoreWebView2PermissionKind { }
     public enum CoreWebView2PermissionState { }
 
