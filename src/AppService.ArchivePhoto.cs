@@ -227,10 +227,10 @@ internal partial class AppService : IDisposable
             // This automatic local fallback may only use a payload previously
             // created by explicit debt-photo protection. It is not a general
             // image fallback and never substitutes a manually selected image.
-            if(!image.StartsWith(ParkingDebtJpegPrefix,StringComparison.Ordinal))return "";
+            if(!image.StartsWith(JpegDataPrefix,StringComparison.Ordinal))return "";
             // Throws on a corrupt payload. The caller catches this and treats it as no local
             // image.
-            ValidateArchivePhoto(Convert.FromBase64String(image.Substring(ParkingDebtJpegPrefix.Length)));
+            ValidateArchivePhoto(Convert.FromBase64String(image.Substring(JpegDataPrefix.Length)));
             return image;
         }
     }
@@ -264,9 +264,9 @@ internal partial class AppService : IDisposable
                     string evidencePath=Path.Combine(dataDir,"parking-photos",recNo);
                     if(ProtectedLocalFile.Exists(evidencePath)){
                         image=ProtectedLocalFile.Read(evidencePath);
-                        if(!image.StartsWith(ParkingDebtJpegPrefix,StringComparison.Ordinal))
+                        if(!image.StartsWith(JpegDataPrefix,StringComparison.Ordinal))
                             throw new IOException("The saved image is unreadable.");
-                        ValidateArchivePhoto(Convert.FromBase64String(image.Substring(ParkingDebtJpegPrefix.Length)));
+                        ValidateArchivePhoto(Convert.FromBase64String(image.Substring(JpegDataPrefix.Length)));
                     }
                 }
             }
@@ -283,8 +283,8 @@ internal partial class AppService : IDisposable
                 image=ProtectedLocalFile.Read(path);
                 // A corrupt cache file falls through to the other sources instead of failing. The
                 // file itself is left in place.
-                if(!image.StartsWith(ParkingDebtJpegPrefix,StringComparison.Ordinal))throw new IOException();
-                ValidateArchivePhoto(Convert.FromBase64String(image.Substring(ParkingDebtJpegPrefix.Length)));
+                if(!image.StartsWith(JpegDataPrefix,StringComparison.Ordinal))throw new IOException();
+                ValidateArchivePhoto(Convert.FromBase64String(image.Substring(JpegDataPrefix.Length)));
                 source="stored";
             }catch{image="";}
         }
@@ -342,7 +342,7 @@ internal partial class AppService : IDisposable
                 // is cached.
                 bytes=ValidateArchivePhoto(bytes);
                 if(bytes!=null){
-                    image=ParkingDebtJpegPrefix+Convert.ToBase64String(bytes);
+                    image=JpegDataPrefix+Convert.ToBase64String(bytes);
                     // Publish only while this exact archive result is still
                     // the same local query, so a stale result does not
                     // reappear on its assigned offset.

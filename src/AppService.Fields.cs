@@ -35,7 +35,7 @@ internal partial class AppService : IDisposable
     /// <summary>
     /// Standard data-URI prefix for base64-encoded JPEG content.
     /// </summary>
-    private const string ParkingDebtJpegPrefix = "data:image/jpeg;base64,";
+    private const string JpegDataPrefix = "data:image/jpeg;base64,";
     private const string ParkingLatePaymentReview = "Captured before a recorded payment - review";
     private object applicationSnapshotWriteGate = new object();
     private long applicationSnapshotRevision;

@@ -138,7 +138,7 @@ partial class AppService : IDisposable {
       e.photoVersion++;
       e.photoNote = "Vehicle image received with this plate event";
       ProtectedLocalFile.Write(Path.Combine(
-          dataDir, "parking-photos", e.photo), ParkingDebtJpegPrefix +
+          dataDir, "parking-photos", e.photo), JpegDataPrefix +
           Convert.ToBase64String(photo.bytes));
     }
   }
