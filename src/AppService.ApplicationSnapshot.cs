@@ -29,13 +29,13 @@ internal partial class AppService : IDisposable {
     // appears twice, neither copy fills anything, so ambiguous details are never merged. Keys
     // compare case-insensitively.
     Dictionary<string, CameraBackupTypes.Plate> manual = existing.records.GroupBy(p => p.list + "|" + p.plate, StringComparer.OrdinalIgnoreCase).Where(g => g.Count() == 1).ToDictionary(g => g.Key, g => g.Single(), StringComparer.OrdinalIgnoreCase);
-    CameraBackupTypes.Plate add;
+    CameraBackupTypes.Plate saved;
     // Only blank fields are filled, so values read from the camera always win.
-    foreach (ResultRow item in records) if (manual.TryGetValue(item.list + "|" + item.plate, out add)) {
-     if (string.IsNullOrWhiteSpace(item.name)) item.name = add.name;
-     if (string.IsNullOrWhiteSpace(item.phone)) { item.phone = add.phone; if (item.phone != "") item.phoneSource = "BRARANIX Parking local database"; }
-     if (string.IsNullOrWhiteSpace(item.registrationLocation)) item.registrationLocation = add.location;
-     if (string.IsNullOrWhiteSpace(item.registeredAt)) item.registeredAt = add.registeredAt;
+    foreach (ResultRow item in records) if (manual.TryGetValue(item.list + "|" + item.plate, out saved)) {
+     if (string.IsNullOrWhiteSpace(item.name)) item.name = saved.name;
+     if (string.IsNullOrWhiteSpace(item.phone)) { item.phone = saved.phone; if (item.phone != "") item.phoneSource = "BRARANIX Parking local database"; }
+     if (string.IsNullOrWhiteSpace(item.registrationLocation)) item.registrationLocation = saved.location;
+     if (string.IsNullOrWhiteSpace(item.registeredAt)) item.registeredAt = saved.registeredAt;
     }
    }
   }

@@ -457,8 +457,8 @@ internal partial class AppService : IDisposable
         var rows=new List<Dictionary<string,string>>();
         var budget=new ArchiveScanBudget(true,null);
         lock(parkingGate){
-            foreach(var evType in ApplicationArchiveEvents(job.camera,job.start,job.end,job.plate)){
-                var row=new Dictionary<string,string>{{"PlateNumber",evType.plate},{"CapturedAt",evType.time},{"CameraName",evType.camera},{"RecNo",evType.id}};
+            foreach(var parkingEvent in ApplicationArchiveEvents(job.camera,job.start,job.end,job.plate)){
+                var row=new Dictionary<string,string>{{"PlateNumber",parkingEvent.plate},{"CapturedAt",parkingEvent.time},{"CameraName",parkingEvent.camera},{"RecNo",parkingEvent.id}};
                 // Include the metadata used by existing snapshot filters so
                 // identical rows from different cameras/records do not compact.
                 budget.Add(row,rows.Count+1);rows.Add(row);

@@ -406,12 +406,12 @@ internal partial class AppService : IDisposable
         // Example: capacity 50 with 53 inside gives available 0 and overCapacity 3. Full is true
         // only when the display is enabled.
         var vehicles = data.visits.Count(visit => visit.status == "Inside");
-        var last = 0; ParkingEvent lastEvent = null;
+        var entrySequence = 0; ParkingEvent lastEvent = null;
         // entrySequence counts every Entered event. The latest is picked by ordinal comparison of
         // the time text, and on equal times the later item in the list wins.
         foreach (var record in data.events.Where(item => item.status == "Entered"))
         {
-            last++;
+            entrySequence++;
             if (lastEvent == null || string.CompareOrdinal(record.time, lastEvent.time) >= 0) lastEvent = record;
         }
         return new
@@ -427,7 +427,7 @@ internal partial class AppService : IDisposable
             available = Math.Max(0, settings.capacity - vehicles),
             overCapacity = Math.Max(0, vehicles - settings.capacity),
             full = settings.enabled && vehicles >= settings.capacity,
-            entrySequence = last,
+            entrySequence = entrySequence,
             latestEntry = lastEvent == null ? null : new { id = lastEvent.id, time = lastEvent.time }
         };
     }

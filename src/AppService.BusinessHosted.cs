@@ -75,10 +75,10 @@ partial class AppService : IDisposable {
    return accounts.CloudVerifiers(true).Select(value=>{var account=MapCloud(Json().DeserializeObject(Json().Serialize(value)));account["iterations"]=210000;return account;}).ToArray();
  }
  Dictionary<string,object> BusinessHostedSnapshot(int limit){
-   var visits=new List<object>();var events=new List<object>();int plates,calculated,inside,activity,eventCount;decimal amount;
+   var visits=new List<object>();var events=new List<object>();int visitCount,calculated,inside,activity,eventCount;decimal amount;
    lock(parkingGate){
      var data=ParkingData();
-     plates=data.visits.Count;eventCount=data.events.Count;
+     visitCount=data.visits.Count;eventCount=data.events.Count;
      calculated=data.visits.Count(v=>v.status=="Calculated");inside=data.visits.Count(v=>v.status=="Inside");amount=data.visits.Where(v=>v.status=="Calculated").Sum(v=>v.amount);
      // Visits still inside sort by entry. Ordinal ordering is chronological only while all stored
      // times share one fixed-width format.
@@ -95,7 +95,7 @@ partial class AppService : IDisposable {
    events=events.OrderByDescending(e=>HostedValue((Dictionary<string,object>)MapCloud(Json().DeserializeObject(Json().Serialize(e))),"time"),StringComparer.Ordinal).Take(limit).ToList();
    // windowed is true when anything was cut. For example, 3000 visits with limit 2000 send 2000
    // and report visitCount 3000.
-   return new Dictionary<string,object>{{"application","Parking Business"},{"updated",DateTime.UtcNow.ToString("o")},{"visits",visits.ToArray()},{"history",events.ToArray()},{"summary",new{IQD=amount,completed=calculated,inside,visitCount=plates,eventCount,activityCount=activity,windowed=plates>visits.Count || eventCount+activity>events.Count,sentVisits=visits.Count,sentHistory=events.Count}}};
+   return new Dictionary<string,object>{{"application","Parking Business"},{"updated",DateTime.UtcNow.ToString("o")},{"visits",visits.ToArray()},{"history",events.ToArray()},{"summary",new{IQD=amount,completed=calculated,inside,visitCount,eventCount,activityCount=activity,windowed=visitCount>visits.Count || eventCount+activity>events.Count,sentVisits=visits.Count,sentHistory=events.Count}}};
  }
  void BusinessHostedCycle(){
    // A cycle already in progress makes this call return at once. The finally block releases the

@@ -166,8 +166,8 @@ object PlanBackupSend(Dictionary<string,object> b,string actor)
  ValidateBackupForSend(document);
  var current=CaptureCameraBackup(cam);
  bool update=S(b,"updateExisting").ToLowerInvariant()=="true";
- int add=0,update2=0,skip=0,invalid=0; var kinds=BackupRowKinds(document,current,update);
- foreach(var row in document.records){ var kind=kinds(row).Item1; if(kind=="conflict")invalid++; else if(kind=="add")add++; else if(kind=="update")update2++; else skip++; }
+ int add=0,updates=0,skip=0,invalid=0; var kinds=BackupRowKinds(document,current,update);
+ foreach(var row in document.records){ var kind=kinds(row).Item1; if(kind=="conflict")invalid++; else if(kind=="add")add++; else if(kind=="update")updates++; else skip++; }
  foreach(var k in backupPlans.Where(p=>p.Value.expires<DateTime.UtcNow).Select(p=>p.Key).ToArray())backupPlans.Remove(k);
  // Expired plans are purged first, so the limit of 8 counts only live plans.
  if(backupPlans.Count>=8)throw new Exception("Finish or cancel the current sync before creating more plans.");
@@ -176,7 +176,7 @@ object PlanBackupSend(Dictionary<string,object> b,string actor)
  // The source is a JSON round-trip copy, so later changes to the document do not alter the plan.
  // The camera digest is captured now and the plan expires after 5 minutes.
  backupPlans[plan]=new BackupPlan{actor=actor,targetId=cam.id,destinationVersion=BackupDigest(current),source=Json().Deserialize<CameraBackupTypes.Document>(Json().Serialize(document)),update=update,expires=DateTime.UtcNow.AddMinutes(5)};
- return new{token=plan,sourceName=document.cameraName,sourceIp=document.cameraIp,targetName=cam.name,targetIp=cam.ip,add,update=update2,skip,conflicts=invalid,nativeFields=document.nativeFields};
+ return new{token=plan,sourceName=document.cameraName,sourceIp=document.cameraIp,targetName=cam.name,targetIp=cam.ip,add,update=updates,skip,conflicts=invalid,nativeFields=document.nativeFields};
 }
 object SendBackupPlan(Dictionary<string,object> b,string actor)
 {

@@ -24,9 +24,9 @@ partial class AppService : IDisposable
   // A leftover result is acknowledged and the cycle ends, so no push or new claim happens in the
   // same cycle.
   if(cloudJournal != null) { CloudAcknowledge(); return; }
-  List<object> rows; object[] stateSnapshot; Dictionary<string,HistoryEntry> historySnapshot; RegistrationDefaults defaults; LocationParameters locationSnapshot; object settings;
+  List<object> rows; object[] usersSnapshot; Dictionary<string,HistoryEntry> historySnapshot; RegistrationDefaults defaults; LocationParameters locationSnapshot; object settings;
   // Everything pushed is snapshotted under gate, so network calls run without holding that lock.
-  lock(gate) { rows = CloudRows(); stateSnapshot = accounts.CloudVerifiers(false); historySnapshot = CloudHistory(); defaults = ReadValidityDefaults(); locationSnapshot = ReadLocationParameters(); settings = new { cameras = cameras.Select(c => new { id=c.id, name=c.name, location=c.location }).ToArray(), validityDefaults = new { enabled=defaults.enabled, expiryDate=defaults.expiryDate, version=defaults.version }, locationParameters=locationSnapshot, source = demo ? "DEMO fixture — no physical camera changed" : "Installed BRARANIX Parking", updated=DateTime.UtcNow.ToString("o") }; }
+  lock(gate) { rows = CloudRows(); usersSnapshot = accounts.CloudVerifiers(false); historySnapshot = CloudHistory(); defaults = ReadValidityDefaults(); locationSnapshot = ReadLocationParameters(); settings = new { cameras = cameras.Select(c => new { id=c.id, name=c.name, location=c.location }).ToArray(), validityDefaults = new { enabled=defaults.enabled, expiryDate=defaults.expiryDate, version=defaults.version }, locationParameters=locationSnapshot, source = demo ? "DEMO fixture — no physical camera changed" : "Installed BRARANIX Parking", updated=DateTime.UtcNow.ToString("o") }; }
   // Rows are round-tripped through the serializer so their hashes are taken over the same shape
   // that is stored and compared later.
   var current = rows.Select(x => MapCloud(Json().DeserializeObject(Json().Serialize(x)))).ToDictionary(x=>S(x,"id"));
@@ -38,7 +38,7 @@ partial class AppService : IDisposable
   List<Dictionary<string,object>> receipts = receiptRows.Select(x => MapCloud(Json().DeserializeObject(Json().Serialize(x)))).Where(x => !cloudOptions.receipts.ContainsKey(S(x,"id")) || cloudOptions.receipts[S(x,"id")] != CloudCrypto.Hash(Json().Serialize(x))).ToList();
   var history = historySnapshot.Values.Select(h => new { id=h.id, time=h.time, actor=h.actor, action=h.action, camera=h.camera, plate=h.plate, list=h.list, status=h.status, note=string.Empty }).ToList();
   List<Dictionary<string,object>> changedHistory = history.Select(x => MapCloud(Json().DeserializeObject(Json().Serialize(x)))).Where(x => !cloudOptions.history.ContainsKey(S(x,"id")) || cloudOptions.history[S(x,"id")] != CloudCrypto.Hash(Json().Serialize(x))).ToList();
-  string usersHash = CloudCrypto.Hash(Json().Serialize(stateSnapshot));
+  string usersHash = CloudCrypto.Hash(Json().Serialize(usersSnapshot));
   // This is the ceiling of each count over 250, taking the largest. For example, 251 upserts and
   // 10 deletes give 2 batches. The minimum of 1 makes sure settings are still pushed when nothing
   // changed.
@@ -51,7 +51,7 @@ partial class AppService : IDisposable
    var body = new Dictionary<string,object> { {"action","agent/push"}, {"upserts",upsert}, {"deletes",delete}, {"receipts",receipt}, {"history",changedHistory.Skip(batch*250).Take(250).ToArray()} };
    // Settings go only in the first batch. Users go only there too, and only when their hash
    // differs from the one last sent.
-   if(batch == 0) { body["settings"] = settings; if(usersHash != cloudOptions.usersHash) body["users"] = stateSnapshot; }
+   if(batch == 0) { body["settings"] = settings; if(usersHash != cloudOptions.usersHash) body["users"] = usersSnapshot; }
    CloudPost(body, true);
    // Hashes are recorded per batch, only after its post succeeds. If a later batch fails, its rows
    // keep their old hashes and are resent on the next cycle.

@@ -157,9 +157,9 @@ internal partial class AppService : IDisposable {
             else {
                 // Camera IP wins over camera name when both are given. The name is matched without
                 // regard to case. Exactly one camera must match.
-                var lists = cameras.Where(x => cells[4] != "" ? x.ip == cells[4] : string.Equals(x.name, cells[3], StringComparison.OrdinalIgnoreCase)).ToList();
-                if (lists.Count != 1) throw new Exception("Row " + row + ": configure the camera or choose its destination above Import.");
-                cam = lists[0];
+                var matches = cameras.Where(x => cells[4] != "" ? x.ip == cells[4] : string.Equals(x.name, cells[3], StringComparison.OrdinalIgnoreCase)).ToList();
+                if (matches.Count != 1) throw new Exception("Row " + row + ": configure the camera or choose its destination above Import.");
+                cam = matches[0];
                 if (cells[3] != "" && !string.Equals(cam.name, cells[3], StringComparison.OrdinalIgnoreCase)) throw new Exception("Row " + row + ": Camera and Camera IP refer to different names. Choose the destination explicitly.");
             }
             var key = ExcelKey(cam.id, cells[0]);
@@ -259,12 +259,12 @@ internal partial class AppService : IDisposable {
         throw new Exception("Unknown Excel action.");
     }
     private void RunExcelSend(ExcelJob job, List<ExcelVehicle> rows, string actor) {
-        var matchedAny = false;
+        var writeStarted = false;
         try {
             foreach (var v in rows) {
                 // Closing the app stops the job between plates, never during a write.
                 if (stopped) throw new Exception("Application closed. Remaining imported changes are preserved.");
-                matchedAny = false;
+                writeStarted = false;
                 lock (excelJobsGate) job.plate = v.plate;
                 bool added;
                 lock (gate) {
@@ -276,13 +276,13 @@ internal partial class AppService : IDisposable {
                         throw new Exception("Imported application data changed for plate " + v.plate + ". No camera write was attempted for this plate. Review a new send plan.");
                     // Set just before the write, so the error message asks for a camera check only
                     // when a write may have started.
-                    matchedAny = true;
+                    writeStarted = true;
                     added = SendExcelVehicle(v, actor);
                 }
                 lock (excelJobsGate) { job.processed++; if (added) job.added++; else job.updated++; }
             }
             lock (excelJobsGate) job.state = "Successful";
-        } catch (Exception ex) { lock (excelJobsGate) { job.state = "Stopped"; job.error = ex.Message + (matchedAny ? " Verify plate " + job.plate + " in the camera before retrying." : "") + " Remaining changes stay in application data."; } }
+        } catch (Exception ex) { lock (excelJobsGate) { job.state = "Stopped"; job.error = ex.Message + (writeStarted ? " Verify plate " + job.plate + " in the camera before retrying." : "") + " Remaining changes stay in application data."; } }
     }
     private bool SendExcelVehicle(ExcelVehicle v, string actor) {
         var cam = Find(v.cameraId);
@@ -303,7 +303,7 @@ internal partial class AppService : IDisposable {
             request["sharedLocationConfirmed"] = "yes"; request["sharedLocationToken"] = S(check, "token");
             result = Audited("/api/add", request, new UserSession { username = actor, role = "admin" }, () => Add(cam, request, true));
         } else {
-            var old = existing[0]; var outer = CurrentRecord(cam, old.list, old.id, old.plate);
+            var old = existing[0]; var currentRecord = CurrentRecord(cam, old.list, old.id, old.plate);
             DateTime currentStart, currentEnd;
             // Existing dates must parse and end after start before anything is sent, so a record
             // that cannot be read is never rewritten.
@@ -311,7 +311,7 @@ internal partial class AppService : IDisposable {
             // For a plate already on the camera, the camera's list, record id and version are
             // kept, along with the parking space read back from the camera. This overrides the
             // list taken from the spreadsheet.
-            request["list"] = old.list; request["targetList"] = old.list; request["recordId"] = old.id; request["oldPlate"] = old.plate; request["version"] = RecordVersion(outer); request["parkingSpace"] = S(outer, "CustomParkNo");
+            request["list"] = old.list; request["targetList"] = old.list; request["recordId"] = old.id; request["oldPlate"] = old.plate; request["version"] = RecordVersion(currentRecord); request["parkingSpace"] = S(currentRecord, "CustomParkNo");
             // The camera's validity dates also replace the imported ones. Only name, phone and
             // location come from the spreadsheet.
             request["start"] = old.start; request["end"] = old.end; result = ChangeRecord(cam, request, actor, false, true);

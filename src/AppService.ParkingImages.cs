@@ -191,14 +191,14 @@ partial class AppService : IDisposable {
     if (!sdkReady && manualCameraAccess && HasBlockedPlatePolicies()) EnsureReadOnlyDahuaSdk();
     if (!sdkReady) throw new Exception("Dahua SDK is unavailable.");
     var info = new NET_DEVICEINFO_Ex();
-    IntPtr lid = NETClient.LoginWithHighLevelSecurity(
+    IntPtr login = NETClient.LoginWithHighLevelSecurity(
         c.ip, (ushort)c.sdkPort, c.username, Password(c),
         EM_LOGIN_SPAC_CAP_TYPE.TCP, IntPtr.Zero, ref info);
-    if (lid == IntPtr.Zero) throw new Exception("Dahua image-stream login failed.");
-    IntPtr aid = IntPtr.Zero;
-    fAnalyzerDataCallBack cb = (IntPtr handle, uint kind, IntPtr alarm,
-        IntPtr buffer, uint length, IntPtr context, int sequence,
-        IntPtr reserved) => {
+    if (login == IntPtr.Zero) throw new Exception("Dahua image-stream login failed.");
+    IntPtr subscription = IntPtr.Zero;
+    fAnalyzerDataCallBack callback = (handle, kind, alarm,
+        buffer, length, context, sequence,
+        reserved) => {
       try {
         // The native buffer is copied inside the callback. The rest of the work goes to the thread
         // pool so the SDK thread returns at once.
@@ -218,16 +218,16 @@ partial class AppService : IDisposable {
     };
     try {
       // The SDK channel is c.channel - 1, so channel 1 maps to 0.
-      aid = NETClient.RealLoadPicture(lid, c.channel - 1, 1, true, cb, IntPtr.Zero, IntPtr.Zero);
-      if (aid == IntPtr.Zero) throw new Exception("Dahua image subscription was not accepted.");
+      subscription = NETClient.RealLoadPicture(login, c.channel - 1, 1, true, callback, IntPtr.Zero, IntPtr.Zero);
+      if (subscription == IntPtr.Zero) throw new Exception("Dahua image subscription was not accepted.");
       lock (parkingGate) parkingImageStatus[c.id] = "Vehicle image stream connected";
       while (ParkingImageActive(c, version)) Thread.Sleep(1000);
     } finally {
-      if (aid != IntPtr.Zero) NETClient.StopLoadPic(aid);
-      NETClient.Logout(lid);
+      if (subscription != IntPtr.Zero) NETClient.StopLoadPic(subscription);
+      NETClient.Logout(login);
       // Keeps the delegate reachable until the subscription is stopped. Otherwise native code
       // could call a collected delegate.
-      GC.KeepAlive(cb);
+      GC.KeepAlive(callback);
     }
   }
 

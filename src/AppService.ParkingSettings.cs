@@ -113,7 +113,7 @@ partial class AppService : IDisposable
     DateTime start, end;
     if (!DateTime.TryParse(S(b, "start"), out start) || !DateTime.TryParse(S(b, "end"), out end) || end < start || end - start > TimeSpan.FromDays(366)) throw new Exception("Choose a History range of up to 366 days.");
     // This is a row offset into the filtered list, not a page number.
-    int page = I(b, "offset", 0); if (page < 0 || page > 200000) throw new Exception("Invalid page.");
+    int offset = I(b, "offset", 0); if (offset < 0 || offset > 200000) throw new Exception("Invalid page.");
     var entries = new Dictionary<string, HistoryEntry>(); DateTime day;
     // Files are chosen by the date in their name. Entries are keyed by id, so a repeated id keeps
     // the last one read. More than 200000 entries aborts the read.
@@ -124,7 +124,7 @@ partial class AppService : IDisposable
     if (File.Exists(legacy)) foreach (var line in ReadDecodedHistoryLines(legacy)) try { var row = Json().Deserialize<Dictionary<string, object>>(line); string time = S(row, "time"); if (!DateTime.TryParse(time, out day) || day < start || day > end) continue; string id; using (var sha = SHA256.Create()) id = "legacy-" + Convert.ToBase64String(sha.ComputeHash(Encoding.UTF8.GetBytes(line))); entries[id] = new HistoryEntry { id = id, time = time, actor = "Legacy / unknown", action = "Add plate", camera = S(row, "camera"), plate = S(row, "plate"), list = S(row, "list"), status = "Legacy", after = row, note = "Imported from the previous host registration log; actor was not recorded." }; } catch {}
     // Entries whose status starts with "Failed" are never shown.
     var filtered = entries.Values.Where(e => !e.status.StartsWith("Failed", StringComparison.OrdinalIgnoreCase) && HistoryActionMatch(e, actionFilter) && DateTime.TryParse(e.time, out var at) && at >= start && at <= end && (S(b, "plate") == "" || HistoryPlateMatch(e, S(b, "plate")))).OrderByDescending(e => e.time).ToList();
-    return new { records = filtered.Skip(page).Take(PageSize).ToArray(), total = filtered.Count, offset = page, hasMore = page + PageSize < filtered.Count };
+    return new { records = filtered.Skip(offset).Take(PageSize).ToArray(), total = filtered.Count, offset, hasMore = offset + PageSize < filtered.Count };
   }
   string ParkingPath { get { return Path.Combine(dataDir, "hourly-parking.json"); } }
   ParkingStore ParkingData()

@@ -39,16 +39,16 @@ partial class AppService : IDisposable {
     /// Enforces limits only for full scans; with full false, Add and Page do nothing.
     /// </summary>
     private sealed class ArchiveScanBudget {
-        readonly bool complete;
+        readonly bool full;
         readonly System.Action<int, int> progress;
         readonly DateTime began = DateTime.UtcNow;
         long textBytes;
         public ArchiveScanBudget(bool full, System.Action<int, int> report = null) {
-            complete = full;
+            this.full = full;
             progress = report;
         }
         public void Add(Dictionary<string, string> row, int count) {
-            if (!complete) return;
+            if (!full) return;
             // count is checked before the row's size is added, so the 50,001st row stops the scan.
             if (count > 50000) throw new ArchiveScanStoppedException("More than 50,000 archive records. Narrow the date range.");
             // Estimates memory as UTF-8 key and value bytes plus 64 per pair. For example, key
@@ -57,7 +57,7 @@ partial class AppService : IDisposable {
             if (textBytes > 32L * 1024 * 1024) throw new ArchiveScanStoppedException("The archive result is too large. Narrow the date range.");
         }
         public void Page(int scanned, int matched) {
-            if (!complete) return;
+            if (!full) return;
             // The five-minute limit runs from construction, not from the first page. It is checked
             // before progress is reported, so a timed-out page is not reported.
             if (DateTime.UtcNow - began > TimeSpan.FromMinutes(5)) throw new ArchiveScanStoppedException("Archive search timed out. Narrow the date range and search again.");

@@ -39,12 +39,12 @@ internal partial class AppService : IDisposable
                 // must match dwMaxFileBufLen below.
                 var nameBytes = Encoding.UTF8.GetBytes(locator + "\0"); name = Marshal.AllocHGlobal(nameBytes.Length); Marshal.Copy(nameBytes, 0, name, nameBytes.Length); output = Marshal.AllocHGlobal(8 * 1024 * 1024);
                 var input = new NetSDKCS.NET_IN_DOWNLOAD_REMOTE_FILE { dwSize = (uint)Marshal.SizeOf(typeof(NetSDKCS.NET_IN_DOWNLOAD_REMOTE_FILE)), pszFileName = name, pszFileDst = IntPtr.Zero };
-                var resultInput = new NetSDKCS.NET_OUT_DOWNLOAD_REMOTE_FILE { dwSize = (uint)Marshal.SizeOf(typeof(NetSDKCS.NET_OUT_DOWNLOAD_REMOTE_FILE)), dwMaxFileBufLen = 8 * 1024 * 1024, pstFileBuf = output, byReserved = new byte[4] };
-                if (!NetSDKCS.NETClient.DownloadRemoteFile(login, ref input, ref resultInput, 10000)) throw new Exception("The stored Dahua image could not be downloaded. " + NetSDKCS.NETClient.GetLastError());
+                var downloadResult = new NetSDKCS.NET_OUT_DOWNLOAD_REMOTE_FILE { dwSize = (uint)Marshal.SizeOf(typeof(NetSDKCS.NET_OUT_DOWNLOAD_REMOTE_FILE)), dwMaxFileBufLen = 8 * 1024 * 1024, pstFileBuf = output, byReserved = new byte[4] };
+                if (!NetSDKCS.NETClient.DownloadRemoteFile(login, ref input, ref downloadResult, 10000)) throw new Exception("The stored Dahua image could not be downloaded. " + NetSDKCS.NETClient.GetLastError());
                 // The returned length must be between 128 bytes and 8,388,608 bytes, the size of
                 // the buffer.
-                if (resultInput.dwRetFileBufLen < 128 || resultInput.dwRetFileBufLen > 8 * 1024 * 1024) throw new Exception("The stored Dahua image is empty or exceeds the image size limit.");
-                var image = new byte[(int)resultInput.dwRetFileBufLen]; Marshal.Copy(output, image, 0, image.Length);
+                if (downloadResult.dwRetFileBufLen < 128 || downloadResult.dwRetFileBufLen > 8 * 1024 * 1024) throw new Exception("The stored Dahua image is empty or exceeds the image size limit.");
+                var image = new byte[(int)downloadResult.dwRetFileBufLen]; Marshal.Copy(output, image, 0, image.Length);
                 // A JPEG must start with the FF D8 marker and end with FF D9.
                 if (image[0] != 0xff || image[1] != 0xd8 || image[image.Length - 2] != 0xff || image[image.Length - 1] != 0xd9) throw new Exception("The camera did not return a stored JPEG image.");
                 // The image is decoded with validation to prove it is readable. The long cast
@@ -70,12 +70,12 @@ internal partial class AppService : IDisposable
 
     private sealed class ParkingSettlementFilter
     {
-        public ParkingStore d;
-        public bool IsSettled(ParkingVisit v) { return ParkingSettledTime(d, ParkingPlate(v.plate), v.exit); }
+        public ParkingStore store;
+        public bool IsSettled(ParkingVisit v) { return ParkingSettledTime(store, ParkingPlate(v.plate), v.exit); }
         /// <summary>
         /// An empty exit means the vehicle has not left yet.
         /// </summary>
-        public bool IsUnsettledExit(ParkingVisit v) { return v.exit != "" && !ParkingSettledTime(d, ParkingPlate(v.plate), v.exit); }
+        public bool IsUnsettledExit(ParkingVisit v) { return v.exit != "" && !ParkingSettledTime(store, ParkingPlate(v.plate), v.exit); }
     }
 
     private async Task BlockedPlateLoop()
