@@ -270,8 +270,7 @@ internal partial class AppService : IDisposable {
    if (job.started || job.complete || job.cancelled || archiveAvailabilityBusyCameras.Contains(job.cameraId) || ArchiveSnapshotReadingCamera(job.cameraId)) continue;
    if (!ArchiveAvailabilityCurrent(job)) { StopArchiveAvailability(job, "Calendar availability is no longer current."); continue; }
    job.started = true; job.startedUtc = DateTime.UtcNow; job.running = true; archiveAvailabilityActive++; archiveAvailabilityBusyCameras.Add(job.cameraId);
-   ArchiveAvailabilityJob work = job;
-   ThreadPool.QueueUserWorkItem(_ => ReadArchiveAvailability(work));
+   ThreadPool.QueueUserWorkItem(_ => ReadArchiveAvailability(job));
   }
  }
 

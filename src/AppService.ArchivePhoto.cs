@@ -424,8 +424,7 @@ internal partial class AppService : IDisposable
                 // Marked started before queueing, so a later call cannot start the same job twice.
                 job.started=true;job.startedUtc=DateTime.UtcNow;job.running=true;
                 archiveSnapshotActive++;archiveSnapshotBusyCameras.Add(job.camera.id);
-                var work=job;
-                ThreadPool.QueueUserWorkItem(_=>BuildArchiveSnapshot(work));
+                ThreadPool.QueueUserWorkItem(_=>BuildArchiveSnapshot(job));
             }
         }
     }

@@ -49,7 +49,7 @@ internal partial class AppService : IDisposable
             // Pages hold exactly 50 rows while hasMore is true, and the last page holds 0 to 50. A
             // page over 50 rows, or a short page that still claims more, is rejected. Otherwise
             // rows could be skipped or the offset could drift.
-            if (count > 50 || more && count != 50) { throw new Exception("Camera returned an incomplete archive page."); }
+            if (count > PageSize || more && count != PageSize) { throw new Exception("Camera returned an incomplete archive page."); }
             // A camera that keeps returning the same non-empty page with hasMore set would loop
             // forever, so each page's contents are hashed and a repeat aborts the read. Empty
             // pages are not hashed because they would all hash alike.
@@ -181,7 +181,7 @@ internal partial class AppService : IDisposable
             bool incomplete = !job.complete;
             // Until the job completes, the response has no rows and total is null. Rows are copied
             // so callers cannot change the cached job.
-            Dictionary<string, string>[] page = incomplete ? new Dictionary<string, string>[0] : job.rows.Skip(offset).Take(50).Select(r => new Dictionary<string, string>(r)).ToArray();
+            Dictionary<string, string>[] page = incomplete ? new Dictionary<string, string>[0] : job.rows.Skip(offset).Take(PageSize).Select(r => new Dictionary<string, string>(r)).ToArray();
             int? count = incomplete ? (int?)null : job.rows.Count;
             // hasMore example: offset 100, a 50-row page and a total of 170 gives 150 < 170, which
             // is true.

@@ -92,7 +92,7 @@ partial class AppService : IDisposable {
      events.Add(new{id=h.id,kind="activity",time=h.time,actor=h.actor,action=h.action,camera=h.camera,plate=h.plate,status=h.status});
    // Traffic and activity events are merged, re-sorted by time and cut again, so at most limit
    // entries are sent. The serialize round trip reads "time" from the anonymous objects.
-   events=events.OrderByDescending(e=>HostedValue((Dictionary<string,object>)MapCloud(Json().DeserializeObject(Json().Serialize(e))),"time"),StringComparer.Ordinal).Take(limit).ToList();
+   events=events.OrderByDescending(e=>HostedValue(MapCloud(Json().DeserializeObject(Json().Serialize(e))),"time"),StringComparer.Ordinal).Take(limit).ToList();
    // windowed is true when anything was cut. For example, 3000 visits with limit 2000 send 2000
    // and report visitCount 3000.
    return new Dictionary<string,object>{{"application","Parking Business"},{"updated",DateTime.UtcNow.ToString("o")},{"visits",visits.ToArray()},{"history",events.ToArray()},{"summary",new{IQD=amount,completed=calculated,inside,visitCount,eventCount,activityCount=activity,windowed=visitCount>visits.Count || eventCount+activity>events.Count,sentVisits=visits.Count,sentHistory=events.Count}}};

@@ -71,7 +71,7 @@ partial class AppService : IDisposable
         var rows = samples[c.id];
         var existing = rows.Find(r => r.id == id && r.list == list);
         rows.Remove(existing);
-        if (!remove) { var normalized = Normalize(Strings(updated), list); rows.Add(normalized); back = CurrentRecord(c, list, id, plate); }
+        if (!remove) { rows.Add(Normalize(Strings(updated), list)); back = CurrentRecord(c, list, id, plate); }
       }
       else using (var r = new CameraRpc(c, Password(c))) { var snap = r.Find(model, id, oldPlate); if (snap == null || RecordVersion(snap) != S(b, "version")) throw new Exception("Record changed while editing. Reopen it."); var updater = r.Instance("RecordUpdater", model);
           if (remove) r.Call("RecordUpdater.remove", new { recno = int.Parse(id) }, updater); else r.Call("RecordUpdater.update", new { recno = int.Parse(id), record = updated }, updater); back = r.Find(model, id, remove ? oldPlate : plate); }
@@ -282,8 +282,8 @@ partial class AppService : IDisposable
   }
   object ParkingPhoto(string id)
   {
-    string name, note; lock (parkingGate) { var parkingData = ParkingData();
-      if (!parkingData.ReadIndex().events.TryGetValue(id, out var item)) return new { image = "", note = "Image unavailable" };
+    string name, note; lock (parkingGate) {
+      if (!ParkingData().ReadIndex().events.TryGetValue(id, out var item)) return new { image = "", note = "Image unavailable" };
       name = item.photo; note = item.photoNote; }
     // The name is limited to 64 hex characters before it is joined into a path, so it stays inside
     // parking-photos.

@@ -270,7 +270,7 @@ internal partial class AppService : IDisposable
         throw new Exception("The camera returned a detection outside the requested time range.");
        found.Add(new ParkingEvent{id=ParkingEventKey(camera.id,captured,plate),plate=plate,time=ParkingTime(captured),cameraId=camera.id,camera=camera.name,direction="off",photoNote="No recorded image"});
       }
-      if(!Equals(result.ContainsKey("hasMore")?result["hasMore"]:(object)false,(object)true))break;
+      if(!Equals(result.ContainsKey("hasMore")?result["hasMore"]:false,true))break;
       // An empty page that claims more, or paging beyond offset 1000, is treated as incomplete
       // rather than looping.
       if(records.Count==0||offset>=1000)throw new Exception("The blocked-plate monitor archive page is incomplete.");

@@ -236,9 +236,9 @@ internal partial class AppService : IDisposable {
         try { return SnapshotRpc (c, start, end, plate, offset); } catch (Exception ex) { try { return SnapshotHttp (c, start, end, plate, offset); } catch (Exception httpEx) { try { return SnapshotSdk (c, start, end, plate, offset); } catch (Exception sdkEx) { throw new Exception ("Snapshot Records / ANPR could not be read. Record database: " + ex.Message + " HTTP: " + httpEx.Message + " SDK: " + sdkEx.Message); } } }
     }
     object SnapshotRpc (Cam c, DateTime start, DateTime end, string plate, int offset) {
-        // Asks for 51 rows. SnapshotReply returns at most PageSize rows and sets
+        // Asks for one row more than a page. SnapshotReply returns at most PageSize rows and sets
         // hasMore when more were read.
-        return SnapshotRpcWindow (c, start, end, plate, offset, 51);
+        return SnapshotRpcWindow (c, start, end, plate, offset, PageSize + 1);
     }
     object SnapshotRpcWindow (Cam c, DateTime start, DateTime end, string plate, int offset, int wanted) {
         var rows = SnapshotRpcRead (c, start, end, plate, offset, wanted, null);
@@ -310,7 +310,7 @@ internal partial class AppService : IDisposable {
         if (!DateTime.TryParse (Value (row, "CapturedAt"), out timestamp)) throw new Exception ("Camera returned an invalid snapshot timestamp."); return timestamp >= start && timestamp <= end && (plate == "" || Value (row, "PlateNumber").IndexOf (plate, StringComparison.OrdinalIgnoreCase) >= 0);
     }
     object SnapshotHttp (Cam c, DateTime start, DateTime end, string plate, int offset) {
-        return SnapshotHttpWindow (c, start, end, plate, offset, 51);
+        return SnapshotHttpWindow (c, start, end, plate, offset, PageSize + 1);
     }
     object SnapshotHttpWindow (Cam c, DateTime start, DateTime end, string plate, int offset, int wanted) {
         ArchiveWindowRows rows=SnapshotHttpRead(c,start,end,plate,offset,wanted,null);

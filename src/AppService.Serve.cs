@@ -89,7 +89,7 @@ using System.Threading;
                         byte[] asset;
                         try { asset = ReadWebAsset(requested); }
                         catch (FileNotFoundException) { Reply(s, 404, "text/plain", "Not found", ""); return; }
-                        string file = requested, extension = Path.GetExtension(file).ToLowerInvariant();
+                        string extension = Path.GetExtension(requested).ToLowerInvariant();
                         // Any extension not listed here is served as application/json.
                         string contentType = extension == ".html" ? "text/html; charset=utf-8" : extension == ".js" ? "text/javascript; charset=utf-8" : extension == ".css" ? "text/css; charset=utf-8" : extension == ".svg" ? "image/svg+xml" : extension == ".png" ? "image/png" : extension == ".webp" ? "image/webp" : extension == ".mp3" ? "audio/mpeg" : extension == ".webmanifest" ? "application/manifest+json" : extension == ".xlsx" ? "application/vnd.openxmlformats-officedocument.spreadsheetml.sheet" : "application/json";
                         Reply(s, 200, contentType, asset); return;

@@ -178,7 +178,7 @@ sealed class DesktopUpdater : IDisposable {
                     // A 404 or 410 on the feed before any newer manifest is accepted means nothing
                     // is published, not an error.
                     lock (sync) { if (candidate == null && response != null && (response.StatusCode == HttpStatusCode.NotFound || response.StatusCode == HttpStatusCode.Gone)) { phase = "unpublished"; message = "No verified Parking Business update is published yet."; } else Fail(exception); }
-                } finally { if (response != null) ((IDisposable)response).Dispose(); }
+                } finally { if (response != null) response.Dispose(); }
             }
             catch (Exception exception) { Fail(exception); }
             finally { lock (sync) busy = false; }

@@ -809,7 +809,7 @@ internal static class HikSdk
             InitCfg configure = Api<InitCfg>("NET_DVR_SetSDKInitCfg");
             // The SDK directory and both OpenSSL library paths are configured before NET_DVR_Init,
             // which runs only after all three succeed.
-            foreach (Tuple<uint, string> path in new[] { Tuple.Create((uint)NET_SDK_INIT_CFG_SDK_PATH, directory), Tuple.Create((uint)NET_SDK_INIT_CFG_LIBEAY_PATH, Path.Combine(directory, "libcrypto-3-x64.dll")), Tuple.Create((uint)NET_SDK_INIT_CFG_SSLEAY_PATH, Path.Combine(directory, "libssl-3-x64.dll")) })
+            foreach (Tuple<uint, string> path in new[] { Tuple.Create(NET_SDK_INIT_CFG_SDK_PATH, directory), Tuple.Create(NET_SDK_INIT_CFG_LIBEAY_PATH, Path.Combine(directory, "libcrypto-3-x64.dll")), Tuple.Create(NET_SDK_INIT_CFG_SSLEAY_PATH, Path.Combine(directory, "libssl-3-x64.dll")) })
             {
                 IntPtr buffer = Marshal.AllocHGlobal(384);
                 try
@@ -860,8 +860,7 @@ internal static class HikSdk
                         Marshal.Copy(new byte[8192], 0, status, 8192);
                         Input input = new Input { size = (uint)Marshal.SizeOf(typeof(Input)), url = pathPointer, urlSize = (uint)pathBytes.Length, body = bodyPointer, bodySize = (uint)bodyBytes.Length, receiveTimeout = 30000, sendTimeout = 10000, tail = new byte[16] };
                         Output result = new Output { size = (uint)Marshal.SizeOf(typeof(Output)), buffer = output, bufferSize = 8 << 20, status = status, statusSize = 8192, tail = new byte[23] };
-                        bool success = Api<XmlConfig>("NET_DVR_STDXMLConfig")(login, ref input, ref result);
-                        if (!success) throw new Exception("Hikvision SDK request failed (code " + Api<LastError>("NET_DVR_GetLastError")() + "). Inspect the plate before retrying a write.");
+                        if (!Api<XmlConfig>("NET_DVR_STDXMLConfig")(login, ref input, ref result)) throw new Exception("Hikvision SDK request failed (code " + Api<LastError>("NET_DVR_GetLastError")() + "). Inspect the plate before retrying a write.");
                         // A reported length beyond the 8 MiB output buffer is refused rather than
                         // copied.
                         if (result.returned > 8 << 20) throw new Exception("Hikvision SDK response is too large.");

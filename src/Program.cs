@@ -218,8 +218,7 @@ class Program{
   AppDomain.CurrentDomain.AssemblyResolve += delegate(object sender, ResolveEventArgs e){
    AssemblyName name = new AssemblyName(e.Name);
    if (name.Name != "NetSDKCS") return null;
-   string dir = AppDomain.CurrentDomain.BaseDirectory;
-   return Assembly.Load(File.ReadAllBytes(Path.Combine(dir, "NetSDKCS.dll")));
+   return Assembly.Load(File.ReadAllBytes(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "NetSDKCS.dll")));
   };
   /* Visual styling must be enabled before WinForms creates handles. */
   if(!args.Contains("--console")){Application.EnableVisualStyles();Application.SetCompatibleTextRenderingDefault(false);}
