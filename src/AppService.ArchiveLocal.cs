@@ -42,41 +42,41 @@ internal partial class AppService : IDisposable {
  static string ArchiveLocalStamp(DateTime d)=>ArchiveLocalSecond(d).ToString("yyyy-MM-dd HH:mm:ss",CultureInfo.InvariantCulture);
  static DateTime ArchiveLocalTime(string s) {
   DateTime d;
-  if(!DateTime.TryParseExact(s,"yyyy-MM-dd HH:mm:ss",CultureInfo.InvariantCulture,DateTimeStyles.None,out d)) throw new System.IO.IOException("The saved traffic archive contains an invalid date.");
+  if(!DateTime.TryParseExact(s,"yyyy-MM-dd HH:mm:ss",CultureInfo.InvariantCulture,DateTimeStyles.None,out d)) throw new IOException("The saved traffic archive contains an invalid date.");
   return d;
  }
  string ArchiveLocalFolder(Cam c) {
   // The id becomes a folder name, so it may hold only these characters and stays one level under
   // traffic-archive.
-  if(!System.Text.RegularExpressions.Regex.IsMatch(c.id??"","^[a-zA-Z0-9_-]{1,80}$")) throw new System.IO.IOException("Invalid saved archive camera identity.");
+  if(!Regex.IsMatch(c.id??"","^[a-zA-Z0-9_-]{1,80}$")) throw new IOException("Invalid saved archive camera identity.");
   return Path.Combine(dataDir,"traffic-archive",c.id);
  }
  string ArchiveLocalBucket(Cam c,string source,string plate)=>ArchiveLocalHash(ArchiveLocalIdentity(c,source)+"\n"+source+"\n"+plate);
  void ValidateArchiveBackupText(string name,string text) {
   // 8388608 bytes is 8 MiB per file.
   if(!Regex.IsMatch(name??"","^traffic-archive/[a-zA-Z0-9_-]{1,80}/[a-zA-Z0-9_-]{1,100}\\.json$")||text==null||Encoding.UTF8.GetByteCount(text)>8388608)
-   throw new System.IO.IOException("Invalid traffic archive backup file.");
+   throw new IOException("Invalid traffic archive backup file.");
   var doc=Json().Deserialize<ArchiveLocalDocument>(text);
   var parts=name.Split('/');
   // The bucket must recompute from identity, source and plate, so a file whose header does not
   // belong to its bucket is rejected.
   if(doc==null||doc.product!="Parking Business"||doc.format!=1||doc.cameraId!=parts[1]||string.IsNullOrEmpty(doc.identity)||doc.identity.Length>128||!Regex.IsMatch(doc.bucket??"","^[a-zA-Z0-9_-]{43}$")||(doc.source!="snapshots"&&doc.source!="parking")||doc.plate==null||Encoding.UTF8.GetByteCount(doc.plate)>32||doc.bucket!=ArchiveLocalHash(doc.identity+"\n"+doc.source+"\n"+doc.plate)||doc.windows==null||doc.rows==null)
-   throw new System.IO.IOException("Invalid traffic archive backup header.");
+   throw new IOException("Invalid traffic archive backup header.");
   if(doc.kind=="archive-index") {
-   if(parts[2]!="index_"+doc.bucket+".json"||doc.windows.Count>4096||doc.rows.Count!=0) throw new System.IO.IOException("Invalid saved archive index.");
+   if(parts[2]!="index_"+doc.bucket+".json"||doc.windows.Count>4096||doc.rows.Count!=0) throw new IOException("Invalid saved archive index.");
    foreach(var window in doc.windows) {
     DateTime start=ArchiveLocalTime(window.start),end=ArchiveLocalTime(window.end);DateTime utc;
     // Shard names may carry either the full bucket or only its first 16 characters.
-    if(end<start||!DateTime.TryParse(window.checkedUtc,out utc)||window.shards==null||window.shards.Count>256||window.shards.Distinct(StringComparer.Ordinal).Count()!=window.shards.Count||window.shards.Any(shard=>!Regex.IsMatch(shard??"","^rows_(?:"+doc.bucket+"|"+doc.bucket.Substring(0,16)+")_[a-zA-Z0-9_-]{1,50}\\.json$"))) throw new System.IO.IOException("Invalid saved archive coverage.");
+    if(end<start||!DateTime.TryParse(window.checkedUtc,out utc)||window.shards==null||window.shards.Count>256||window.shards.Distinct(StringComparer.Ordinal).Count()!=window.shards.Count||window.shards.Any(shard=>!Regex.IsMatch(shard??"","^rows_(?:"+doc.bucket+"|"+doc.bucket.Substring(0,16)+")_[a-zA-Z0-9_-]{1,50}\\.json$"))) throw new IOException("Invalid saved archive coverage.");
    }
   } else if(doc.kind=="archive-rows") {
-   if(!Regex.IsMatch(parts[2],"^rows_(?:"+doc.bucket+"|"+doc.bucket.Substring(0,16)+")_[a-zA-Z0-9_-]{1,50}\\.json$")||doc.windows.Count!=0||doc.rows.Count>50000) throw new System.IO.IOException("Invalid saved archive record shard.");
+   if(!Regex.IsMatch(parts[2],"^rows_(?:"+doc.bucket+"|"+doc.bucket.Substring(0,16)+")_[a-zA-Z0-9_-]{1,50}\\.json$")||doc.windows.Count!=0||doc.rows.Count>50000) throw new IOException("Invalid saved archive record shard.");
    foreach(var row in doc.rows) {
     DateTime captured;
     if(row==null||row.Count>1024||!DateTime.TryParse(Value(row,"CapturedAt"),out captured)||row.Any(field=>field.Key==null||field.Key.Length>1024||(field.Value!=null&&field.Value.Length>1048576)))
-     throw new System.IO.IOException("Invalid saved traffic archive record.");
+     throw new IOException("Invalid saved traffic archive record.");
    }
-  } else throw new System.IO.IOException("Unsupported saved archive file.");
+  } else throw new IOException("Unsupported saved archive file.");
  }
  ArchiveLocalDocument ReadArchiveLocalDocument(string cameraId,string file) {
   string backupName="traffic-archive/"+cameraId+"/"+file;
@@ -185,7 +185,7 @@ internal partial class AppService : IDisposable {
    if(!DateTime.TryParseExact(S(b,"month"),"yyyy-MM",CultureInfo.InvariantCulture,DateTimeStyles.None,out month)) throw new Exception("Choose a valid calendar month.");
    var camera=Find(S(b,"id"));string plate=S(b,"plate").Trim();
    // The plate limit is 32 UTF-8 bytes for Hik cameras and 31 otherwise.
-   if(System.Text.Encoding.UTF8.GetByteCount(plate)>(IsHik(camera)?32:31)||plate.Any(ch=>char.IsControl(ch)||"*?[]".IndexOf(ch)>=0)) throw new Exception("Enter a plate without wildcard characters.");
+   if(Encoding.UTF8.GetByteCount(plate)>(IsHik(camera)?32:31)||plate.Any(ch=>char.IsControl(ch)||"*?[]".IndexOf(ch)>=0)) throw new Exception("Enter a plate without wildcard characters.");
    if(S(b,"source")=="application") {
     int days=DateTime.DaysInMonth(month.Year,month.Month);HashSet<string> found;
     // The range ends at 23:59:59 on the last day. The first ten characters of each time are taken

@@ -70,7 +70,7 @@ internal partial class AppService : IDisposable
             request.Proxy=null;
             // With redirects off and no proxy, the request and its credentials only go to the
             // configured camera address.
-            request.AllowAutoRedirect=false;request.Method="GET";request.Credentials=new System.Net.NetworkCredential(camera.username,Password(camera));
+            request.AllowAutoRedirect=false;request.Method="GET";request.Credentials=new NetworkCredential(camera.username,Password(camera));
             // Timeouts are assigned after Configure, so these 10-second values are the ones that
             // apply.
             CameraTransport.Configure(request);request.Timeout=10000;request.ReadWriteTimeout=10000;
@@ -157,7 +157,7 @@ internal partial class AppService : IDisposable
         return CameraTransport.Run("Hikvision ISAPI POST /ISAPI/ContentMgmt/download",()=>{
             var request=(HttpWebRequest)WebRequest.Create("http://"+transport.ip+":"+transport.httpPort+"/ISAPI/ContentMgmt/download");
             request.Proxy=null;request.AllowAutoRedirect=false;request.Method="POST";
-            request.Credentials=new System.Net.NetworkCredential(transport.username,Password(transport));
+            request.Credentials=new NetworkCredential(transport.username,Password(transport));
             CameraTransport.Configure(request);request.Timeout=10000;request.ReadWriteTimeout=10000;request.ContentType="application/xml";
             string body="<downloadRequest version=\"1.0\" xmlns=\"http://urn:selfextension:psiaext-ver10-xsd\"><playbackURI>"+
                 SecurityElement.Escape(selected)+"</playbackURI></downloadRequest>";
@@ -189,7 +189,7 @@ internal partial class AppService : IDisposable
     private string ArchivePhotoKey(Cam camera,Dictionary<string,string> row)
     {
         using(var sha=SHA256.Create())return BitConverter.ToString(sha.ComputeHash(Encoding.UTF8.GetBytes(
-            "archive-photo|"+ArchiveLocalIdentity(camera,"")+"|"+ArchiveLocalRowKey(row)))).Replace("-","");
+            "archive-photo|"+ArchiveLocalIdentity(camera)+"|"+ArchiveLocalRowKey(row)))).Replace("-","");
     }
     private static byte[] ValidateArchivePhoto(byte[] bytes)
     {

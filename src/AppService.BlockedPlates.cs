@@ -181,7 +181,7 @@ internal partial class AppService : IDisposable
                 // The save happens before HistoryEnd and delivery scheduling, so both act on
                 // stored data.
                 SaveBlocked(next);
-                HistoryEnd(transfer, "Completed", BlockedReply(p), "");
+                HistoryEnd(transfer, "Completed", BlockedReply(p));
                 ScheduleManualPolicyDelivery(p.id);
                 return new { record = BlockedReply(p), message = p.active ? "Sending to all cameras." :
                     (p.list == "Allowlist" ? "Fee exemption removed. Removing Allowlist from all cameras." : "Unblocking on all cameras.") };

@@ -236,7 +236,7 @@ internal partial class AppService : IDisposable
         string cameraIdentity;
         lock (businessArchiveReadGate)
         {
-            cameraIdentity = ArchiveLocalIdentity(camera, "");
+            cameraIdentity = ArchiveLocalIdentity(camera);
             if (!businessArchiveCameras.TryGetValue(cameraIdentity, out cameraGate))
             {
                 // Limits how many per-camera gates can pile up.

@@ -167,7 +167,7 @@ partial class AppService : IDisposable {
     private void ApplyCameraForm(Dictionary<string, object> body, Cam c) {
         var name = S(body, "name").Trim(); var ip = S(body, "ip").Trim(); var user = S(body, "username").Trim(); IPAddress parsed;
         // The name must be 1 to 80 characters. Only IPv4 addresses are accepted.
-        if (name.Length < 1 || name.Length > 80 || !IPAddress.TryParse(ip, out parsed) || parsed.AddressFamily != System.Net.Sockets.AddressFamily.InterNetwork || user.Length < 1) throw new Exception("Enter a camera name, valid IPv4 address and username.");
+        if (name.Length < 1 || name.Length > 80 || !IPAddress.TryParse(ip, out parsed) || parsed.AddressFamily != AddressFamily.InterNetwork || user.Length < 1) throw new Exception("Enter a camera name, valid IPv4 address and username.");
         // The channel is never taken from the request. Existing cameras keep theirs, and new ones
         // get 1.
         int http = I(body, "httpPort", 80), sdk = I(body, "sdkPort", 37777), chan = cameras.Contains(c) ? c.channel : 1;
@@ -242,7 +242,7 @@ partial class AppService : IDisposable {
     /// This accepts an optional leading + and then 7 to 24 characters of digits, spaces,
     /// parentheses or hyphens. For example "0712345678" matches but "Alex Wong" does not.
     /// </summary>
-    private static bool PhoneLike(string s) { return System.Text.RegularExpressions.Regex.IsMatch(s ?? "", @"^\+?[\d ()-]{7,24}$"); }
+    private static bool PhoneLike(string s) { return Regex.IsMatch(s ?? "", @"^\+?[\d ()-]{7,24}$"); }
     private static ResultRow Normalize(Dictionary<string, string> raw, string list) {
         var legacy = Value(raw, "MasterOfCar", "MasterofCar"); var extended = Value(raw, "MasterOfCarEx");
         var owner = extended != "" ? extended : legacy;

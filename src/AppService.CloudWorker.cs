@@ -26,7 +26,7 @@ partial class AppService : IDisposable
   if(cloudJournal != null) { CloudAcknowledge(); return; }
   List<object> rows; object[] usersSnapshot; Dictionary<string,HistoryEntry> historySnapshot; RegistrationDefaults defaults; LocationParameters locationSnapshot; object settings;
   // Everything pushed is snapshotted under gate, so network calls run without holding that lock.
-  lock(gate) { rows = CloudRows(); usersSnapshot = accounts.CloudVerifiers(false); historySnapshot = CloudHistory(); defaults = ReadValidityDefaults(); locationSnapshot = ReadLocationParameters(); settings = new { cameras = cameras.Select(c => new { id=c.id, name=c.name, location=c.location }).ToArray(), validityDefaults = new { enabled=defaults.enabled, expiryDate=defaults.expiryDate, version=defaults.version }, locationParameters=locationSnapshot, source = demo ? "DEMO fixture — no physical camera changed" : "Installed BRARANIX Parking", updated=DateTime.UtcNow.ToString("o") }; }
+  lock(gate) { rows = CloudRows(); usersSnapshot = accounts.CloudVerifiers(); historySnapshot = CloudHistory(); defaults = ReadValidityDefaults(); locationSnapshot = ReadLocationParameters(); settings = new { cameras = cameras.Select(c => new { id=c.id, name=c.name, location=c.location }).ToArray(), validityDefaults = new { enabled=defaults.enabled, expiryDate=defaults.expiryDate, version=defaults.version }, locationParameters=locationSnapshot, source = demo ? "DEMO fixture — no physical camera changed" : "Installed BRARANIX Parking", updated=DateTime.UtcNow.ToString("o") }; }
   // Rows are round-tripped through the serializer so their hashes are taken over the same shape
   // that is stored and compared later.
   var current = rows.Select(x => MapCloud(Json().DeserializeObject(Json().Serialize(x)))).ToDictionary(x=>S(x,"id"));
@@ -116,7 +116,7 @@ partial class AppService : IDisposable
       form["sharedLocationToken"] = S(duplicate,"token");
      }
      endpoint = "/api/add";
-     action = () => Add(camera, form, false);
+     action = () => Add(camera, form);
     }
     else
     {
@@ -140,7 +140,7 @@ partial class AppService : IDisposable
      if(S(input,"location") != current.registrationLocation) throw new Exception("Location changes must be made in the local program.");
      form["list"]=originalList; form["targetList"]=S(input,"list"); form["recordId"]=recordId; form["oldPlate"]=oldPlate; form["version"]=RecordVersion(currentRecord); form["parkingSpace"]=S(currentRecord,"CustomParkNo");
      endpoint = operation == "delete" ? "/api/delete" : "/api/edit";
-     action = () => ChangeRecord(camera, form, user.username, operation == "delete", false);
+     action = () => ChangeRecord(camera, form, user.username, operation == "delete");
     }
     // Stop, the Online Access switch and server authorization are checked right before the write.
     // A lease the server no longer honours stops here with "Failed".

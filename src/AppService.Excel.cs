@@ -205,7 +205,7 @@ internal partial class AppService : IDisposable {
             // The token is removed before any work, so it can be used only once, even if the
             // import fails.
             excelPlans.Remove(S(b, "token"));
-            var baseline = CaptureApplication(false);
+            var baseline = CaptureApplication();
             // A copy of the application data is written before any change, so it can be restored
             // by hand.
             ProtectedLocalFile.Write(Path.Combine(ApplicationBackupFolder, "before-excel-import-" + DateTime.UtcNow.ToString("yyyyMMdd-HHmmss") + ".json"), Json().Serialize(baseline));
@@ -228,8 +228,8 @@ internal partial class AppService : IDisposable {
                     SaveCameraBackup(doc);
                 }
             } catch { ApplyApplication(baseline); throw; } finally { backupWriting = false; }
-            var history = HistoryStart(actor, "Import Excel", null, "", "", null, new { rows = plan.rows.Count, existing = matched }, null, "", "");
-            HistoryEnd(history, "Completed", new { rows = plan.rows.Count, existing = matched }, "");
+            var history = HistoryStart(actor, "Import Excel", null, "", "", null, new { rows = plan.rows.Count, existing = matched });
+            HistoryEnd(history, "Completed", new { rows = plan.rows.Count, existing = matched });
             return new { records = plan.rows.Count, skippedDuplicates = plan.skippedDuplicates, existing = matched, pending = ImportedVehicles().Count, message = "Imported to application. Existing plates were matched without duplicates. Camera data is unchanged." };
         }
         if (path.EndsWith("/plan-send")) {

@@ -49,9 +49,9 @@ internal partial class AppService : IDisposable
     private object archiveLocalStoreGate = new object();
     private long archiveLocalEpoch;
     private int archiveSnapshotActive;
-    private AppService.BusinessHostedState businessHosted;
-    private System.Threading.CancellationTokenSource businessHostedStop;
-    private System.Threading.Tasks.Task businessHostedWorker;
+    private BusinessHostedState businessHosted;
+    private CancellationTokenSource businessHostedStop;
+    private Task businessHostedWorker;
     private int businessHostedBusy;
     private DateTime businessHostedNextEnroll = DateTime.MinValue;
     /// <summary>

@@ -200,7 +200,7 @@ internal partial class AppService : IDisposable {
     }
     private void OnlineReply(NetworkStream stream, int status, object data, string extra = "") { Reply(stream, status, "application/json; charset=utf-8", Json().Serialize(data), extra); }
     private object ReadOnlineReport(string path, Dictionary<string, object> input, UserSession user) {
-        String[] allowed; object raw;
+        string[] allowed; object raw;
         if (path == "/api/activity") { raw = ReadHistory(input); allowed = new[] { "id", "plate", "time", "actor", "action", "camera", "status" }; }
         else if (path == "/api/accounting") { raw = ParkingAction("/api/parking/report", input, user); allowed = new[] { "id", "plate", "entry", "exit", "entryCamera", "exitCamera", "status", "minutes", "amount", "paidAmount", "amountDue", "paidAt", "feeExempt" }; }
         else { raw = ParkingAction("/api/parking/events", input, user); allowed = new[] { "id", "plate", "time", "camera", "direction", "status", "entryTime", "durationMinutes" }; if (Accounts.Can(user, "accounting")) allowed = allowed.Concat(new[] { "amount", "paidAmount", "amountDue", "paidAt", "feeExempt" }).ToArray(); }

@@ -88,7 +88,7 @@ internal partial class AppService : IDisposable
             direction = item.direction, status = item.status, sessionId = item.sessionId, photo = item.photo,
             photoNote = item.photoNote, photoVersion = item.photoVersion, amount = fee, feeExempt = item.feeExempt,
             entryTime = item.entryTime, durationMinutes = item.durationMinutes,
-            amountDue = payment == null ? fee : new decimal?(0), paidAmount = payment == null ? (fee.HasValue ? new decimal(0) : (decimal?)null) : payment.amount,
+            amountDue = payment == null ? fee : 0m, paidAmount = payment == null ? (fee.HasValue ? 0m : (decimal?)null) : payment.amount,
             paidAt = payment == null ? "" : payment.paidAt, paidBy = payment == null ? "" : payment.actor,
             canPay = ParkingPayableVisit(visit, item) && !HasOtherPayableExit(data, visit, item)
         };
@@ -131,7 +131,7 @@ internal partial class AppService : IDisposable
         };
     }
 
-    private AppService.PolicyDeliveryTotals PolicyProgress(ParkingBlockedPlate p)
+    private PolicyDeliveryTotals PolicyProgress(ParkingBlockedPlate p)
     {
         return new PolicyDeliveryTotals {
             total = p.targets.Count,

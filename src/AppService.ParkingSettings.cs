@@ -137,7 +137,7 @@ partial class AppService : IDisposable
     if (cached == null) throw new Exception("Parking ledger is unreadable. Restore its backup.");
     ValidateParkingStore(cached);
     parking = cached;
-    QueueParkingDebtPhotoCleanup(false);
+    QueueParkingDebtPhotoCleanup();
     return parking;
   }
   static void ValidateParkingTariff(ParkingTariff tariff)
@@ -261,7 +261,7 @@ partial class AppService : IDisposable
       // The file is written before the in-memory ledger is replaced. If the write throws, the
       // cache and generation keep their previous values.
       ProtectedLocalFile.Write(ParkingPath, Json().Serialize(data));
-      parking = data; parkingError = ""; parkingGeneration++; HistoryEnd(history, "Completed", ParkingAudit(data.settings), ""); return new { settings = data.settings };
+      parking = data; parkingError = ""; parkingGeneration++; HistoryEnd(history, "Completed", ParkingAudit(data.settings)); return new { settings = data.settings };
     }
   }
   static bool IsIndependentParkingRequest(string path)

@@ -277,7 +277,7 @@ internal partial class AppService : IDisposable
       offset+=records.Count;
      }
      lock(parkingGate){string role;ParkingData().settings.roles.TryGetValue(camera.id,out role);
-      foreach(var ev in found){ev.direction=role??"off";ParkingObserveBlocked(ev,false);}
+      foreach(var ev in found){ev.direction=role??"off";ParkingObserveBlocked(ev);}
       // A camera's error is cleared only after a fully successful scan.
       lock(blockedGate)blockedMonitorErrors.Remove(camera.id);}
     }

@@ -47,7 +47,7 @@ using System.Threading;
                     }
                     // The loop can also stop at the 16384-byte cap. In that case the marker never
                     // matched, so the request gets a 431 reply.
-                    if (rollingMarker != 0x0d0a0d0a) { Reply(s, 431, "text/plain", "Headers too large", ""); return; }
+                    if (rollingMarker != 0x0d0a0d0a) { Reply(s, 431, "text/plain", "Headers too large"); return; }
                     // The final CR LF CR LF leaves empty entries at the end of lines, and these
                     // are skipped later because they have no colon. The request line must split
                     // into exactly method, target and version.
@@ -64,18 +64,18 @@ using System.Threading;
                             // Header names are compared without regard to case. A repeated name is
                             // rejected, so a second Host, Origin, X-Host-Key or Content-Length can
                             // never stand in for the value that was checked.
-                            if (headers.ContainsKey(name)) { Reply(s, 400, "text/plain", "Duplicate header", ""); return; }
+                            if (headers.ContainsKey(name)) { Reply(s, 400, "text/plain", "Duplicate header"); return; }
                             headers[name] = header.Substring(colon + 1).Trim();
                         }
                     }
                     // The body is read only as a fixed Content-Length block. Any request that
                     // declares Transfer-Encoding is refused rather than misread.
-                    if (headers.ContainsKey("Transfer-Encoding")) { Reply(s, 400, "text/plain", "Unsupported encoding", ""); return; }
+                    if (headers.ContainsKey("Transfer-Encoding")) { Reply(s, 400, "text/plain", "Unsupported encoding"); return; }
                     // The query string is dropped, so routes are matched on the path alone.
                     string path = parts[1].Split('?')[0];
                     if (parts[0] == "GET" && path == "/api/open")
                     {
-                        if (!IPAddress.IsLoopback(((IPEndPoint)client.Client.RemoteEndPoint).Address)) { Reply(s, 403, "text/plain", "Open BRARANIX Parking from the Windows shortcut.", ""); return; }
+                        if (!IPAddress.IsLoopback(((IPEndPoint)client.Client.RemoteEndPoint).Address)) { Reply(s, 403, "text/plain", "Open BRARANIX Parking from the Windows shortcut."); return; }
                         // The key, and the desktop token when there is one, are placed after '#'.
                         // The browser therefore keeps them in the page and does not send them in
                         // later request lines.
@@ -88,7 +88,7 @@ using System.Threading;
                         string requested = Uri.UnescapeDataString(path == "/" ? "/index.html" : path).TrimStart('/');
                         byte[] asset;
                         try { asset = ReadWebAsset(requested); }
-                        catch (FileNotFoundException) { Reply(s, 404, "text/plain", "Not found", ""); return; }
+                        catch (FileNotFoundException) { Reply(s, 404, "text/plain", "Not found"); return; }
                         string extension = Path.GetExtension(requested).ToLowerInvariant();
                         // Any extension not listed here is served as application/json.
                         string contentType = extension == ".html" ? "text/html; charset=utf-8" : extension == ".js" ? "text/javascript; charset=utf-8" : extension == ".css" ? "text/css; charset=utf-8" : extension == ".svg" ? "image/svg+xml" : extension == ".png" ? "image/png" : extension == ".webp" ? "image/webp" : extension == ".mp3" ? "audio/mpeg" : extension == ".webmanifest" ? "application/manifest+json" : extension == ".xlsx" ? "application/vnd.openxmlformats-officedocument.spreadsheetml.sheet" : "application/json";
@@ -101,7 +101,7 @@ using System.Threading;
                     // bytes (1 MiB). Routes under /api/backup/ may send up to 67108864 bytes (64
                     // MiB). An empty or missing body, or a length that cannot be parsed, gets a
                     // 400.
-                    if (parts[0] != "POST" || !headers.ContainsKey("Content-Length") || !int.TryParse(headers["Content-Length"], out int length) || length < 1 || length > (path.StartsWith("/api/backup/") ? 67108864 : 1048576)) { Reply(s, 400, "text/plain", "Invalid request", ""); return; }
+                    if (parts[0] != "POST" || !headers.ContainsKey("Content-Length") || !int.TryParse(headers["Content-Length"], out int length) || length < 1 || length > (path.StartsWith("/api/backup/") ? 67108864 : 1048576)) { Reply(s, 400, "text/plain", "Invalid request"); return; }
                     byte[] payload = new byte[length]; int offset = 0;
                     // Read may return fewer bytes than asked for, so the loop runs until the full
                     // body is in. A return of 0 means the peer closed the connection, and the
@@ -111,17 +111,17 @@ using System.Threading;
                     // key. It does require a loopback caller and an existing desktopLifetime.
                     if (path == "/api/desktop-window")
                     {
-                        if (!IPAddress.IsLoopback(((IPEndPoint)client.Client.RemoteEndPoint).Address) || desktopLifetime == null || (headers.TryGetValue("Origin", out string origin) && (!headers.TryGetValue("Host", out string host) || origin != "http://" + host))) { Reply(s, 403, "text/plain", "Desktop access only", ""); return; }
+                        if (!IPAddress.IsLoopback(((IPEndPoint)client.Client.RemoteEndPoint).Address) || desktopLifetime == null || (headers.TryGetValue("Origin", out string origin) && (!headers.TryGetValue("Host", out string host) || origin != "http://" + host))) { Reply(s, 403, "text/plain", "Desktop access only"); return; }
                         try
                         {
                             Dictionary<string, object> desktop = Json().Deserialize<Dictionary<string, object>>(Encoding.UTF8.GetString(payload));
                             string action = S(desktop, "action");
                             // Only the "open" and "close" actions are accepted. Any other action,
                             // or an Update that returns false, gets a 403.
-                            if ((action != "open" && action != "close") || !desktopLifetime.Update(S(desktop, "token"), S(desktop, "window"), action == "close", DateTime.UtcNow)) { Reply(s, 403, "text/plain", "Desktop token rejected", ""); return; }
+                            if ((action != "open" && action != "close") || !desktopLifetime.Update(S(desktop, "token"), S(desktop, "window"), action == "close", DateTime.UtcNow)) { Reply(s, 403, "text/plain", "Desktop token rejected"); return; }
                             Reply(s, 200, "application/json", "{\"ok\":true}");
                         }
-                        catch { Reply(s, 400, "text/plain", "Invalid desktop event", ""); }
+                        catch { Reply(s, 400, "text/plain", "Invalid desktop event"); }
                         return;
                     }
                     // Every POST route after desktop-window must carry an X-Host-Key equal to key.
@@ -166,7 +166,7 @@ using System.Threading;
                                 // The processId must match this process, which /api/info reports.
                                 // The reply is written before ShutdownRequested runs, so the
                                 // caller still gets its answer.
-                                if (!IPAddress.IsLoopback(((IPEndPoint)client.Client.RemoteEndPoint).Address) || ShutdownRequested == null || I(input, "processId", 0) != Process.GetCurrentProcess().Id) { Reply(s, 403, "text/plain", "Local desktop shutdown rejected", ""); return; }
+                                if (!IPAddress.IsLoopback(((IPEndPoint)client.Client.RemoteEndPoint).Address) || ShutdownRequested == null || I(input, "processId", 0) != Process.GetCurrentProcess().Id) { Reply(s, 403, "text/plain", "Local desktop shutdown rejected"); return; }
                                 Reply(s, 200, "application/json", "{\"closing\":true}");
                                 ShutdownRequested();
                                 return;
@@ -200,7 +200,7 @@ using System.Threading;
                                     }
                                     UserSession initial = null;
                                     // Deferral is passed on only when no email was entered.
-                                    string cookieValue = (string)SystemAudited("Create Admin", "admin", () => accounts.Setup(S(input, "password"), S(input, "confirmation"), out initial, setupEmail, pendingEmail, enteredEmail == "" && deferredRecovery != false));
+                                    string cookieValue = (string)SystemAudited("Create Admin", "admin", () => accounts.Setup(S(input, "password"), S(input, "confirmation"), out initial, setupEmail, pendingEmail, enteredEmail == "" && deferredRecovery));
                                     // Max-Age=43200 keeps the session cookie for 12 hours.
                                     Reply(s, 200, "application/json", Json().Serialize(new { user = new { username = initial.username, role = initial.role, permissions = Accounts.EffectivePermissions(initial.role, initial.permissions) }, recoveryPending = accounts.AdminRecoveryPending(), recoveryDeferred = accounts.AdminRecoveryDeferred() }), "Set-Cookie: braranix_session=" + cookieValue + "; Path=/; HttpOnly; SameSite=Strict; Max-Age=43200\r\n");
                                 }

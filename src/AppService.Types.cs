@@ -40,10 +40,10 @@ partial class AppService : IDisposable {
     /// </summary>
     private sealed class ArchiveScanBudget {
         readonly bool full;
-        readonly System.Action<int, int> progress;
+        readonly Action<int, int> progress;
         readonly DateTime began = DateTime.UtcNow;
         long textBytes;
-        public ArchiveScanBudget(bool full, System.Action<int, int> report = null) {
+        public ArchiveScanBudget(bool full, Action<int, int> report = null) {
             this.full = full;
             progress = report;
         }

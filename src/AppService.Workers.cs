@@ -130,7 +130,7 @@ internal partial class AppService : IDisposable
                 lock (parkingGate)
                 {
                     // ToArray takes the keys first so entries can be removed while looping.
-                    foreach (string key in parkingImageWorkers.Keys.Where(new Func<string, bool>(snapshot.IsRemoved)).ToArray()) { parkingImageWorkers.Remove(key); parkingImageStatus.Remove(key); }
+                    foreach (string key in parkingImageWorkers.Keys.Where(snapshot.IsRemoved).ToArray()) { parkingImageWorkers.Remove(key); parkingImageStatus.Remove(key); }
                 }
                 foreach (Cam camera in snapshot.copy)
                 {

@@ -144,8 +144,8 @@ internal class CameraRpc : IDisposable
  public void Dispose()
  {
   // Errors are swallowed so every handle and the logout are still attempted.
-  foreach(var item in objects){try{if(item.Item1==("RecordFinder"))Call("RecordFinder.stopFind",null,item.Item2);Call(item.Item1+".destroy",null,item.Item2);}catch{}}
-  try{Call("global.logout",null,null);}catch{}
+  foreach(var item in objects){try{if(item.Item1=="RecordFinder")Call("RecordFinder.stopFind",null,item.Item2);Call(item.Item1+".destroy",null,item.Item2);}catch{}}
+  try{Call("global.logout",null);}catch{}
  }
 }
 internal class MobileDevice { public string id="",username="",label="",tokenHash="",credentialHash="",createdUtc="",lastSeenUtc=""; public bool enabled=true; }

@@ -83,7 +83,7 @@ internal sealed class EmailRecovery {
         // Saving drops all pending challenges and reset grants.
         Clear();
     }
-    private static string Digest(string value) { using (var h = System.Security.Cryptography.SHA256.Create()) return Convert.ToBase64String(h.ComputeHash(Encoding.UTF8.GetBytes(value))); }
+    private static string Digest(string value) { using (var h = SHA256.Create()) return Convert.ToBase64String(h.ComputeHash(Encoding.UTF8.GetBytes(value))); }
     /// <summary>
     /// Compares every byte of the shorter input with no early exit, and folds in any length
     /// difference.

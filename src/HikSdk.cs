@@ -203,7 +203,7 @@ internal static class HikSdk
                 // The sink is registered before the alarm channel is opened, so events that arrive
                 // as soon as the subscription starts find their consumer.
                 lock (alarmGate) alarmSinks[login] = sink;
-                SetupAlarm setup = new SetupAlarm { size = (uint)Marshal.SizeOf(typeof(SetupAlarm)), level = (byte)1, infoType = (byte)1, deploy = (byte)0, reserved = new byte[2] };
+                SetupAlarm setup = new SetupAlarm { size = (uint)Marshal.SizeOf(typeof(SetupAlarm)), level = 1, infoType = 1, deploy = 0, reserved = new byte[2] };
                 listener = Api<SetupAlarmChannel>("NET_DVR_SetupAlarmChan_V41")(login, ref setup);
                 if (listener < 0) throw new Exception("Hikvision ANPR subscription failed (code " + Api<LastError>("NET_DVR_GetLastError")() + ").");
             }
@@ -379,7 +379,7 @@ internal static class HikSdk
         /// This attribute applies to both fields, so license and confidenceLetters are each 16
         /// bytes.
         /// </summary>
-        [MarshalAs(UnmanagedType.ByValArray, SizeConst = 16), ]
+        [MarshalAs(UnmanagedType.ByValArray, SizeConst = 16)]
         public byte[] license, confidenceLetters;
     }
 
@@ -491,8 +491,8 @@ internal static class HikSdk
                 // Held in a field so the delegate passed to native code stays reachable for as
                 // long as the stream can call it. Close ends with GC.KeepAlive on it.
                 callback = Receive;
-                handle = HikSdk.Api<RealPlay>("NET_DVR_RealPlay_V40")(login, preview, callback, IntPtr.Zero);
-                if (handle < 0) throw new Exception("Hikvision preview stream could not start (code " + HikSdk.Api<HikSdk.LastError>("NET_DVR_GetLastError")() + ").");
+                handle = Api<RealPlay>("NET_DVR_RealPlay_V40")(login, preview, callback, IntPtr.Zero);
+                if (handle < 0) throw new Exception("Hikvision preview stream could not start (code " + Api<LastError>("NET_DVR_GetLastError")() + ").");
             }
             finally { Marshal.FreeHGlobal(preview); }
         }
@@ -533,7 +533,7 @@ internal static class HikSdk
             {
                 // On failure the handle is kept and false is returned, so a later Close can retry.
                 // The Logout delegate is reused because it has the same int-in, bool-out shape.
-                try { if (!HikSdk.Api<Logout>("NET_DVR_StopRealPlay")(handle)) return false; }
+                try { if (!Api<Logout>("NET_DVR_StopRealPlay")(handle)) return false; }
                 catch { return false; }
                 handle = -1;
             }

@@ -116,7 +116,7 @@ internal sealed class Host : Form
     private readonly string desktopInstance;
     private readonly string storage;
     private readonly string webRoot;
-    private readonly System.Uri appOrigin;
+    private readonly Uri appOrigin;
     private readonly WebView2 dashboard = new WebView2 { Dock = DockStyle.Fill };
     private readonly Label startup = new Label
     {
@@ -137,10 +137,9 @@ internal sealed class Host : Form
         this.port = port;
         this.demo = demo;
         this.desktopInstance = desktopInstance;
-        appOrigin = new System.Uri("http://127.0.0.1:" + port + "/");
+        appOrigin = new Uri("http://127.0.0.1:" + port + "/");
         webRoot = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Web");
-        string configured = null;
-        configured = Environment.GetEnvironmentVariable("BRARANIX_DATA_DIR");
+        string configured = Environment.GetEnvironmentVariable("BRARANIX_DATA_DIR");
         storage = Path.GetFullPath(string.IsNullOrEmpty(configured)
             ? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Parking Business", demo ? "demo" : "data")
             : configured);
@@ -267,10 +266,10 @@ internal sealed class Host : Form
 
     private bool IsAppAddress(string address)
     {
-        System.Uri uri;
+        Uri uri;
         // Only the exact scheme, host and port of the local service are accepted, and any
         // user-info part is rejected.
-        return System.Uri.TryCreate(address, UriKind.Absolute, out uri) && uri.Scheme == appOrigin.Scheme
+        return Uri.TryCreate(address, UriKind.Absolute, out uri) && uri.Scheme == appOrigin.Scheme
                && uri.Host == appOrigin.Host && uri.Port == appOrigin.Port && string.IsNullOrEmpty(uri.UserInfo);
     }
 
@@ -284,7 +283,7 @@ internal sealed class Host : Form
     private bool IsCapacityDisplay(string address)
     {
         // IsAppAddress runs first, so the Uri constructor only sees addresses that already parsed.
-        return IsAppAddress(address) && new System.Uri(address).AbsolutePath == "/capacity-display.html";
+        return IsAppAddress(address) && new Uri(address).AbsolutePath == "/capacity-display.html";
     }
 
     private Form CreateCapacityPopup()

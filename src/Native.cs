@@ -203,7 +203,7 @@ internal static class CloudCrypto {
     /// must be Base64. Flag 8 opens the provider in HMAC mode, which the derivation needs. Any
     /// non-zero status throws IOException.
     /// </summary>
-    internal static string Verifier(string password,string salt){IntPtr h;if(BCryptOpenAlgorithmProvider(out h,"SHA256",null,8)!=0)throw new IOException("Windows password protection is unavailable.");try{byte[] p=System.Text.Encoding.UTF8.GetBytes(password),s=Convert.FromBase64String(salt),key=new byte[32];if(BCryptDeriveKeyPBKDF2(h,p,p.Length,s,s.Length,210000,key,key.Length,0)!=0)throw new IOException("Cannot prepare the online account verifier.");return Convert.ToBase64String(key);}finally{BCryptCloseAlgorithmProvider(h,0);}}
+    internal static string Verifier(string password,string salt){IntPtr h;if(BCryptOpenAlgorithmProvider(out h,"SHA256",null,8)!=0)throw new IOException("Windows password protection is unavailable.");try{byte[] p=Encoding.UTF8.GetBytes(password),s=Convert.FromBase64String(salt),key=new byte[32];if(BCryptDeriveKeyPBKDF2(h,p,p.Length,s,s.Length,210000,key,key.Length,0)!=0)throw new IOException("Cannot prepare the online account verifier.");return Convert.ToBase64String(key);}finally{BCryptCloseAlgorithmProvider(h,0);}}
     /// <summary>
     /// 32 random bytes as 64 lowercase hex characters.
     /// </summary>
@@ -211,7 +211,7 @@ internal static class CloudCrypto {
     /// <summary>
     /// Null hashes as the empty string, and the output is 64 lowercase hex characters.
     /// </summary>
-    internal static string Hash(string value){using(var sha=SHA256.Create())return BitConverter.ToString(sha.ComputeHash(System.Text.Encoding.UTF8.GetBytes(value??""))).Replace("-","").ToLowerInvariant();}
+    internal static string Hash(string value){using(var sha=SHA256.Create())return BitConverter.ToString(sha.ComputeHash(Encoding.UTF8.GetBytes(value??""))).Replace("-","").ToLowerInvariant();}
 }
 internal static class ProtectedLocalFile {
     static byte[] Seal(byte[] data) { return ProtectedData.Protect(data,null,DataProtectionScope.CurrentUser); }

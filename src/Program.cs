@@ -50,7 +50,7 @@ static class RecoverySmtp
  }
  static Stream Tls(Stream stream,string host)
  {
-  var tls=new System.Net.Security.SslStream(stream,false){ReadTimeout=10000,WriteTimeout=10000};
+  var tls=new SslStream(stream,false){ReadTimeout=10000,WriteTimeout=10000};
   // Allows TLS 1.2 only and checks certificate revocation. On failure the SslStream is disposed,
   // and it closes the inner stream too.
   try{tls.AuthenticateAsClient(host,null,System.Security.Authentication.SslProtocols.Tls12,true);return tls;}
@@ -140,7 +140,7 @@ static class VehicleSpreadsheet
  internal static List<string[]> Read(byte[] bytes)
  {
   if(bytes.Length>16*1024*1024)throw new Exception("Choose an Excel file smaller than 16 MB.");
-  using(var ms=new System.IO.MemoryStream(bytes))using(var z=new System.IO.Compression.ZipArchive(ms,System.IO.Compression.ZipArchiveMode.Read)){
+  using(var ms=new MemoryStream(bytes))using(var z=new System.IO.Compression.ZipArchive(ms,System.IO.Compression.ZipArchiveMode.Read)){
    // The entry count and total declared uncompressed size are capped so a small file cannot expand
    // without limit.
    if(z.Entries.Count>256||z.Entries.Sum(e=>e.Length)>64*1024*1024)throw new Exception("Excel workbook exceeds the supported size.");
@@ -182,12 +182,12 @@ static class VehicleSpreadsheet
    return rows;
   }
  }
- static void Part(System.IO.Compression.ZipArchive z,string name,string text){using(var s=new System.IO.StreamWriter(z.CreateEntry(name).Open(),new UTF8Encoding(false)))s.Write(text);}
+ static void Part(System.IO.Compression.ZipArchive z,string name,string text){using(var s=new StreamWriter(z.CreateEntry(name).Open(),new UTF8Encoding(false)))s.Write(text);}
  internal static byte[] Write(IEnumerable<string[]> rows)
  {
   // The archive is opened with leaveOpen so the zip can be disposed first, which writes its
   // central directory, before ms.ToArray copies the finished bytes.
-  using(var ms=new System.IO.MemoryStream()){using(var z=new System.IO.Compression.ZipArchive(ms,System.IO.Compression.ZipArchiveMode.Create,true)){
+  using(var ms=new MemoryStream()){using(var z=new System.IO.Compression.ZipArchive(ms,System.IO.Compression.ZipArchiveMode.Create,true)){
    Part(z,"[Content_Types].xml","<Types xmlns='http://schemas.openxmlformats.org/package/2006/content-types'><Default Extension='rels' ContentType='application/vnd.openxmlformats-package.relationships+xml'/><Default Extension='xml' ContentType='application/xml'/><Override PartName='/xl/workbook.xml' ContentType='application/vnd.openxmlformats-officedocument.spreadsheetml.sheet.main+xml'/><Override PartName='/xl/worksheets/sheet1.xml' ContentType='application/vnd.openxmlformats-officedocument.spreadsheetml.worksheet+xml'/><Override PartName='/xl/styles.xml' ContentType='application/vnd.openxmlformats-officedocument.spreadsheetml.styles+xml'/></Types>");
    Part(z,"_rels/.rels","<Relationships xmlns='http://schemas.openxmlformats.org/package/2006/relationships'><Relationship Id='r1' Type='http://schemas.openxmlformats.org/officeDocument/2006/relationships/officeDocument' Target='xl/workbook.xml'/></Relationships>");
    Part(z,"xl/workbook.xml","<workbook xmlns='http://schemas.openxmlformats.org/spreadsheetml/2006/main' xmlns:r='http://schemas.openxmlformats.org/officeDocument/2006/relationships'><sheets><sheet name='Vehicles' sheetId='1' r:id='r1'/></sheets></workbook>");
